@@ -1,0 +1,13 @@
+using PellaRel.Addin.Outlook.Common.Entities;
+
+namespace PellaRel.AddIn.Outlook.Analystics
+{
+    /// <summary>
+    /// Start and cancel for upload/download work; neither takes arguments nor returns results.
+    /// </summary>
+    public interface ICrmAnalytics
+    {
+        void StartUploadDownload();
+        void CancelUploadDownload();
+    }
+}
