@@ -2,7 +2,6 @@
 
 using System.Collections.Generic;
 using PellaRel.Common;
-using PellaRel.Studio.Core;
 
 #endregion
 

@@ -12,5 +12,6 @@ namespace PellaRel.Studio.Meta
         String = 1,
         Date = 2,
         MarketingInterest = 3,
+        DateTime = 4,
     }
 }

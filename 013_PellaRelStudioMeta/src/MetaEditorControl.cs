@@ -1,8 +1,7 @@
 using System;
 using System.Collections.Generic;
 using PellaRel.Common;
-using PellaRel.Common.DB;
-using Visual;
+using static PellaRel.Studio.Meta.Visual;
 using PellaRel.Studio.Meta;
 
 namespace PellaRel.Studio.Meta

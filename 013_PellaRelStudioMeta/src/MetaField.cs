@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Data;
 
 using PellaRel.Common;
-using PellaRel.Studio.Meta.UserInterface.Supporting.ControlPropertyResolving;
 
 namespace PellaRel.Studio.Meta
 {

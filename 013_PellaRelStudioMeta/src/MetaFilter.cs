@@ -498,7 +498,7 @@ namespace PellaRel.Studio.Meta
                 var type = rule.ResultType;
 
                 // Only text, date and datetime rule results are quoted.
-                if (type == MetaDataSourceRuleResultType.Text || type == MetaDataSourceRuleResultType.Date || type == MetaDataSourceRuleResultType.DateTime)
+                if (type == MetaDataSourceRuleResultType.String || type == MetaDataSourceRuleResultType.Date || type == MetaDataSourceRuleResultType.DateTime)
                 {
                     valueDelimiter = "'";
                 }

@@ -8,7 +8,6 @@ using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using PellaRel.Common;
-using PellaRel.Data.Persistent;
 using System.Threading;
 using PellaRel.Studio.Meta.ExceptionAdjuster;
 

@@ -10,5 +10,6 @@ namespace PellaRel.Studio.Meta
         Direct = 0,
         Back = 1,
         ByRelation = 2,
+        DataSource = 3,
     }
 }

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using PellaRel.Common;
-using PellaRel.Data.Persistent.Meta;
 
 namespace PellaRel.Studio.Meta
 {
@@ -398,7 +397,7 @@ namespace PellaRel.Studio.Meta
             foreach (MetaEditorControl control in Controls)
             {
                 XmlItem orderedControl = control.GetXml();
-                string ParentControlName = control.GetProperty("ParentControlName");
+                string ParentControlName = control.GetProperty("ParentControlName") ?? string.Empty;
                 if (ordredMontainers.ContainsKey(ParentControlName))
                 {
                     ordredMontainers[ParentControlName].Add(orderedControl);

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using PellaRel.Common;
-using PellaRel.Data.Persistent.Meta;
 
 namespace PellaRel.Studio.Meta
 {

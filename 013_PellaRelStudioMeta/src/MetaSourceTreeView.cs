@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using PellaRel.Common;
-using PellaRel.Data.Persistent.Meta;
 
 namespace PellaRel.Studio.Meta
 {

@@ -14,7 +14,7 @@ namespace PellaRel.Studio.Meta
     /// <summary>
     /// this detects table names or aliases qualified by a dot
     /// </summary>
-    public static Regex TableDetector = new Regex(@"(?i)(?<=[\s(,]|^|dbo\.|\[dbo\]\.)(?!(dbo\.|\[dbo\]\.))[a-z09_\[\]]+(?=[.])", RegexOptions.Compiled);
+    public static Regex TableDetector = new Regex(@"(?i)(?<=[\s(,]|^|dbo\.|\[dbo\]\.)(?!(dbo\.|\[dbo\]\.))[a-z0-9_\[\]]+(?=[.])", RegexOptions.Compiled);
 
     public MetaTableDictionary TablesForJoins { get; private set; }
     public MetaTableDictionary TablesForServerFilter { get; private set; }

@@ -2,6 +2,7 @@ using System;
 using System.Text.RegularExpressions;
 using System.IO;
 using System.Drawing;
+using System.Runtime.InteropServices;
 using PellaRel.DLLImports;
 
 namespace PellaRel.Common

@@ -5,7 +5,6 @@ using System.Windows.Forms;
 using System.Diagnostics;
 using System.ComponentModel;
 using System.Text;
-using PellaRel.Compression;
 
 namespace PellaRel.Common
 {
@@ -24,7 +23,16 @@ namespace PellaRel.Common
             llDisable = 0,
             llTrace = 1,
             llDebug = 2,
-            llPanic = 3
+            llPanic = 3,
+            // Names the other parts log with, on the same four levels.
+            Critical = llTrace,
+            Error = llTrace,
+            ERROR = llTrace,
+            Exceptions = llTrace,
+            Debug = llDebug,
+            DEBUG = llDebug,
+            DebugDetailed = llPanic,
+            VERY_DETAILED = llPanic
         };
 
         private static LogLevel logLevel = LogLevel.llPanic;

@@ -39,7 +39,7 @@ namespace PellaRel.Common
 
         #region Compare
 
-        public static bool IsNull(object value)
+        public static bool IsNull(this object value)
         {
             return value == null;
         }
@@ -49,12 +49,12 @@ namespace PellaRel.Common
             return (value == null) || (value.Equals(Convert.DBNull));
         }
 
-        public static bool IsEmpty(string value)
+        public static bool IsEmpty(this string value)
         {
             return IsDbNull(value) || ((value.Length == 0));
         }
 
-        public static bool IsEmpty(object value)
+        public static bool IsEmpty(this object value)
         {
             return IsDbNull(value) || IsNull(value.ToString()) || (value.ToString().Length == 0);
         }
@@ -105,12 +105,12 @@ namespace PellaRel.Common
             return result;
         }
 
-        public static bool SameStr(string value1, string value2)
+        public static bool SameStr(this string value1, string value2)
         {
             return String.Equals(value1, value2);
         }
 
-        public static bool SameText(string value1, string value2)
+        public static bool SameText(this string value1, string value2)
         {
             return String.Equals(value1, value2, StringComparison.OrdinalIgnoreCase);
         }
@@ -122,7 +122,7 @@ namespace PellaRel.Common
 
         #region Conversion
 
-        public static object NVL(object Expr, object Value)
+        public static object NVL(this object Expr, object Value)
         {
             if (!Utils.IsEmpty(Expr))
                 return Expr;
@@ -168,22 +168,22 @@ namespace PellaRel.Common
             return StrToInt(s, 0);
         }
 
-        public static int ToInt(object o, int def)
+        public static int ToInt(this object o, int def)
         {
             return StrToInt(ToString(o), def);
         }
 
-        public static int ToInt(object o)
+        public static int ToInt(this object o)
         {
             return ToInt(o, (int)0);
         }
 
-        public static bool ToBool(object value)
+        public static bool ToBool(this object value)
         {
             return ToBool(value, false);
         }
 
-        public static bool ToBool(object value, bool def)
+        public static bool ToBool(this object value, bool def)
         {
             if (value is bool)
                 return (bool)value;
@@ -380,6 +380,16 @@ namespace PellaRel.Common
         public static object ToDate(object o)
         {
             return ToDate(o, null);
+        }
+
+        public static DateTime ToDate(string s, DateTime def)
+        {
+            return (DateTime)ToDate((object)s, (object)def);
+        }
+
+        public static DateTime ToDate(string s)
+        {
+            return ToDate(s, DateTime.MinValue);
         }
 
         public static string DateTimeToStr(DateTime DT)
@@ -738,7 +748,7 @@ namespace PellaRel.Common
             return retval;
         }
 
-        public static string UnderscoredToCamelCase(string underscoredText)
+        public static string UnderscoredToCamelCase(this string underscoredText)
         {
             return UnderscoredToCamelCase(underscoredText, "");
         }
@@ -1308,7 +1318,7 @@ namespace PellaRel.Common
             return "";
         }
 
-        public static string EncryptString(string s, byte[] key, byte[] iv)
+        public static string EncryptString(this string s, byte[] key, byte[] iv)
         {
             if (!Utils.IsEmpty(s))
             {

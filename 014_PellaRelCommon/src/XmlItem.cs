@@ -63,7 +63,7 @@ namespace PellaRel.Common
             return null;
         }
         //---------------------------------------
-        public void SetAttribute(string AName, string AValue,
+        public XmlItem SetAttribute(string AName, string AValue,
             string ADefault)
         {
             int I = -1;
@@ -89,24 +89,25 @@ namespace PellaRel.Common
                 if (I >= 0)
                     Attributes.RemoveAt(I);
             }
+            return this;
         }
         //---------------------------------------
-        public void SetAttribute(string AName, string AValue)
+        public XmlItem SetAttribute(string AName, string AValue)
         {
-            SetAttribute(AName, AValue, "");
+            return SetAttribute(AName, AValue, "");
         }
         //---------------------------------------
-        public void SetAttribute(string AName, object AValue,
+        public XmlItem SetAttribute(string AName, object AValue,
             object ADefault)
         {
             // Object values are converted with Utils.ToString before the comparison with the
             // default.
-            SetAttribute(AName, Utils.ToString(AValue), Utils.ToString(ADefault));
+            return SetAttribute(AName, Utils.ToString(AValue), Utils.ToString(ADefault));
         }
         //---------------------------------------
-        public void SetAttribute(string AName, object AValue)
+        public XmlItem SetAttribute(string AName, object AValue)
         {
-            SetAttribute(AName, Utils.ToString(AValue));
+            return SetAttribute(AName, Utils.ToString(AValue));
         }
         //---------------------------------------
         public string GetAttribute(string AName, string ADefault)
