@@ -25,9 +25,6 @@ namespace Microsoft.Office.Interop.Outlook
             return MailboxLoader.Load(path);
         }
 
-        public object Parent => null;
-        public OlObjectClass Class => OlObjectClass.olApplication;
-        public string Name => "Outlook";
         public string Version { get; set; } = "16.0.0.0";
         public NameSpace Session { get; }
         public Explorers Explorers { get; }

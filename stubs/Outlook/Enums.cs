@@ -52,15 +52,7 @@ namespace Microsoft.Office.Interop.Outlook
 
     public enum OlObjectClass
     {
-        olApplication = 0,
-        olNamespace = 1,
         olFolder = 2,
-        olRecipient = 4,
-        olAttachment = 5,
-        olAppointment = 26,
-        olMeetingRequest = 53,
-        olContact = 40,
-        olMail = 43,
         olNavigationGroup = 175
     }
 

@@ -51,7 +51,6 @@ namespace Microsoft.Office.Interop.Outlook
         public Application Application { get; }
         public object Parent => Application;
         public NameSpace Session => Application.Session;
-        public string Caption => (currentFolder == null ? "" : currentFolder.Name + " - ") + "Outlook";
         public Selection Selection { get; }
         public NavigationPane NavigationPane { get; }
 
@@ -113,8 +112,7 @@ namespace Microsoft.Office.Interop.Outlook
         public event ExplorerEvents_10_FolderSwitchEventHandler FolderSwitch;
         public event ExplorerEvents_10_DeactivateEventHandler Deactivate;
 
-        // Activate and Close are methods of the explorer as well; their events keep the
-        // object model's names on ExplorerEvents_10_Event and are reached through these.
+        // Activate and Close are methods here, so their events take these names.
         public event ExplorerEvents_10_ActivateEventHandler ActivateEvent;
         public event ExplorerEvents_10_CloseEventHandler CloseEvent;
     }
@@ -175,7 +173,6 @@ namespace Microsoft.Office.Interop.Outlook
         public object Parent => Application;
         public NameSpace Session => Application.Session;
         public object CurrentItem { get; }
-        public string Caption => (CurrentItem as MailboxItem)?.Subject ?? "";
         public OlEditorType EditorType { get; set; }
 
         /// <summary>The Word document of a Word editor; there is no Word here, so it is null unless the host sets one.</summary>
@@ -254,8 +251,6 @@ namespace Microsoft.Office.Interop.Outlook
 
         public OlNavigationModuleType NavigationModuleType { get; }
         public string Name { get; }
-        public int Position => (int)NavigationModuleType + 1;
-        public bool Visible { get; set; } = true;
 
         /// <summary>The groups, built anew on each read from the folders of the module's item type.</summary>
         public NavigationGroups NavigationGroups
@@ -302,8 +297,6 @@ namespace Microsoft.Office.Interop.Outlook
         internal NavigationGroups(NavigationModule module) : base(module)
         {
         }
-
-        internal override NavigationGroup FindByName(string name) => List.FirstOrDefault(g => g.Name == name);
     }
 
     public class NavigationGroup
@@ -342,7 +335,5 @@ namespace Microsoft.Office.Interop.Outlook
 
         public object Parent { get; }
         public MAPIFolder Folder { get; }
-        public string DisplayName => Folder.Name;
-        public bool IsSelected { get; set; }
     }
 }

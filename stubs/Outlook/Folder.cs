@@ -23,11 +23,10 @@ namespace Microsoft.Office.Interop.Outlook
             Items = new Items(this);
         }
 
-        public Application Application => Store.Application;
+        public Application Application => Store.Session.Application;
         public NameSpace Session => Store.Session;
         public OlObjectClass Class => OlObjectClass.olFolder;
         public string Name { get; set; }
-        public string Description { get; set; }
 
         /// <summary>The parent folder; the root folder of a store has the session as its parent.</summary>
         public object Parent => (object)parentFolder ?? Session;
@@ -35,27 +34,13 @@ namespace Microsoft.Office.Interop.Outlook
         public string StoreID => Store.StoreID;
         public string EntryID { get; }
         public OlItemType DefaultItemType { get; }
-        public string DefaultMessageClass => MailboxItem.MessageClassOf(DefaultItemType);
         public string FolderPath => parentFolder == null ? @"\\" + Name : parentFolder.FolderPath + @"\" + Name;
         public string FullFolderPath => FolderPath;
         public Folders Folders { get; }
         public Items Items { get; }
-        public int UnReadItemCount => Items.List.OfType<MailItem>().Count(m => m.UnRead);
         public PropertyAccessor PropertyAccessor => new PropertyAccessor(this);
         public string WebViewURL { get; set; }
         public bool WebViewOn { get; set; }
-
-        /// <summary>Removes the folder with its items and subfolders from the store.</summary>
-        public void Delete()
-        {
-            if (parentFolder == null)
-                throw new COMException("The root folder of a store cannot be deleted.");
-            foreach (var folder in Store.AllFolders().Where(f => f == this || IsBelow(f, this)).ToList())
-                foreach (var item in folder.Items.List.Cast<MailboxItem>())
-                    Store.Index.Remove(item.EntryID);
-            parentFolder.Folders.List.Remove(this);
-            parentFolder = null;
-        }
 
         /// <summary>Moves the folder under another folder of the same store; BeforeFolderMove may cancel.</summary>
         public void MoveTo(MAPIFolder DestinationFolder)
@@ -128,11 +113,6 @@ namespace Microsoft.Office.Interop.Outlook
 
         internal MAPIFolder Folder => (MAPIFolder)Parent;
 
-        internal override object FindByName(string name)
-        {
-            return List.Cast<MailboxItem>().FirstOrDefault(i => i.Subject == name);
-        }
-
         /// <summary>
         /// A new unsaved item of the folder (Type: an OlItemType, or the folder's default kind);
         /// it gets its entry id and joins the folder on Save.
@@ -144,11 +124,6 @@ namespace Microsoft.Office.Interop.Outlook
             var item = MailboxItem.Create(Folder.Application, itemType);
             item.Folder = Folder;
             return item;
-        }
-
-        public void Remove(int Index)
-        {
-            ((MailboxItem)this[Index]).Delete();
         }
 
         public event ItemsEvents_ItemAddEventHandler ItemAdd;

@@ -39,11 +39,6 @@ namespace Microsoft.Office.Interop.Outlook
             throw new COMException("Items of type " + type + " are not held by this Outlook.");
         }
 
-        internal static string MessageClassOf(OlItemType type)
-        {
-            return type == OlItemType.olContactItem ? "IPM.Contact" : type == OlItemType.olAppointmentItem ? "IPM.Appointment" : "IPM.Note";
-        }
-
         internal static OlItemType ItemTypeOf(string messageClass)
         {
             return messageClass.StartsWith("IPM.Contact", StringComparison.OrdinalIgnoreCase) ? OlItemType.olContactItem
@@ -72,7 +67,6 @@ namespace Microsoft.Office.Interop.Outlook
         public Application Application { get; }
         public NameSpace Session => Application.Session;
         public object Parent => Folder;
-        public abstract OlObjectClass Class { get; }
 
         /// <summary>Empty until the item is saved the first time.</summary>
         public string EntryID => entryId ?? "";
@@ -99,15 +93,10 @@ namespace Microsoft.Office.Interop.Outlook
 
         public void Display(object Modal = null) => Application.Inspectors.Add(this);
 
-        public void Close(OlInspectorClose SaveMode)
-        {
-            if (SaveMode == OlInspectorClose.olSave)
-                Save();
-            foreach (var inspector in Application.Inspectors.List.Where(i => i.CurrentItem == this).ToList())
-                inspector.Close(OlInspectorClose.olDiscard);
-        }
-
-        /// <summary>Stores the item in its folder: the first Save gives it an entry id and raises ItemAdd, later ones ItemChange.</summary>
+        /// <summary>
+        /// Stores the item in its folder (resolving its recipients): the first Save gives it an
+        /// entry id and raises ItemAdd, later ones ItemChange.
+        /// </summary>
         public void Save()
         {
             var cancel = false;
@@ -265,7 +254,6 @@ namespace Microsoft.Office.Interop.Outlook
             Recipients = new Recipients(this);
         }
 
-        public override OlObjectClass Class => OlObjectClass.olMail;
         public Recipients Recipients { get; private set; }
         public string HTMLBody { get => Text(); set => Set(value); }
         public bool Sent { get => Get<bool>(); internal set => Set(value); }
@@ -278,7 +266,6 @@ namespace Microsoft.Office.Interop.Outlook
         /// <summary>"SMTP" or "EX".</summary>
         public string SenderEmailType { get => Text(); set => Set(value); }
         public string ConversationIndex { get => Text(); set => Set(value); }
-        public string ConversationTopic { get => Get<string>() ?? Subject; set => Set(value); }
 
         /// <summary>The sender's address entry, null when the mail has no sender yet.</summary>
         public AddressEntry Sender
@@ -329,6 +316,7 @@ namespace Microsoft.Office.Interop.Outlook
 
         protected override void OnSave()
         {
+            Recipients.ResolveAll();
             if (string.IsNullOrEmpty(ConversationIndex))
                 ConversationIndex = "01" + DateTime.UtcNow.ToFileTimeUtc().ToString("X16").Substring(0, 10) + Guid.NewGuid().ToString("N").ToUpperInvariant();
         }
@@ -381,7 +369,6 @@ namespace Microsoft.Office.Interop.Outlook
         {
         }
 
-        public override OlObjectClass Class => OlObjectClass.olContact;
         public string Title { get => Text(); set => Set(value); }
         public string FirstName { get => Text(); set => Set(value); }
         public string MiddleName { get => Text(); set => Set(value); }
@@ -395,10 +382,8 @@ namespace Microsoft.Office.Interop.Outlook
             set => Set(value);
         }
 
-        public string FileAs { get => Get<string>() ?? (LastName.Length > 0 && FirstName.Length > 0 ? LastName + ", " + FirstName : FullName); set => Set(value); }
         public string FullNameAndCompany => CompanyName.Length == 0 ? FullName : FullName.Length == 0 ? CompanyName : FullName + "\r\n" + CompanyName;
         public string CompanyName { get => Text(); set => Set(value); }
-        public string Department { get => Text(); set => Set(value); }
         public string JobTitle { get => Text(); set => Set(value); }
         public string WebPage { get => Text(); set => Set(value); }
         public string BusinessTelephoneNumber { get => Text(); set => Set(value); }
@@ -514,7 +499,6 @@ namespace Microsoft.Office.Interop.Outlook
             ReminderMinutesBeforeStart = 15;
         }
 
-        public override OlObjectClass Class => OlObjectClass.olAppointment;
         public Recipients Recipients { get; private set; }
         public string Location { get => Text(); set => Set(value); }
 
@@ -522,16 +506,12 @@ namespace Microsoft.Office.Interop.Outlook
         public string Organizer { get => Get<string>() ?? Session.CurrentUser?.Name ?? ""; set => Set(value); }
         public DateTime Start { get => Get<DateTime>(); set => Set(value); }
         public DateTime End { get => Get<DateTime>(); set => Set(value); }
-        public DateTime StartUTC => Start.ToUniversalTime();
-        public DateTime EndUTC => End.ToUniversalTime();
         public int Duration { get => (int)(End - Start).TotalMinutes; set => End = Start.AddMinutes(value); }
         public bool AllDayEvent { get => Get<bool>(); set => Set(value); }
         public bool ReminderSet { get => Get<bool>(); set => Set(value); }
         public int ReminderMinutesBeforeStart { get => Get<int>(); set => Set(value); }
         public TimeZone StartTimeZone { get => Get<TimeZone>() ?? Application.TimeZones.CurrentTimeZone; set => Set(value); }
         public TimeZone EndTimeZone { get => Get<TimeZone>() ?? Application.TimeZones.CurrentTimeZone; set => Set(value); }
-        public string RequiredAttendees => Names(1);
-        public string OptionalAttendees => Names(2);
         public bool IsRecurring => recurrence != null;
 
         /// <summary>The organizer's address entry (PR_SENT_REPRESENTING_ENTRYID): as the mailbox file gives it, else the current user's.</summary>
@@ -555,6 +535,8 @@ namespace Microsoft.Office.Interop.Outlook
             recurrence = null;
             Set(false, nameof(IsRecurring));
         }
+
+        protected override void OnSave() => Recipients.ResolveAll();
 
         protected override void CopyParts(MailboxItem copy)
         {
@@ -584,7 +566,5 @@ namespace Microsoft.Office.Interop.Outlook
             }
             return base.GetSchemaProperty(key);
         }
-
-        private string Names(int type) => string.Join("; ", Recipients.List.Where(r => r.Type == type).Select(r => r.Name));
     }
 }

@@ -21,8 +21,6 @@ namespace Microsoft.Office.Interop.Outlook
 
         public Application Application { get; }
         public object Parent => Application;
-        public OlObjectClass Class => OlObjectClass.olNamespace;
-        public string Type => "MAPI";
 
         /// <summary>The mailbox owner; set by the mailbox file or the host.</summary>
         public Recipient CurrentUser { get; set; }
@@ -59,15 +57,6 @@ namespace Microsoft.Office.Interop.Outlook
                     return item;
             }
             throw new COMException("The message interface has returned an unknown error. The item '" + EntryIDItem + "' could not be found.");
-        }
-
-        public MAPIFolder GetFolderFromID(string EntryIDFolder, object EntryIDStore = null)
-        {
-            var folder = StoreList.SelectMany(s => s.AllFolders())
-                .FirstOrDefault(f => string.Equals(f.EntryID, EntryIDFolder, StringComparison.OrdinalIgnoreCase));
-            if (folder == null)
-                throw new COMException("The folder '" + EntryIDFolder + "' could not be found.");
-            return folder;
         }
 
         public AddressEntry GetAddressEntryFromID(string ID)
@@ -172,11 +161,6 @@ namespace Microsoft.Office.Interop.Outlook
             List.Add(folder);
             return folder;
         }
-
-        public void Remove(int Index)
-        {
-            this[Index].Delete();
-        }
     }
 
     public class Store
@@ -205,12 +189,8 @@ namespace Microsoft.Office.Interop.Outlook
         }
 
         public NameSpace Session { get; }
-        public Application Application => Session.Application;
-        public object Parent => Session;
         public string DisplayName { get; }
         public string StoreID { get; }
-        public string FilePath => "";
-        public bool IsDataFileStore => true;
 
         public MAPIFolder GetRootFolder() => Root;
 
@@ -284,12 +264,8 @@ namespace Microsoft.Office.Interop.Outlook
         }
 
         public NameSpace Session { get; }
-        public object Parent => Session;
         public string DisplayName { get; }
-        public string UserName => DisplayName;
         public string SmtpAddress { get; }
         public OlAccountType AccountType { get; }
-        public Recipient CurrentUser => Session.CurrentUser;
-        public Store DeliveryStore => Session.DefaultStore;
     }
 }

@@ -26,27 +26,9 @@ namespace Microsoft.Office.Interop.Outlook
 
         public object GetProperty(string SchemaName) => owner.GetSchemaProperty(SchemaName);
 
-        public object GetProperties(object SchemaNames)
-        {
-            var names = (object[])SchemaNames;
-            var values = new object[names.Length];
-            for (var i = 0; i < names.Length; i++)
-            {
-                try { values[i] = GetProperty((string)names[i]); }
-                catch (COMException e) { values[i] = e.ErrorCode; }
-            }
-            return values;
-        }
-
         public void SetProperty(string SchemaName, object Value) => owner.SetSchemaProperty(SchemaName, Value);
 
         public string BinaryToString(object Value) => Schema.BytesToHex((byte[])Value);
-
-        public object StringToBinary(string Value) => Schema.HexToBytes(Value);
-
-        public DateTime LocalTimeToUTC(DateTime Value) => Value.ToUniversalTime();
-
-        public DateTime UTCToLocalTime(DateTime Value) => DateTime.SpecifyKind(Value, DateTimeKind.Utc).ToLocalTime();
     }
 
     /// <summary>The schema names the objects answer, lower-cased, and hex helpers.</summary>
@@ -79,7 +61,6 @@ namespace Microsoft.Office.Interop.Outlook
         public const string ConversationIndex = Tag + "00710102";
         public const string AttachContentId = Tag + "3712001e";
         public const string AttachLongFilename = Tag + "3707001e";
-        public const string AttachSize = Tag + "0e200003";
         public const string Access = Tag + "0ff40003";
         public const string AccessLevel = Tag + "0ff70003";
         public const string DtStart = "urn:schemas:calendar:dtstart";
@@ -161,11 +142,6 @@ namespace Microsoft.Office.Interop.Outlook
             }
             return property;
         }
-
-        public void Remove(int Index)
-        {
-            List.Remove(this[Index]);
-        }
     }
 
     public class ItemProperty
@@ -179,10 +155,8 @@ namespace Microsoft.Office.Interop.Outlook
             Type = type;
         }
 
-        public object Parent => owner.Parent;
         public string Name { get; }
         public OlUserPropertyType Type { get; }
-        public bool IsUserProperty => true;
         public object Value { get; set; }
 
         /// <summary>Removes the property from its item.</summary>
@@ -213,11 +187,6 @@ namespace Microsoft.Office.Interop.Outlook
             List.Add(attachment);
             return attachment;
         }
-
-        public void Remove(int Index)
-        {
-            List.Remove(this[Index]);
-        }
     }
 
     public class Attachment : IPropertySource
@@ -240,12 +209,9 @@ namespace Microsoft.Office.Interop.Outlook
         internal string ContentId { get; set; }
 
         public object Parent => owner.Parent;
-        public Application Application => ((MailboxItem)owner.Parent).Application;
         public string DisplayName { get; set; }
-        public int Index => owner.List.IndexOf(this) + 1;
         public int Position { get; set; }
         public OlAttachmentType Type { get; set; }
-        public int Size => Data.Length;
         public PropertyAccessor PropertyAccessor => new PropertyAccessor(this);
 
         /// <summary>Throws for an OLE object, which has no file name.</summary>
@@ -273,7 +239,6 @@ namespace Microsoft.Office.Interop.Outlook
                     break;
                 case Schema.AttachLongFilename: return fileName;
                 case Schema.DisplayName: return DisplayName;
-                case Schema.AttachSize: return Size;
             }
             return Schema.Extended(extended, name);
         }

@@ -25,10 +25,7 @@ namespace Microsoft.Office.Interop.Outlook
             return recipient;
         }
 
-        public void Remove(int Index)
-        {
-            List.Remove(this[Index]);
-        }
+        public void Remove(int Index) => List.Remove(this[Index]);
 
         public bool ResolveAll()
         {
@@ -62,8 +59,6 @@ namespace Microsoft.Office.Interop.Outlook
         public AddressEntry AddressEntry { get; private set; }
         public bool Resolved => AddressEntry != null;
         public string Address => AddressEntry?.Address ?? address ?? "";
-        public string EntryID => AddressEntry?.ID;
-        public int Index => owner == null ? 0 : owner.List.IndexOf(this) + 1;
 
         /// <summary>Resolves the name against the address book and the contacts; true when it names someone.</summary>
         public bool Resolve()
@@ -76,8 +71,6 @@ namespace Microsoft.Office.Interop.Outlook
             SetEntry(entry);
             return true;
         }
-
-        public void Delete() => owner?.List.Remove(this);
 
         internal void SetEntry(AddressEntry entry)
         {
@@ -170,14 +163,8 @@ namespace Microsoft.Office.Interop.Outlook
             LastName = lastName;
         }
 
-        public object Parent => entry.Session;
-        public string ID => entry.ID;
-        public string Name => entry.Name;
-        public string Address => entry.Address;
         public string PrimarySmtpAddress => entry.SmtpAddress;
         public string FirstName { get; set; }
         public string LastName { get; set; }
-        public string CompanyName { get; set; }
-        public string JobTitle { get; set; }
     }
 }

@@ -229,11 +229,6 @@ namespace Microsoft.Office.Interop.Outlook
                     ?? List.FirstOrDefault(z => z.Info.BaseUtcOffset == local.BaseUtcOffset) ?? FindByName(TimeZoneInfo.Utc.Id);
             }
         }
-
-        public DateTime ConvertTime(DateTime SourceDateTime, TimeZone SourceTimeZone, TimeZone DestinationTimeZone)
-        {
-            return TimeZoneInfo.ConvertTime(DateTime.SpecifyKind(SourceDateTime, DateTimeKind.Unspecified), SourceTimeZone.Info, DestinationTimeZone.Info);
-        }
     }
 
     public class TimeZone
@@ -249,10 +244,5 @@ namespace Microsoft.Office.Interop.Outlook
         public object Parent { get; }
         public string ID => Info.Id;
         public string Name => Info.DisplayName;
-        public string StandardDesignation => Info.StandardName;
-        public string DaylightDesignation => Info.DaylightName;
-
-        /// <summary>Minutes to add to local time to get UTC.</summary>
-        public int Bias => -(int)Info.BaseUtcOffset.TotalMinutes;
     }
 }

@@ -32,7 +32,6 @@ namespace Microsoft.Office.Interop.Outlook
         public string Filter { get; }
         public bool SearchSubFolders { get; }
         public string Tag { get; }
-        public bool IsSynchronous => true;
 
         public Table GetTable() => new Table(this, Results);
 
@@ -67,10 +66,6 @@ namespace Microsoft.Office.Interop.Outlook
         public Columns Columns { get; }
         public bool EndOfTable => position >= rows.Count;
 
-        public int GetRowCount() => rows.Count;
-
-        public void MoveToStart() => position = 0;
-
         /// <summary>The next rows (at most MaxRows) as object[row, column], in the order of the columns.</summary>
         public object GetArray(int MaxRows)
         {
@@ -100,8 +95,6 @@ namespace Microsoft.Office.Interop.Outlook
         {
         }
 
-        internal override Column FindByName(string name) => List.FirstOrDefault(c => string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase));
-
         public Column Add(string Name)
         {
             var column = new Column(this, Name);
@@ -110,8 +103,6 @@ namespace Microsoft.Office.Interop.Outlook
         }
 
         public void RemoveAll() => List.Clear();
-
-        public void Remove(object Index) => List.Remove(this[Index]);
     }
 
     public class Column

@@ -18,14 +18,15 @@ namespace PellaRel.Smartbar.Views
         }
 
         /// <summary>
-        /// The handler sits on the outer grid. A missing Tag.Link or OpenCrmEntityCommand member
-        /// throws at run time, and the empty catch then drops the click.
+        /// The handler sits on the outer grid and reads the Tag of the element clicked. A missing
+        /// Tag.Link or OpenCrmEntityCommand member throws at run time, and the empty catch then
+        /// drops the click.
         /// </summary>
         private void ControlWithLink_PreviewMouseLeftButtonDown( object sender, MouseButtonEventArgs e )
         {
             try
             {
-                dynamic tag = ( sender as FrameworkElement ).Tag;
+                dynamic tag = ( e.OriginalSource as FrameworkElement ).Tag;
                 string link = tag.Link as string;
 
                 dynamic dataContext = this.DataContext;
