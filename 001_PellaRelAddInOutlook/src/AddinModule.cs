@@ -5,7 +5,6 @@ using System.Text;
 using System.Windows.Forms;
 using System.Runtime.InteropServices;
 using Office = Microsoft.Office.Core;
-using Outlook = Microsoft.Office.Interop.Outlook;
 using AddinExpress.MSO;
 using AddinExpress.OL;
 using PellaRel.Addin.Outlook.Context;
@@ -13,7 +12,6 @@ using PellaRel.Addin.Outlook.Common;
 using PellaRel.Addin.Outlook.Context.Abstract;
 using PellaRel.Addin.Outlook.Common.Utils;
 using PellaRel.Addin.Outlook.Common.Helpers;
-using PellaRel.Addin.Outlook.Common.Extensions;
 using System.Configuration;
 using PellaRel.AddIn.Outlook.Forms;
 using PellaRel.AddIn.Outlook.Commands.Sync.Parameters;
@@ -29,6 +27,8 @@ using System.Threading.Tasks;
 
 namespace PellaRel.AddIn.Outlook
 {
+    using Outlook = Microsoft.Office.Interop.Outlook;
+
     [Guid("30C032FA-96B6-4697-8BB5-070CAC011362")]
     [ProgId("PellaRel.AddIn.Outlook.AddinModule")]
     public class AddinModule : ADXAddinModule
@@ -1691,6 +1691,8 @@ namespace PellaRel.AddIn.Outlook
 
         private void adxrbScanMailboxFullScan_OnClick(object sender, IRibbonControl control, bool pressed)
         {
+            // The scan always counts the whole mailbox from zero, so it is also the full scan.
+            Controller.Scan();
         }
 
         private void adxrbOptions_OnClick(object sender, IRibbonControl control, bool pressed)
@@ -1754,37 +1756,37 @@ namespace PellaRel.AddIn.Outlook
 
         private void adxrbSyncEmailAttachments_OnClick(object sender, IRibbonControl control, bool pressed)
         {
-            SyncSelectedItems(control, true, SavingOption.EmailAttachments);
+            SyncSelectedItems(control, true, SavingOption.ReplaceEmailBody);
         }
 
         private void adxrbEmailCreateOpportunity_OnClick(object sender, IRibbonControl control, bool pressed)
         {
-            SyncSelectedItems(control, false, SavingOption.EmailOpportunities);
+            SyncSelectedItems(control, false, SavingOption.MarkOpportunityToUpdate);
         }
 
         private void adxcbCreateOpportunity_Click(object sender)
         {
-            SyncSelectedItems(null, false, SavingOption.EmailOpportunities);
+            SyncSelectedItems(null, false, SavingOption.MarkOpportunityToUpdate);
         }
 
         private void adxrbEmailCreateSupportTicket_OnClick(object sender, IRibbonControl control, bool pressed)
         {
-            SyncSelectedItems(control, true, SavingOption.EmailCases);
+            SyncSelectedItems(control, true, SavingOption.MarkSupportTicketToUpdate);
         }
 
         private void adxcbSupportTicket_Click(object sender)
         {
-            SyncSelectedItems(null, true, SavingOption.EmailCases);
+            SyncSelectedItems(null, true, SavingOption.MarkSupportTicketToUpdate);
         }
 
         private void adxrbEmailCreateTask_OnClick(object sender, IRibbonControl control, bool pressed)
         {
-            SyncSelectedItems(control, true, SavingOption.EmailTasks);
+            SyncSelectedItems(control, true, SavingOption.MarkTaskToCreate);
         }
 
         private void adxcbCreateTask_Click(object sender)
         {
-            SyncSelectedItems(null, true, SavingOption.EmailTasks);
+            SyncSelectedItems(null, true, SavingOption.MarkTaskToCreate);
         }
 
         private void adxSyncRibbonPopupButton_OnClick(object sender, IRibbonControl control, bool pressed)

@@ -38,6 +38,7 @@ using PellaRel.Addin.Outlook.GUI.Views;
 using PellaRel.Addin.Outlook.Storage.Abstract;
 using PellaRel.Addin.Outlook.Storage.Outlook;
 using PellaRel.Addin.Outlook.Storage.Outlook.Abstract;
+using PellaRel.Addin.Outlook.Storage.Outlook.ItemWrappers;
 using PellaRel.Smartbar;
 using PellaRel.WPF.Common;
 using Action = System.Action;
@@ -373,10 +374,14 @@ namespace PellaRel.AddIn.Outlook
 
         public void Scan()
         {
+            MailBoxScanner.Scan(new GhostingOptions { GetDateTimeMode = () => Storage.CrmStorage.UseUTC ? DateTimeMode.UTC : DateTimeMode.Local });
         }
 
         public void ShowFirstRunView()
         {
+            var view = new FirstRunView();
+            view.DataContext = new FirstRunViewModel(Scan);
+            view.ShowDialog();
         }
 
         /// <summary>
@@ -530,6 +535,12 @@ namespace PellaRel.AddIn.Outlook
         internal BaseCommand LoadContactDataCommand { get; private set; }
 
         internal BaseCommand ShowOptionsCommand { get; private set; }
+        internal BaseCommand SyncWithBannerCommand { get; private set; }
+
+        internal SyncToOutlookCommand SyncToOutlookCommandFactory(GhostingOptions ghostingOptions)
+        {
+            return new SyncToOutlookCommand(this, ghostingOptions);
+        }
 
         private void CreateCommands()
         {
@@ -539,6 +550,7 @@ namespace PellaRel.AddIn.Outlook
             SyncRangeOfEntitiesCommand = new SyncRangeOfEntitiesCommand(syncTaskQueue, this);
             AutoSyncEmailsCommand = new AutoSyncEmailsCommand(syncTaskQueue, this);
             LoadContactDataCommand = new LoadContactDataCommand(this);
+            SyncWithBannerCommand = new SyncWithBannerCommand(this);
 
             ShowOptionsCommand = new ShowOptionsCommand(this);
             // The parameter is resolved on each execution, so the current FolderEvents factory is

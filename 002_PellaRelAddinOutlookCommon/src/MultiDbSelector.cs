@@ -49,6 +49,14 @@ namespace PellaRel.Addin.Outlook.Common
 
         public Dictionary<Guid, string> Databases { get; private set; }
 
+        /// <summary>
+        /// The data service offers the user databases to choose from.
+        /// </summary>
+        public bool MultiDbMode
+        {
+            get { return Databases.Count > 0; }
+        }
+
 
         public event PropertyChangedEventHandler PropertyChanged;
 

@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using PellaRel.Addin.Outlook.Common.Extensions;
 using PellaRel.Addin.Outlook.Common.Utils;
 using PellaRel.Addin.Outlook.Context.Model;
 using Exception = System.Exception;
@@ -135,8 +134,8 @@ namespace PellaRel.Addin.Outlook.Context
             PropertyAccessor propAccessor = mFolder.PropertyAccessor;
             try
             {
-                prAccess = (long)propAccessor.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x0FF40003");
-                prAccessLevel = (long)propAccessor.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x0FF70003");
+                prAccess = Convert.ToInt64(propAccessor.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x0FF40003"));
+                prAccessLevel = Convert.ToInt64(propAccessor.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x0FF70003"));
 
                 log.Debug($"Path: {mFolder.FullFolderPath}, prAccess = {prAccess}, prAccessLevel = {prAccessLevel}.");
             }

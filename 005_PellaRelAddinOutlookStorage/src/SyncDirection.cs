@@ -7,7 +7,6 @@ using PellaRel.Addin.Outlook.Storage.Outlook.Abstract;
 using PellaRel.Addin.Outlook.Storage.Outlook.ItemWrappers;
 using PellaRel.Addin.Outlook.Storage.Crm.Abstract;
 using PellaRel.Addin.Outlook.Common.Sync;
-using PellaRel.Addin.Outlook.Common.ComponentModel;
 
 namespace PellaRel.Addin.Outlook.Storage
 {

@@ -147,7 +147,7 @@ namespace PellaRel.Addin.Outlook.Storage.Cache
 			}
 
 			// Add the -web flag to the building DB string for Outlook Web Access clients
-			if (Settings.IsWebVersion)
+			if (PellaRel.Addin.Outlook.Common.Settings.IsWebVersion)
 			{
 				string live = "";
 
@@ -524,7 +524,7 @@ namespace PellaRel.Addin.Outlook.Storage.Cache
 		{
 			sessionFactory = Fluently.Configure()
 				.Database(
-					SQLiteConfiguration.Standard.UsingFile(dbFile).FormatSql()
+					SQLiteConfiguration.Standard.UsingFile(dbFile).FormatSql().Driver<MonoSqliteDriver>()
 				)
 				.Mappings(m => m.FluentMappings
 					.AddFromAssemblyOf<ICacheStorage>()

@@ -141,7 +141,7 @@ namespace PellaRel.Addin.Outlook.Storage.Crm {
 
                 // The wrapper may change the entity's database guid, so the guid is pushed down to
                 // nested entities after the call.
-                Entity.RecursivelySetNewDatabaseGuid(entity, entity.DatabaseGuid);
+                Entity.RecursivelySetNewDatabaseGuid(entity, entity.DatabaseGuid, true);
 
                 return new SearchResult(success, wrapper.Issues);
             });
@@ -152,7 +152,7 @@ namespace PellaRel.Addin.Outlook.Storage.Crm {
                 var res = entityWrapperFactory.CreateWrapper(entity)
                     .GetData(extended);
 
-                Entity.RecursivelySetNewDatabaseGuid(entity, entity.DatabaseGuid);
+                Entity.RecursivelySetNewDatabaseGuid(entity, entity.DatabaseGuid, true);
 
                 return res;
             });
@@ -162,7 +162,7 @@ namespace PellaRel.Addin.Outlook.Storage.Crm {
             var task = RunTask( () => {
                 entityWrapperFactory.CreateWrapper(entity).GetDataToSync();
                 
-                Entity.RecursivelySetNewDatabaseGuid(entity, entity.DatabaseGuid);
+                Entity.RecursivelySetNewDatabaseGuid(entity, entity.DatabaseGuid, true);
             });
             
             return task;
@@ -246,7 +246,7 @@ namespace PellaRel.Addin.Outlook.Storage.Crm {
                         entity.Set("SyncId", String.Format("{0}{1}", dataServiceClient.ServerUrl, syncId));
                     }
 
-                    Entity.RecursivelySetNewDatabaseGuid(entity, databaseGuid);
+                    Entity.RecursivelySetNewDatabaseGuid(entity, databaseGuid, true);
                 }
 
                 return entities;
@@ -463,7 +463,7 @@ namespace PellaRel.Addin.Outlook.Storage.Crm {
                 if (!PellaRel.Common.Utils.IsEmpty(meeting.Subject)) {
                     // The web version uses this machine's time zone in place of the one stored on
                     // the meeting.
-                    if (Settings.IsWebVersion) {
+                    if (Common.Settings.IsWebVersion) {
                         meeting.TimeZone = TimeZoneInfo.Local.Id;
                     }
 

@@ -14,8 +14,6 @@ namespace PellaRel.Addin.Outlook.Storage.Crm
 
     using Newtonsoft.Json;
 
-    using Logger = Common.Logging.Logger;
-
     /// <summary>
     /// Describes one call to the data service; CreateWebRequest turns it into an HttpRequestMessage
     /// with the standard headers added.

@@ -6,7 +6,6 @@ using System.Windows.Forms;
 using System.Windows.Input;
 
 using PellaRel.Addin.Outlook.Common;
-using PellaRel.Addin.Outlook.Common.Entities.Crm;
 using PellaRel.Addin.Outlook.Common.Utils;
 using PellaRel.Addin.Outlook.Storage.Outlook;
 using PellaRel.Addin.Outlook.Storage.Outlook.ItemWrappers;
@@ -140,7 +139,7 @@ namespace PellaRel.AddIn.Outlook.Abstract
             // Without a CRM storage the enum's default value is returned.
             if(Controller.Storage.CrmStorage == null) return dateTimeMode;
 
-            dateTimeMode = Controller.Storage.CrmStorage.UseUTC ? DateTimeMode.UTC : DateTimeMode.LocalTime;
+            dateTimeMode = Controller.Storage.CrmStorage.UseUTC ? DateTimeMode.UTC : DateTimeMode.Local;
             return dateTimeMode;
         }
 

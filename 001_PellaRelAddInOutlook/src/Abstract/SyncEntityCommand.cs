@@ -2,16 +2,13 @@ using System;
 
 using Microsoft.Office.Interop.Outlook;
 
-using PellaRel.Addin.Outlook.Common.Cache;
 using PellaRel.Addin.Outlook.Common.Entities;
-using PellaRel.Addin.Outlook.Common.Entities.Collections;
 using PellaRel.Addin.Outlook.Common.Sync;
 using PellaRel.Addin.Outlook.Context;
 using PellaRel.Addin.Outlook.Storage;
 using PellaRel.Addin.Outlook.Storage.Crm;
 using PellaRel.Addin.Outlook.Storage.Crm.Abstract;
 using PellaRel.Addin.Outlook.Storage.Outlook;
-using PellaRel.AddIn.Outlook.Commands.Predicates;
 using PellaRel.AddIn.Outlook.Sync;
 using PellaRel.AddIn.Outlook.ViewModels.Options;
 

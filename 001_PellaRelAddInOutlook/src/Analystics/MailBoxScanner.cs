@@ -101,7 +101,7 @@ namespace PellaRel.AddIn.Outlook.Analystics
             if (ProgressChanged != null)
                 ProgressChanged();
 
-            Storage.OutlookStorage.Search<Email>(ProcessSearchResult, ghostingOptions: ghostingOptions);
+            Storage.OutlookStorage.Search<Email>(ProcessSearchResult, null, null, ghostingOptions);
         }
 
         public void Dispose()
@@ -141,7 +141,7 @@ namespace PellaRel.AddIn.Outlook.Analystics
 
             foreach (var searchItem in searchItems)
             {                
-                Storage.CreateEntityFromOutlookItemAndCache<Email>(databaseGuid, searchItem.EntryId, searchItem.StoreId, ghostingOptions: ghostingOptions)
+                Storage.CreateEntityFromOutlookItemAndCache<Email>(databaseGuid, searchItem.EntryId, searchItem.StoreId, false, ghostingOptions)
                     .ContinueWith(t =>
                     {
                         try

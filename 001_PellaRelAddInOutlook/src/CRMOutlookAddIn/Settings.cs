@@ -98,8 +98,9 @@ namespace CRMOutlookAddIn
 
         public static string DataServiceUrl
         {
-            // In the web version the registry value is ignored and the live address is always
-            // returned, so a wrong value saved in the registry cannot redirect it.
+            // In the web version the registry value is ignored and the address comes from the
+            // add-in's .config ("dataServiceUrl", else the local one), so a wrong value saved in the
+            // registry cannot redirect it.
             get 
             {
                 // Return the web data service URL without displaying it on the UI, 
@@ -107,7 +108,7 @@ namespace CRMOutlookAddIn
                 // user has the incorrect DatSeviceURL in the registry:
                 if (PellaRel.Addin.Outlook.Common.Settings.IsWebVersion)
                 {
-                    return DataServiceUrlWebLive;
+                    return ConfigurationManager.AppSettings["dataServiceUrl"] ?? DataServiceUrlWebLocal;
                 };
                 return Settings.dataServiceUrl;
             }

@@ -16,7 +16,6 @@ namespace PellaRel.AddIn.Outlook.Commands
 {
     using System.Collections.Generic;
     using System.Linq;
-    using PellaRel.AddIn.Outlook.GUI.CTI.Model;
     using Exception = System.Exception;
 
     class LoadContactDataCommand : BaseCommand
@@ -67,7 +66,7 @@ namespace PellaRel.AddIn.Outlook.Commands
                 if (outlookItem is ContactItem)
                 {
                     prewTask = Controller.Storage.CreateEntityFromOutlookItemAndCache(currentDatabaseGuid, GetActualDatabaseGuid, outlookItem,
-                                                                       ghostingOptions: ghostingOptions)
+                                                                       loadDataToSync: null, ghostingOptions: ghostingOptions)
                         .ContinueWith(t =>
                             {
                                 if(t.Status != TaskStatus.RanToCompletion)
@@ -92,7 +91,7 @@ namespace PellaRel.AddIn.Outlook.Commands
                 else if (outlookItem is MailItem)
                 {
                     prewTask = Controller.Storage.CreateEntityFromOutlookItemAndCache(currentDatabaseGuid, GetActualDatabaseGuid, outlookItem,
-                                                                       ghostingOptions: ghostingOptions)
+                                                                       loadDataToSync: null, ghostingOptions: ghostingOptions)
                     .ContinueWith(t =>
                     {
                         weHaveToReleasePassedOutlookItem = false;
@@ -116,10 +115,10 @@ namespace PellaRel.AddIn.Outlook.Commands
                                 if (email.Type == EmailType.Undefined)
                                     throw new Exception(string.Format("Email type '{0}' is not supported", email.Type));
 
-                                // For Inbox mail the first recipient is used; for every other
-                                // defined type, the sender. An empty recipient list or a missing
-                                // sender leaves contact null.
-                                contact = email.Type == EmailType.Inbox
+                                // For outgoing mail the first recipient is used; for incoming
+                                // mail, the sender (the other party, as in 005 and 007). An empty
+                                // recipient list or a missing sender leaves contact null.
+                                contact = email.Type == EmailType.Outgoing
                                     ? (email.To.Count>0 ? email.To[0].Contact : null)
                                     : (email.Sender != null ? email.Sender.Contact : null);
                             }

@@ -1,4 +1,3 @@
-extern alias v1;
 using System;
 using System.Collections.Generic;
 using Newtonsoft.Json;
@@ -17,86 +16,86 @@ namespace PellaRel.AddIn.Outlook.Compatibility
     {
         public override string CrmServerUrl
         {
-            get { return v1.CRMOutlookAddIn.Settings.DataServiceUrl; }
-            set { v1.CRMOutlookAddIn.Settings.DataServiceUrl = value; }
+            get { return CRMOutlookAddIn.Settings.DataServiceUrl; }
+            set { CRMOutlookAddIn.Settings.DataServiceUrl = value; }
         }
 
         public override string CrmUser
         {
-            get { return v1.CRMOutlookAddIn.Settings.UserName; }
-            set { v1.CRMOutlookAddIn.Settings.UserName = value; }
+            get { return CRMOutlookAddIn.Settings.UserName; }
+            set { CRMOutlookAddIn.Settings.UserName = value; }
         }
 
         public override string CrmPassword
         {
-            get { return v1.CRMOutlookAddIn.Settings.UserPassword; }
-            set { v1.CRMOutlookAddIn.Settings.UserPassword = value; }
+            get { return CRMOutlookAddIn.Settings.UserPassword; }
+            set { CRMOutlookAddIn.Settings.UserPassword = value; }
         }
 
         public override bool AutoSynch
         {
-            get { return v1.CRMOutlookAddIn.Settings.AutoSynch; }
-            set { v1.CRMOutlookAddIn.Settings.AutoSynch = value; }
+            get { return CRMOutlookAddIn.Settings.AutoSynch; }
+            set { CRMOutlookAddIn.Settings.AutoSynch = value; }
         }
 
         public override bool UseOneWayCalendarSync
         {
-            get { return v1.CRMOutlookAddIn.Settings.UseOneWayCalendarSync; }
-            set { v1.CRMOutlookAddIn.Settings.UseOneWayCalendarSync = value; }
+            get { return CRMOutlookAddIn.Settings.UseOneWayCalendarSync; }
+            set { CRMOutlookAddIn.Settings.UseOneWayCalendarSync = value; }
         }
 
         public override bool UseOneWayContactSync
         {
-            get { return v1.CRMOutlookAddIn.Settings.UseOneWayContactSync; }
-            set { v1.CRMOutlookAddIn.Settings.UseOneWayContactSync = value; }
+            get { return CRMOutlookAddIn.Settings.UseOneWayContactSync; }
+            set { CRMOutlookAddIn.Settings.UseOneWayContactSync = value; }
         }
 
         public override bool DontAllowSyncToContactsThatDoesNotExistInCRM
         {
-            get { return v1.CRMOutlookAddIn.Settings.DontAllowSyncToContactsThatDoesNotExistInCRM; }
-            set { v1.CRMOutlookAddIn.Settings.DontAllowSyncToContactsThatDoesNotExistInCRM = value; }
+            get { return CRMOutlookAddIn.Settings.DontAllowSyncToContactsThatDoesNotExistInCRM; }
+            set { CRMOutlookAddIn.Settings.DontAllowSyncToContactsThatDoesNotExistInCRM = value; }
         }
 
         public override bool DontAllowLinkADomainNameToACompany
         {
-            get { return v1.CRMOutlookAddIn.Settings.DontAllowLinkADomainNameToACompany; }
-            set { v1.CRMOutlookAddIn.Settings.DontAllowLinkADomainNameToACompany = value; }
+            get { return CRMOutlookAddIn.Settings.DontAllowLinkADomainNameToACompany; }
+            set { CRMOutlookAddIn.Settings.DontAllowLinkADomainNameToACompany = value; }
         }
 
         public override bool IsScanPerformed
         {
-            get { return v1.CRMOutlookAddIn.Settings.IsScanPerformed; }
-            set { v1.CRMOutlookAddIn.Settings.IsScanPerformed = value; }
+            get { return CRMOutlookAddIn.Settings.IsScanPerformed; }
+            set { CRMOutlookAddIn.Settings.IsScanPerformed = value; }
         }
 
         public override bool ShowSideBarAtStartup
         {
-            get { return v1.CRMOutlookAddIn.Settings.ShowSideBarAtStartup; }
-            set { v1.CRMOutlookAddIn.Settings.ShowSideBarAtStartup = value; }
+            get { return CRMOutlookAddIn.Settings.ShowSideBarAtStartup; }
+            set { CRMOutlookAddIn.Settings.ShowSideBarAtStartup = value; }
         }
 
         public override int CrmEventAge
         {
-            get { return v1.CRMOutlookAddIn.Settings.CrmEventAge; }
-            set { v1.CRMOutlookAddIn.Settings.CrmEventAge =value; }
+            get { return CRMOutlookAddIn.Settings.CrmEventAge; }
+            set { CRMOutlookAddIn.Settings.CrmEventAge =value; }
         }
 
         public override int AutoSyncCalendarInterval
         {
-            get { return v1.CRMOutlookAddIn.Settings.AutoSyncCalendarInterval; }
-            set { v1.CRMOutlookAddIn.Settings.AutoSyncCalendarInterval = value; }
+            get { return CRMOutlookAddIn.Settings.AutoSyncCalendarInterval; }
+            set { CRMOutlookAddIn.Settings.AutoSyncCalendarInterval = value; }
         }
 
         public override string CrmContactFolder
         {
-            get { return v1.CRMOutlookAddIn.Settings.CrmContactFolder; }
-            set { v1.CRMOutlookAddIn.Settings.CrmContactFolder = value; }
+            get { return CRMOutlookAddIn.Settings.CrmContactFolder; }
+            set { CRMOutlookAddIn.Settings.CrmContactFolder = value; }
         }
 
         public override string CrmCalendarFolder
         {
-            get { return v1.CRMOutlookAddIn.Settings.CrmCalendarFolder; }
-            set { v1.CRMOutlookAddIn.Settings.CrmCalendarFolder = value; }
+            get { return CRMOutlookAddIn.Settings.CrmCalendarFolder; }
+            set { CRMOutlookAddIn.Settings.CrmCalendarFolder = value; }
         }
 
         /// <summary>
@@ -105,32 +104,32 @@ namespace PellaRel.AddIn.Outlook.Compatibility
         /// </summary>
         public override List<string> FoldersToSync
         {
-            get { return v1.CRMOutlookAddIn.Settings.FoldersToSync; }
-            set { v1.CRMOutlookAddIn.Settings.FoldersToSync = value;}
+            get { return CRMOutlookAddIn.Settings.FoldersToSync; }
+            set { CRMOutlookAddIn.Settings.FoldersToSync = value;}
         }
 
         public override bool AutoSyncAllEmailsIfContactAppearsInCRM
         {
-            get { return v1.CRMOutlookAddIn.Settings.AutoSyncAllEmailsIfContactAppearsInCRM; }
-            set { v1.CRMOutlookAddIn.Settings.AutoSyncAllEmailsIfContactAppearsInCRM = value; }
+            get { return CRMOutlookAddIn.Settings.AutoSyncAllEmailsIfContactAppearsInCRM; }
+            set { CRMOutlookAddIn.Settings.AutoSyncAllEmailsIfContactAppearsInCRM = value; }
         }
 
         public override bool AutoSyncEmailsWithTrackingID
         {
-            get { return v1.CRMOutlookAddIn.Settings.AutoSyncEmailsWithTrackingID; }
-            set { v1.CRMOutlookAddIn.Settings.AutoSyncEmailsWithTrackingID = value; }
+            get { return CRMOutlookAddIn.Settings.AutoSyncEmailsWithTrackingID; }
+            set { CRMOutlookAddIn.Settings.AutoSyncEmailsWithTrackingID = value; }
         }
 
         public override bool AutoSyncCompleteEmailConversation
         {
-            get { return v1.CRMOutlookAddIn.Settings.AutoSyncCompleteEmailConversation; }
-            set { v1.CRMOutlookAddIn.Settings.AutoSyncCompleteEmailConversation = value; }
+            get { return CRMOutlookAddIn.Settings.AutoSyncCompleteEmailConversation; }
+            set { CRMOutlookAddIn.Settings.AutoSyncCompleteEmailConversation = value; }
         }
 
         public override bool AutoSyncEmailFolders
         {
-            get { return v1.CRMOutlookAddIn.Settings.AutoSyncEmailFolders; }
-            set { v1.CRMOutlookAddIn.Settings.AutoSyncEmailFolders = value; }
+            get { return CRMOutlookAddIn.Settings.AutoSyncEmailFolders; }
+            set { CRMOutlookAddIn.Settings.AutoSyncEmailFolders = value; }
         }
 
         /// <summary>
@@ -138,8 +137,8 @@ namespace PellaRel.AddIn.Outlook.Compatibility
         /// </summary>
         public override List<string> EmailFoldersForAutoSync
         {
-            get { return v1.CRMOutlookAddIn.Settings.EmailFoldersForAutoSync; }
-            set { v1.CRMOutlookAddIn.Settings.EmailFoldersForAutoSync = value; }
+            get { return CRMOutlookAddIn.Settings.EmailFoldersForAutoSync; }
+            set { CRMOutlookAddIn.Settings.EmailFoldersForAutoSync = value; }
         }
 
         /// <summary>
@@ -150,7 +149,7 @@ namespace PellaRel.AddIn.Outlook.Compatibility
         protected override KeyValuePair<Guid, string>? GetDefaultDatabase()
         {
             KeyValuePair<Guid, string>? result = null;
-            var settingElements = v1.CRMOutlookAddIn.Settings.DefaultDatabase;
+            var settingElements = CRMOutlookAddIn.Settings.DefaultDatabase;
             try
             {
                 dynamic deserializeObject = JsonConvert.DeserializeObject(settingElements);
@@ -171,7 +170,7 @@ namespace PellaRel.AddIn.Outlook.Compatibility
             // Stores the pair as JSON with Key and Value fields, the shape GetDefaultDatabase
             // reads back. A null value serializes to "null", which reads back as null, so clearing
             // round-trips.
-            v1.CRMOutlookAddIn.Settings.DefaultDatabase = JsonConvert.SerializeObject(value);
+            CRMOutlookAddIn.Settings.DefaultDatabase = JsonConvert.SerializeObject(value);
         }
     }
 }

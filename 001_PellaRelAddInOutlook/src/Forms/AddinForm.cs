@@ -3,11 +3,9 @@ using System.Reflection;
 using System.Windows.Forms;
 using AddinExpress.OL;
 using PellaRel.AddIn.Outlook.ViewModels;
-using PellaRel.Smartbar.Forms;
 using log4net;
 using System.Windows.Forms.Integration;
 using System.Windows;
-using PellaRel.WPF.Common.Helpers;
 using Microsoft.Office.Interop.Outlook;
 using Exception = System.Exception;
 

@@ -19,5 +19,26 @@ namespace PellaRel.AddIn.Outlook.Forms
       }
       base.Dispose(disposing);
     }
+
+    #region Windows Form Designer generated code
+
+    /// <summary>
+    /// Required method for Designer support - do not modify
+    /// the contents of this method with the code editor.
+    /// </summary>
+    private void InitializeComponent()
+    {
+      this.SuspendLayout();
+
+      this.AutoScaleDimensions = new System.Drawing.SizeF(96F, 96F);
+      this.ClientSize = new System.Drawing.Size(300, 300);
+      this.Location = new System.Drawing.Point(0, 0);
+      this.Name = "ContactGridForm";
+      this.Activated += new System.EventHandler(this.ContactGridForm_Activated);
+
+      this.ResumeLayout(false);
+    }
+
+    #endregion
   }
 }

@@ -2,7 +2,6 @@ using System;
 using AddinExpress.OL;
 using PellaRel.Addin.Outlook.GUI.Views;
 using PellaRel.AddIn.Outlook.ViewModels;
-using PellaRel.Smartbar.Forms;
 using log4net;
 
 namespace PellaRel.AddIn.Outlook.Forms

@@ -8,6 +8,7 @@ namespace PellaRel.AddIn.Outlook.Helpers
         None,
         Messages,
         Contacts,
-        Meetings
+        Meetings,
+        View
     }
 }

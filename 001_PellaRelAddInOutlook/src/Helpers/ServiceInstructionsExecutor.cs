@@ -3,7 +3,6 @@ using System.Reflection;
 using PellaRel.Addin.Outlook.Common.Entities;
 using PellaRel.Addin.Outlook.Storage.Cache.Abstract;
 using PellaRel.Common;
-using PellaRel.WPF.Common.Helpers;
 using log4net;
 using log4net.Core;
 using log4net.Repository.Hierarchy;

@@ -2,10 +2,10 @@ namespace PellaRel.AddIn.Outlook.Sync
 {
     using System;
     using System.Threading.Tasks;
-    using Common.Entities;
-    using Common.Sync;
-    using Common.Utils;
-    using Storage.Outlook.ItemWrappers;
+    using Addin.Outlook.Common.Entities;
+    using Addin.Outlook.Common.Sync;
+    using Addin.Outlook.Common.Utils;
+    using Addin.Outlook.Storage.Outlook.ItemWrappers;
 
     /// <summary>
     /// Syncs one entity through a supplied delegate.

@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using log4net;
 
 using PellaRel.Addin.Outlook.Common;
-using PellaRel.Addin.Outlook.Common.Entity;
 using PellaRel.Addin.Outlook.Common.Sync;
 using PellaRel.Addin.Outlook.Common.Utils;
 
@@ -111,6 +110,14 @@ namespace PellaRel.AddIn.Outlook.Sync {
                 Status = SyncTaskStatus.Failed;
                 ProcessError(e);
             }
+        }
+
+        /// <summary>
+        /// Completes the task from outside its own run, when its work was done elsewhere: the
+        /// status, Finished and Completed follow as after a run that ended without an error.
+        /// </summary>
+        public void CompleteTask() {
+            ProcessResult(Task.FromResult(0));
         }
 
         protected virtual void ProcessError(Exception ex) {

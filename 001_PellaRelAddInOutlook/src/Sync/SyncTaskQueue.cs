@@ -130,7 +130,7 @@ namespace PellaRel.AddIn.Outlook.Sync
                     }
 
                     // Tasks canceled while waiting in the queue are skipped.
-                    if (syncTask.Status != SyncTaskStatus.Canceled)
+                    if (syncTask.Status != SyncTaskStatus.Cancelled)
                     {
                         if (TaskRun != null)
                             TaskRun(syncTask);

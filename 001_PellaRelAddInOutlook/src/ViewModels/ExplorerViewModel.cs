@@ -4,12 +4,11 @@ namespace PellaRel.AddIn.Outlook.ViewModels
     using Addin.Outlook.Context;
     using AddIn.Outlook.Abstract;
     using Common;
-    using Common.Abstract;
-    using Common.Entities;
-    using Common.Guard;
+    using Addin.Outlook.Common.Abstract;
+    using Addin.Outlook.Common.Entities;
     using log4net;
     using Ninject;
-    using Storage.Outlook.Abstract;
+    using Addin.Outlook.Storage.Outlook.Abstract;
 
     /// <summary>
     /// Sidebar for the explorer window. All behaviour comes from SidebarViewModel.

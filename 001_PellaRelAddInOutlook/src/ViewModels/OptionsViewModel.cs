@@ -13,6 +13,7 @@ namespace PellaRel.AddIn.Outlook.ViewModels
     using log4net;
     using Ninject;
     using WPF.Common;
+    using Settings = Addin.Outlook.Common.Settings;
 
     /// <summary>
     /// Options dialog. It edits a copy of the stored settings, which is written back only by Ok, or

@@ -6,8 +6,7 @@ namespace PellaRel.AddIn.Outlook.ViewModels
     using Addin.Outlook.Context;
     using Addin.Outlook.Storage.Outlook.Abstract;
     using Common;
-    using Common.Entities;
-    using Common.Guard;
+    using Addin.Outlook.Common.Entities;
     using log4net;
     using Ninject;
 

@@ -7,12 +7,11 @@ namespace PellaRel.AddIn.Outlook.ViewModels
     using Addin.Outlook.GUI.Views;
     using AddIn.Outlook.Abstract;
     using Common;
-    using Common.Abstract;
-    using Common.Entities;
-    using Common.Guard;
+    using Addin.Outlook.Common.Abstract;
+    using Addin.Outlook.Common.Entities;
     using log4net;
     using Ninject;
-    using Storage.Outlook.Abstract;
+    using Addin.Outlook.Storage.Outlook.Abstract;
     using WPF.Common;
 
     /// <summary>

@@ -6,10 +6,10 @@ namespace PellaRel.AddIn.Outlook.ViewModels
     using Addin.Outlook.Context;
     using Addin.Outlook.Storage.Abstract;
     using AddIn.Outlook.Sync;
-    using Common;
-    using Common.Entities;
-    using Common.Sync;
-    using Storage.Outlook.Abstract;
+    using Addin.Outlook.Common;
+    using Addin.Outlook.Common.Entities;
+    using Addin.Outlook.Common.Sync;
+    using Addin.Outlook.Storage.Outlook.Abstract;
     using WPF.Common;
     using AddIn.Outlook.ViewModels.Sync;
 
@@ -49,7 +49,7 @@ namespace PellaRel.AddIn.Outlook.ViewModels
             get
             {
                 // Computed on each read. Callers must raise HasIssues after changing Tasks.
-                return this.Tasks.Any(t => t.SyncTask.Status == SyncTaskStatus.Error || t.SyncTask.Status == SyncTaskStatus.Warning);
+                return this.Tasks.Any(t => t.SyncTask.Status == SyncTaskStatus.Failed || t.SyncTask.Status == SyncTaskStatus.CompletedWithIssues);
             }
         }
 
@@ -105,7 +105,7 @@ namespace PellaRel.AddIn.Outlook.ViewModels
 
                 // Only a task that ended Ok leaves the list. Error and Warning tasks stay so their
                 // issues can be handled.
-                if (task.Status == SyncTaskStatus.Ok)
+                if (task.Status == SyncTaskStatus.Complited)
                 {
                     foreach (var oldTask in this.Tasks
                         .Where(t => t.SyncTask == task)

@@ -3,12 +3,11 @@ namespace PellaRel.AddIn.Outlook.ViewModels
     using System.Collections.ObjectModel;
     using System.Linq;
     using AddIn.Outlook.Sync;
-    using Common;
-    using Common.Sync;
-    using OutlookWrappers;
-    using Storage.Crm.Abstract;
+    using Addin.Outlook.Common;
+    using Addin.Outlook.Common.Sync;
+    using Addin.Outlook.Storage.Crm.Abstract;
     using Addin.Outlook.Context;
-    using Storage.Abstract;
+    using Addin.Outlook.Storage.Abstract;
     using WPF.Common;
     using AddIn.Outlook.ViewModels.Sync;
     using System;
@@ -81,7 +80,7 @@ namespace PellaRel.AddIn.Outlook.ViewModels
             }
             catch(Exception e1)
             {
-                Common.Utils.ExceptionHelper.ProcessAggregationException(e1);
+                Addin.Outlook.Common.Utils.ExceptionHelper.ProcessAggregationException(e1);
             }
         }
     }

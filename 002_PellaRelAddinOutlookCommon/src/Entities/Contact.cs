@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using PellaRel.Addin.Outlook.Common.Helpers;
-using PellaRel.Addin.Outlook.Common.Helpers.CalendarEmailAddresses;
 
 #endregion
 

@@ -10,7 +10,6 @@ using System.Text.RegularExpressions;
 using System.Reflection.Emit;
 using log4net;
 using System.Collections;
-using PellaRel.Utils;
 using PellaRel.Addin.Outlook.Common.Entities.Enums;
 
 namespace PellaRel.Addin.Outlook.Common.Entities
@@ -76,7 +75,7 @@ namespace PellaRel.Addin.Outlook.Common.Entities
 
 		public virtual SavingOption SavingOption{ get; set; }
 
-		public virtual object DataForSaveToCrm
+		public virtual dynamic DataForSaveToCrm
 		{
 			get { return _dataToSync; }
 			set { _dataToSync = value; }

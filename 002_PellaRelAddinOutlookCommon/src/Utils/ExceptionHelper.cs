@@ -12,7 +12,7 @@ namespace PellaRel.Addin.Outlook.Common.Utils
         /// Flattens an exception, including nested aggregate exceptions, into one message per line,
         /// logging each failure.
         /// </summary>
-        public static string ProcessAggregationException(Exception exc)
+        public static string ProcessAggregationException(this Exception exc)
         {
             return ProcessAggregationException(exc, false);
         }
@@ -89,7 +89,7 @@ namespace PellaRel.Addin.Outlook.Common.Utils
             return builder.ToString().Trim();
         }
 
-        public static void RethrowAggregateException(Exception ex)
+        public static void RethrowAggregateException(this Exception ex)
         {
             RethrowAggregateException(null, ex);
         }

@@ -12,7 +12,7 @@ namespace PellaRel.Addin.Outlook.Common.Utils
         /// <summary>
         /// Releases a COM wrapper; non-COM or null objects are ignored and give 0.
         /// </summary>
-        public static int ReleaseOutlookObject(object outlookObject, bool isFinalRelease = false)
+        public static int ReleaseOutlookObject(this object outlookObject, bool isFinalRelease = false)
         {
             int referenceCount = 0;
             try

@@ -41,6 +41,27 @@ namespace PellaRel.Addin.Outlook.GUI.Views
             WPFUtils.OptimizateRender(this);
         }
 
+        /// <summary>
+        /// A PasswordBox can't be bound, so the view model's Password is copied in when the window
+        /// opens and copied back on every change.
+        /// </summary>
+        private void Window_Loaded(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                crmPasswordBox.Password = ((dynamic)DataContext).Password;
+            }
+            catch (Exception ex)
+            {
+                log.Error(ex);
+            }
+        }
+
+        private void crmPasswordBox_PasswordChanged(object sender, RoutedEventArgs e)
+        {
+            ((dynamic)DataContext).Password = crmPasswordBox.Password;
+        }
+
         private void lblDefaultDatabase_Click(object sender, RoutedEventArgs e)
         {
             try

@@ -4,19 +4,15 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Data;
 using PellaRel.Addin.Outlook.Common.Entities;
-using PellaRel.Addin.Outlook.Common.Parameters;
 using PellaRel.Addin.Outlook.Context.Abstract;
-using PellaRel.Utils;
 using System.Threading;
 using PellaRel.Addin.Outlook.Common.Sync;
 using PellaRel.Addin.Outlook.Storage.Crm;
 using PellaRel.Addin.Outlook.Storage.Crm.Abstract;
 using PellaRel.Addin.Outlook.Storage.Cache.Abstract;
-using PellaRel.Addin.Outlook.Storage.ThreadSecurity;
 using PellaRel.Addin.Outlook.Storage.Outlook.Abstract;
 using PellaRel.Addin.Outlook.Storage.Outlook.ItemWrappers;
 using System.Collections.Concurrent;
-using PellaRel.Addin.Outlook.Common.ComponentModel;
 
 namespace PellaRel.Addin.Outlook.Storage.Abstract
 {
@@ -108,7 +104,7 @@ namespace PellaRel.Addin.Outlook.Storage.Abstract
         /// <param name="loadDataToSync">Keep in memory entity data.</param>
         /// <returns>Entity, that corresponds Microsoft Outlook item.</returns>
         Task<Entity> CreateEntityFromOutlookItemAndCache(string databaseGuid, Func<string, string> actualDatabaseGuidResolver,
-                 object outlookItem, bool? loadDataToSync, GhostingOptions ghostingOptions);
+                 object outlookItem, bool? loadDataToSync = false, GhostingOptions ghostingOptions = null);
 
         /// <summary>
         /// Returns entity, that corresponds Microsoft Outlook item and cache it synchronously.
@@ -130,7 +126,7 @@ namespace PellaRel.Addin.Outlook.Storage.Abstract
         /// <param name="loadDataToSync">Keep in memory entity data.</param>
         /// <returns>Entity, that corresponds Microsoft Outlook item.</returns>
         Task<T> CreateEntityFromOutlookItemAndCache<T>(string databaseGuid, string entryId, string storeId,
-                 bool? loadDataToSync, GhostingOptions ghostingOptions) where T : Entity;
+                 bool? loadDataToSync = false, GhostingOptions ghostingOptions = null) where T : Entity;
 
         /// <summary>
         /// Updates entity by data from Microsoft Outlook and cache it.

@@ -62,7 +62,7 @@ namespace PellaRel.Addin.Outlook.Storage.Models
 
         public bool IsInboundEmail
         {
-            get { return email.Type == EmailType.Inbound; }
+            get { return email.Type == EmailType.Incoming; }
         }
 
         public List<ActivitySecurityLevel> SecurityLevels

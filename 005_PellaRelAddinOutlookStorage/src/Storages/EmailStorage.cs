@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using PellaRel.Addin.Outlook.Common.Entities;
-using PellaRel.Addin.Outlook.Common.Entities.Extensions;
 using PellaRel.Addin.Outlook.Storage.Outlook.ItemWrappers;
 
 namespace PellaRel.Addin.Outlook.Storage.Storages

@@ -7,7 +7,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using PellaRel.Addin.Outlook.Common;
 using PellaRel.Addin.Outlook.Common.Entities;
-using PellaRel.Addin.Outlook.Common.Entities.Extensions;
 using PellaRel.Addin.Outlook.Common.Entities.Enums;
 using PellaRel.Addin.Outlook.Common.Sync;
 using PellaRel.Addin.Outlook.Storage.Abstract;

@@ -5,11 +5,9 @@ using log4net;
 using PellaRel.Addin.Outlook.Common.Entities;
 using PellaRel.Addin.Outlook.Context;
 using PellaRel.Addin.Outlook.Storage.Cache.Abstract;
-using PellaRel.Addin.Outlook.Storage.Cache.Storages;
 using PellaRel.Addin.Outlook.Storage.Crm.Abstract;
 using PellaRel.Addin.Outlook.Storage.Outlook;
 using PellaRel.Addin.Outlook.Storage.Outlook.ItemWrappers;
-using PellaRel.Utils;
 
 namespace PellaRel.Addin.Outlook.Storage.Storages 
 {
@@ -17,6 +15,12 @@ namespace PellaRel.Addin.Outlook.Storage.Storages
     {
         [Ninject.Inject]
         public ContactStorage ContactStorage { get; set; }
+
+        public override System.Threading.Tasks.Task<bool> LoadCrmInfo(Common.Entities.Entity entity)
+        {
+            // Meetings are not looked up in CRM on their own, as e-mails are not.
+            throw new NotSupportedException();
+        }
 
         protected override void LoadDataToSync(Common.Entities.Entity entity, GhostingOptions ghostingOptions, ICacheStorage cacheStorage)
         {

@@ -14,7 +14,6 @@ using PellaRel.Addin.Outlook.Common.Entities;
 using PellaRel.Addin.Outlook.Common.Utils;
 using PellaRel.Addin.Outlook.Storage.Crm.EntityWrappers;
 using PellaRel.Addin.Outlook.Storage.Crm.Meta;
-using PellaRel.Addin.Outlook.Storage.Crm.Models.Meta;
 using PellaRel.DataService.Meta.Model.Elements;
 
 namespace PellaRel.Addin.Outlook.Storage.Crm.Abstract

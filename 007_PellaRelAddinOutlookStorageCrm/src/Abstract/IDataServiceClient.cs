@@ -28,7 +28,7 @@ namespace PellaRel.Addin.Outlook.Storage.Crm.Abstract
 		string Authorize(string databaseGuid, ActivitySecurityLevels securityLevels, ServiceInstructions serviceInstructions);
 		void TestAuthorize(string databaseGuid, string user, string password);
 		void ResetToken(string databaseGuid);
-		List<T> GetData<T>(string authDatabaseGuid, IEnumerable<string> databasesGuids, string sourceName, string query);
+		List<T> GetData<T>(string authDatabaseGuid, IEnumerable<string> databasesGuids, string sourceName, string query = null);
 		string GetData(string authDatabaseGuid, IEnumerable<string> databasesGuids, string sourceName, string query);
 		/// <summary>
 		/// The query string is passed through as given, for example "$select=...&amp;$map=...".
@@ -39,6 +39,11 @@ namespace PellaRel.Addin.Outlook.Storage.Crm.Abstract
 			string actionName, IDictionary<string, string> parameters = null);
 		T ExecuteActionForSource<T>(string authDatabaseGuid, IEnumerable<string> databasesGuids, string sourceName, string actionName,
 			IDictionary<string, string> parameters = null);
+		/// <summary>
+		/// Records read from a uri; a relative uri is taken under the source.
+		/// </summary>
+		IList<T> GetEntities<T>(string authDatabaseGuid, IEnumerable<string> databasesGuids, string sourceName, string uri,
+			string query, IDictionary<string, string> parameters);
 		/// <summary>
 		/// Builds a link to open a record from its source name and object id.
 		/// </summary>

@@ -136,9 +136,8 @@ namespace PellaRel.Addin.Outlook.Storage.Crm.Cache
 
             // A new or empty database is seeded from the first database that has more than 300
             // cached entries. Entries are matched by path and query, ignoring host, so metadata
-            // cached for one server is reused for another. First() throws when no such database
-            // exists.
-            if (mSCDatabase.CacheNameAndSource.Count == 0)
+            // cached for one server is reused for another. Without such a database nothing is seeded.
+            if (mSCDatabase.CacheNameAndSource.Count == 0 && cacheDatabaseGuidAndSources.Any(cd => cd.Value.CacheNameAndSource.Count > 300))
             {
                 //Ищем список ID в запросы у которых адреса не равны и добавляем ссылки на закэшированные объекты в новом кэше
                 var dictionaryConfiguration = cacheDatabaseGuidAndSources.Where(cd => cd.Value.CacheNameAndSource.Count > 300).First();

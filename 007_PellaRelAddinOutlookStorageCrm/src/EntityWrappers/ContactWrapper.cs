@@ -14,12 +14,10 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 using PellaRel.Addin.Outlook.Common.Entities;
 using PellaRel.Addin.Outlook.Common.Helpers;
-using PellaRel.Addin.Outlook.Common.Settings;
 using PellaRel.Addin.Outlook.Common.Sync;
 using PellaRel.Addin.Outlook.Storage.Cache;
 using PellaRel.Addin.Outlook.Storage.Cache.Abstract;
 using PellaRel.Addin.Outlook.Storage.Crm.Abstract;
-using PellaRel.Addin.Outlook.Storage.Crm.Helpers;
 using PellaRel.Common;
 using PellaRel.Common.Html;
 using log4net;
@@ -45,6 +43,14 @@ namespace PellaRel.Addin.Outlook.Storage.Crm.EntityWrappers
         protected override string SourceName => contact?.IsCompany != true ? "Person" : "Company";
 
         protected override Entity Entity => contact;
+
+        /// <summary>
+        /// The CRM fields that are read under the contact's names ($map in the queries below) take
+        /// them back when saved.
+        /// </summary>
+        protected override IDictionary<string, string> Mapping => contact.IsCompany
+            ? new Dictionary<string, string> { { "PhoneOffice", "WorkPhone" }, { "PhoneFax", "WorkFax" } }
+            : new Dictionary<string, string> { { "Phone1", "WorkPhone" } };
 
         public ContactWrapper(IDataServiceClient dataServiceClient, ICacheStorage cacheStorage,
             IDictionaryCache dictionaryCache, Contact contact)

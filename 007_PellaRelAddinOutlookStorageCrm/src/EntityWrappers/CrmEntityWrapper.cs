@@ -15,7 +15,6 @@ namespace PellaRel.Addin.Outlook.Storage.Crm.EntityWrappers
 	using PellaRel.Addin.Outlook.Storage.Crm.Cache;
 	using PellaRel.Addin.Outlook.Storage.Crm.Meta;
 	using PellaRel.DataService.Meta.Model.Elements;
-	using PellaRel.Utils.Linq;
 	using Utils = PellaRel.Common.Utils;
 
 	/// <summary>

@@ -8,7 +8,6 @@ using System.Text.RegularExpressions;
 using PellaRel.Addin.Outlook.Common;
 using PellaRel.Addin.Outlook.Common.Entities;
 using PellaRel.Addin.Outlook.Common.Entities.Enums;
-using PellaRel.Addin.Outlook.Common.Extensions;
 using PellaRel.Addin.Outlook.Common.Helpers;
 using PellaRel.Addin.Outlook.Storage.Cache.Abstract;
 using PellaRel.Addin.Outlook.Storage.Crm.Abstract;
@@ -236,12 +235,12 @@ namespace PellaRel.Addin.Outlook.Storage.Crm.EntityWrappers
             // Sent aborts the save.
             switch (email.Type)
             {
-                case EmailType.Inbox:
+                case EmailType.Incoming:
                     preHandledData.Folder = dictionaryCache.GetUri(email.DatabaseGuid, DV_MESSAGE_FOLDER_INBOX);
 					preHandledData.SendStatus = dictionaryCache.GetUri(email.DatabaseGuid, ACTIVITY_STATUS_SOURCE_NAME, ACTIVITY_STATUS_KEY_FIELD_NAME, ACTIVITY_STATUS_KEY_FIELD_VALUE_RECEIVED);
 					preHandledData.Direction = dictionaryCache.GetUri(email.DatabaseGuid, DV_ACTIVITY_DIRECTION_Inbound);
                     break;
-                case EmailType.Sent:
+                case EmailType.Outgoing:
                     preHandledData.Folder = dictionaryCache.GetUri(email.DatabaseGuid, DV_MESSAGE_FOLDER_SENT);
 					preHandledData.SendStatus = dictionaryCache.GetUri(email.DatabaseGuid, ACTIVITY_STATUS_SOURCE_NAME, ACTIVITY_STATUS_KEY_FIELD_NAME, ACTIVITY_STATUS_KEY_FIELD_VALUE_SENT);
 					preHandledData.Direction = dictionaryCache.GetUri(email.DatabaseGuid, DV_ACTIVITY_DIRECTION_Outbound);
@@ -574,7 +573,7 @@ namespace PellaRel.Addin.Outlook.Storage.Crm.EntityWrappers
 			// For received mail the sender is the contact; for any other type it is the first To
 			// recipient.
 			switch (email.Type) {
-                case EmailType.Inbox:
+                case EmailType.Incoming:
                     regardingContact = (senderEmailAddress != null ? senderEmailAddress.Contact : null);
                     break;
                 default:

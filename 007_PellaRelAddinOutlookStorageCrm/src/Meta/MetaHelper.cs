@@ -10,15 +10,13 @@ namespace PellaRel.Addin.Outlook.Storage.Crm.Meta
 
     using Common;
 
-    using DataService.Meta.Model.Abstract;
-
     internal static class MetaHelper
     {
         /// <summary>
         /// Joins the non-empty descriptor field values with spaces, e.g. "Ann" and "Lee" give "Ann
         /// Lee"; returns an empty string when none exist.
         /// </summary>
-        public static string GetEntityName(CrmEntity entity, MappedMetadataSource source)
+        public static string GetEntityName(this CrmEntity entity, MappedMetadataSource source)
         {
             string name                     = string.Empty;
             IEnumerable<string> keyFieldVals = source.Fields.Where(f => f.Value.IsDescriptor).Select(f => PellaRel.Common.Utils.ToString(entity.Get(f.Key))).Where(v => !string.IsNullOrEmpty(v));

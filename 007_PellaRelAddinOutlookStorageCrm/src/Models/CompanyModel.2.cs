@@ -10,13 +10,9 @@ using PellaRel.Addin.Outlook.Storage.Crm.Abstract;
 
 namespace PellaRel.Addin.Outlook.Storage.Crm.Models
 {
-    class CompanyModel : CrmEntityModel, ICompanyModel
+    partial class CompanyModel
     {
         private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
-
-        public CompanyModel(CrmEntity entity, IDataServiceClient client) : base(entity, client)
-        {
-        }
 
         /// <summary>
         /// Reads the owner of this company. The task result is null when the service returns no

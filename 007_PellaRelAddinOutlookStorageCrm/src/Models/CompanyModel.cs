@@ -4,11 +4,10 @@ using System.Linq;
 using PellaRel.Addin.Outlook.Common.Dynamic;
 using PellaRel.Addin.Outlook.Common.Entities;
 using PellaRel.Addin.Outlook.Storage.Crm.Abstract;
-using PellaRel.Utils;
 
 namespace PellaRel.Addin.Outlook.Storage.Crm.Models
 {
-    internal class CompanyModel : CrmEntityModel, ICompanyModel
+    internal partial class CompanyModel : CrmEntityModel, ICompanyModel
     {
         private const string SOURCE_NAME_COMPANY_DOMAIN = "CompanyDomain";
         private const string SOURCE_NAME_IGNORE_DOMAIN = "IgnoreDomain";

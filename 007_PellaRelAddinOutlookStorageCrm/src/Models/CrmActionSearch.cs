@@ -5,11 +5,8 @@ using System.Text.RegularExpressions;
 using PellaRel.Addin.Outlook.Common.Entities;
 using PellaRel.Addin.Outlook.Storage.Crm.Meta;
 using PellaRel.Addin.Outlook.Storage.Crm.Abstract;
-using PellaRel.Addin.Outlook.Common.Models.QueryEntityModels;
 using PellaRel.Addin.Outlook.Storage.Crm.Models.Permissions;
 using PellaRel.DataService.Meta.Model.Elements;
-using PellaRel.DataService.Meta.Model.Abstract;
-using PellaRel.DataService.Meta.Utils;
 using System;
 using PellaRel.Addin.Outlook.Common.Dynamic;
 

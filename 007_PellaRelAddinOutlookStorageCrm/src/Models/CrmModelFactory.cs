@@ -2,11 +2,8 @@ using System.Runtime.Remoting.Contexts;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Ninject;
-using PellaRel.Addin.Outlook.Common.Configuration;
 using PellaRel.Addin.Outlook.Common.Entities;
-using PellaRel.Addin.Outlook.Common.Entities.SecurityLevel;
 using PellaRel.Addin.Outlook.Storage.Crm.Abstract;
-using PellaRel.Addin.Outlook.Storage.Crm.Extension;
 
 namespace PellaRel.Addin.Outlook.Storage.Crm.Models
 {

@@ -10,13 +10,9 @@ using PellaRel.Addin.Outlook.Storage.Crm.Abstract;
 
 namespace PellaRel.Addin.Outlook.Storage.Crm.Models
 {
-    class PersonModel : CrmEntityModel, IPersonModel
+    partial class PersonModel
     {
         private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
-
-        public PersonModel(CrmEntity entity, IDataServiceClient client) : base(entity, client)
-        {
-        }
 
         /// <summary>
         /// Despite the name, this runs the same query as CompanyModel.GetPerson, reading "Company"

@@ -6,7 +6,7 @@ namespace PellaRel.Addin.Outlook.Storage.Crm.Models
     /// <summary>
     /// Person record; adds only the main email address to the base entity model.
     /// </summary>
-    internal class PersonModel : CrmEntityModel, IPersonModel
+    internal partial class PersonModel : CrmEntityModel, IPersonModel
     {
         public string PrimaryEmail { get; set; }
 

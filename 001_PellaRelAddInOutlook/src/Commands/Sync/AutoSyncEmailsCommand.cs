@@ -5,14 +5,11 @@ using AddinExpress.OL;
 using PellaRel.AddIn.Outlook.Abstract;
 using PellaRel.AddIn.Outlook.Commands.Sync.Parameters;
 using PellaRel.Addin.Outlook.Context;
-using PellaRel.AddIn.Outlook.Enums;
 using PellaRel.AddIn.Outlook.Sync;
 using PellaRel.Addin.Outlook.Common.Entities;
 using PellaRel.Addin.Outlook.Common.Entities.Enums;
-using PellaRel.Addin.Outlook.Common.Properties;
 using PellaRel.Addin.Outlook.Common.Sync;
 using PellaRel.Addin.Outlook.Common.Utils;
-using PellaRel.Addin.Outlook.Storage.CacheDb.Query;
 using PellaRel.Addin.Outlook.Storage.Outlook.ItemWrappers;
 
 using Action = System.Action;
@@ -219,7 +216,7 @@ namespace PellaRel.AddIn.Outlook.Commands.Sync
 
             // Regarding id and type are required only for non-inbound emails outside an auto-sync
             // folder. Inbound emails and folder emails never need them.
-            var regardingIdAndTypeAreRequired = email.Type != EmailType.InboundEmail && !isEmailFromAutoSyncFolder;
+            var regardingIdAndTypeAreRequired = email.Type != EmailType.Incoming && !isEmailFromAutoSyncFolder;
 
             isAutoSyncStarted = true;
 
@@ -240,7 +237,7 @@ namespace PellaRel.AddIn.Outlook.Commands.Sync
             if (email.Type == EmailType.Undefined)
                 throw new Exception(string.Format("Email type '{0}' is not supported", Enum.GetName(typeof (EmailType), email.Type)));
 
-            var regardingIdAndTypeAreRequired = email.Type != EmailType.InboundEmail && !isEmailFromAutoSyncFolder;
+            var regardingIdAndTypeAreRequired = email.Type != EmailType.Incoming && !isEmailFromAutoSyncFolder;
 
             isAutoSyncStarted = true;
             SyncRangeOfEntitiesCommand.EnqueueSyncEntity(this, email, SavingOption.SaveEntityToCRM, regardingIdAndTypeAreRequired);
@@ -261,7 +258,7 @@ namespace PellaRel.AddIn.Outlook.Commands.Sync
                 throw new Exception(string.Format("Email type '{0}' is not supported",
                     Enum.GetName(typeof (EmailType), email.Type)));
 
-            if (email.Type == EmailType.InboundEmail)
+            if (email.Type == EmailType.Incoming)
             {
                 if (string.IsNullOrEmpty(email.Sender.Contact.CrmId))
                     return isAutoSyncStarted;

@@ -2,8 +2,6 @@ using AddinExpress.Forms;
 using PellaRel.AddIn.Outlook.Abstract;
 using PellaRel.AddIn.Outlook.Sync;
 using PellaRel.Addin.Outlook.Common.Entities;
-using PellaRel.Addin.Outlook.GUI.GUI402.Views;
-using PellaRel.Addin.Outlook.Storage.CacheDb.Query;
 using PellaRel.Addin.Outlook.Storage.Outlook;
 
 namespace PellaRel.AddIn.Outlook.Commands.Sync

@@ -18,7 +18,6 @@ using PellaRel.Addin.Outlook.Storage;
 using PellaRel.Addin.Outlook.Storage.Abstract;
 using PellaRel.Addin.Outlook.Storage.Outlook.ItemWrappers;
 using System.Linq;
-using PellaRel.Addin.Outlook.Common.Storage;
 using System.Threading.Tasks;
 
 namespace PellaRel.AddIn.Outlook.Commands.Sync
@@ -159,7 +158,7 @@ namespace PellaRel.AddIn.Outlook.Commands.Sync
 						Email email = t.Result as Email;
 						Controller.Storage.CrmStorage.FindEntity(email).Wait();
 						email.SavingOption = commandParameter.SavingOption;
-						email.SetSyncDirection(SyncDirection.OutlookGhostToCrm);
+						email.SetSyncDirection(SyncDirection.ToCrm);
 
 						bool isException = false;
 
@@ -211,7 +210,7 @@ namespace PellaRel.AddIn.Outlook.Commands.Sync
 									email.DatabaseGuid = databaseGuid;
 									Controller.Storage.CrmStorage.FindEntity(email).Wait();
 									email.SavingOption = commandParameter.SavingOption;
-									email.SetSyncDirection(SyncDirection.OutlookGhostToCrm);
+									email.SetSyncDirection(SyncDirection.ToCrm);
 								}
 							}
 							catch (Exception exc)
@@ -344,7 +343,7 @@ namespace PellaRel.AddIn.Outlook.Commands.Sync
 							Email newEmail = emailInfo.Email;
 
 							newEmail.SavingOption = commandParameter.SavingOption;
-							newEmail.SetSyncDirection(SyncDirection.OutlookGhostToCrm);
+							newEmail.SetSyncDirection(SyncDirection.ToCrm);
 							newEmail.LetFullUpdate = true;
 						}
 
@@ -381,7 +380,7 @@ namespace PellaRel.AddIn.Outlook.Commands.Sync
 										syncEmailCommandParameter.MailItem = null;
 
 										var emailEntity = Controller.Storage.CreateEntityFromOutlookItemAndCacheSync(
-											syncEmailCommandParameter.MultiEmailsSyncingData.GetMultiEmailsSyncingDataSelectedDatabase(syncResult.Email).SelectedDatabase.ToString(),
+											syncEmailCommandParameter.MultiEmailsSyncingData.GetMultiEmailsSyncingDataSelectedDatabase(syncResult.Email).SelectedDatabase?.Key.ToString(),
 											null,
 											syncResult.Email,
 											true,
@@ -433,9 +432,9 @@ namespace PellaRel.AddIn.Outlook.Commands.Sync
 					finally
 					{
 						// Always runs, including after errors and a cancelled dialog, so the
-						// queued sync task is always completed.
-						var syncTask = commandParameter.SyncTaskCompleter.SyncTask;
-						syncTask.CompleteTask();
+						// queued sync task, when there is one, is always completed.
+						var syncTask = commandParameter.SyncTaskCompleter?.SyncTask;
+						syncTask?.CompleteTask();
 					}
 				}, CancellationToken.None, TaskContinuationOptions.None, TaskScheduler.Default)
 			;
@@ -537,7 +536,7 @@ namespace PellaRel.AddIn.Outlook.Commands.Sync
 								var loadedNewEmail = t2.Result;
 
 								loadedNewEmail.SavingOption = commandParameter.SavingOption;
-								loadedNewEmail.SetSyncDirection(SyncDirection.OutlookGhostToCrm);
+								loadedNewEmail.SetSyncDirection(SyncDirection.ToCrm);
 
 								var newEmailInfo = Controller.ModelFactory.GetEmailInfoModel(loadedNewEmail);
 
@@ -612,6 +611,26 @@ namespace PellaRel.AddIn.Outlook.Commands.Sync
 				Marshalling.ReleaseOutlookObject(outlookItem, false);
 				Marshalling.ReleaseOutlookObject(ns, false);
 			}
+		}
+
+		/// <summary>
+		/// Queues the e-mail accepted in the dialog (or by quick syncing) for the sync to the CRM.
+		/// </summary>
+		void SyncEmail(Email email, SyncEmailCommandParameter commandParameter, GhostingOptions ghostingOptions)
+		{
+			email.SavingOption = commandParameter.SavingOption;
+			EnqueueSyncEntity(email, ghostingOptions, OnCompleted);
+		}
+
+		/// <summary>
+		/// The JSON copy of the batch parameter gets back what JSON does not carry: the shared batch
+		/// data, and the sent date of the synced e-mail.
+		/// </summary>
+		void CreateNewCommandParameterFromEntity(Email email, SyncEmailCommandParameter commandParameter, SyncToOutlookCommandParameter syncToOutlookCommandParameter)
+		{
+			var newCommandParameter = syncToOutlookCommandParameter.SyncEmailCommandParameter;
+			newCommandParameter.MultiEmailsSyncingData = commandParameter.MultiEmailsSyncingData;
+			newCommandParameter.SentDate = email.SentDate;
 		}
 
 		CompanyDomainAssignOption ShowCompanyDomainDialog(string databaseGuid, string domain, string companyName)

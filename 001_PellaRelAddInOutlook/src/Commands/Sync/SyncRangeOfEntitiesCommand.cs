@@ -184,7 +184,7 @@ namespace PellaRel.AddIn.Outlook.Commands.Sync
             isCancelled= false;
             bool isDatabaseSelectorCancelled = false;
 
-            Common.Settings settings = this.Controller.SettingsProvider.GetSettings();
+            Addin.Outlook.Common.Settings settings = this.Controller.SettingsProvider.GetSettings();
             string databaseGuid = settings.CurrentDatabaseGuid;
 
             if (string.IsNullOrEmpty(databaseGuid) || !useQuickSync)
@@ -230,7 +230,7 @@ namespace PellaRel.AddIn.Outlook.Commands.Sync
         /// The item is cached as a ghost entity and queued afterwards. The continuation runs on
         /// TaskScheduler.Default, so it runs off the UI thread.
         /// </summary>
-        private void SyncItem(string databaseGuid, object outlookItem, Common.Entities.Enums.SavingOption savingOption, GhostingOptions ghostingOptions)
+        private void SyncItem(string databaseGuid, object outlookItem, Addin.Outlook.Common.Entities.Enums.SavingOption savingOption, GhostingOptions ghostingOptions)
         {
             this.Controller.Storage.CreateEntityFromOutlookItemAndCache(databaseGuid, this.GetActualDatabaseGuid, outlookItem, false, ghostingOptions)
                 .ContinueWith(t =>

@@ -1,8 +1,6 @@
 namespace PellaRel.AddIn.Outlook.ViewModels.Sync
 {
     using System.Collections.ObjectModel;
-    using Interfaces;
-    using OutlookWrappers;
 
     /// <summary>
     /// Display group of issues with the same caption.

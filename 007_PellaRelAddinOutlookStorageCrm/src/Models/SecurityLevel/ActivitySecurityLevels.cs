@@ -5,7 +5,6 @@ using System.Linq;
 using System.Reflection;
 using log4net;
 using PellaRel.Addin.Outlook.Common.Entities;
-using PellaRel.Addin.Outlook.Common.Entities.SecurityLevel;
 using PellaRel.Addin.Outlook.Storage.Crm.Abstract;
 
 namespace PellaRel.Addin.Outlook.Storage.Crm.Models.SecurityLevel

@@ -1,11 +1,15 @@
 using PellaRel.Addin.Outlook.Common.Entities.Enums;
 using System;
 using PellaRel.AddIn.Outlook.Commands.Sync.Parameters.SyncEmailCommandParameterParts;
+using Newtonsoft.Json;
+using MAPIFolder = Microsoft.Office.Interop.Outlook.MAPIFolder;
+using OutlookMailItem = Microsoft.Office.Interop.Outlook.MailItem;
 
 namespace PellaRel.AddIn.Outlook.Commands.Sync.Parameters
 {
     internal class SyncEmailCommandParameter
     {
+        [JsonIgnore]
         public object MailItem;
 
         public SavingOption SavingOption;
@@ -26,7 +30,19 @@ namespace PellaRel.AddIn.Outlook.Commands.Sync.Parameters
         /// Defaults to null; one instance passed with several emails lets them share per-sender
         /// database choices and progress counters.
         /// </summary>
+        [JsonIgnore]
         public MultiEmailsSyncingData MultiEmailsSyncingData { get; set; }
+
+        /// <summary>
+        /// The loading task whose children include this e-mail; completed once the e-mail is handled.
+        /// </summary>
+        [JsonIgnore]
+        public SyncLoadingTaskCompleter SyncTaskCompleter { get; set; }
+
+        /// <summary>
+        /// Outlook ids of MailItem, written by ToJson, so that a JSON copy still names the item.
+        /// </summary>
+        public string EntryId, StoreId;
 
         public SyncEmailCommandParameter(object mailItem, SavingOption savingOption = SavingOption.Keep, DateTime? sentDate = null, bool isOnSendSyncing = false, bool crmSynchBeforeSend = false,
             bool useQuickSyncing = true, MultiEmailsSyncingData multiEmailsSyncingData = null)
@@ -38,6 +54,18 @@ namespace PellaRel.AddIn.Outlook.Commands.Sync.Parameters
             CRMSynchBeforeSend = crmSynchBeforeSend;
             UseQuickSyncing = useQuickSyncing;
             MultiEmailsSyncingData = multiEmailsSyncingData;
+        }
+
+        /// <summary>
+        /// A JSON copy of the plain values: the Outlook item travels as its ids (none when MailItem is
+        /// not set), the batch data and the completer not at all.
+        /// </summary>
+        public string ToJson()
+        {
+            var mailItem = MailItem as OutlookMailItem;
+            EntryId = mailItem != null ? mailItem.EntryID : null;
+            StoreId = mailItem != null ? ((MAPIFolder)mailItem.Parent).StoreID : null;
+            return JsonConvert.SerializeObject(this);
         }
     }
 }

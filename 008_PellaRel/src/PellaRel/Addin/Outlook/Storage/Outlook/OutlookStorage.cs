@@ -9,7 +9,6 @@ using PellaRel.Addin.Outlook.Common.Dynamic;
 using PellaRel.Addin.Outlook.Common.Entities;
 using PellaRel.Addin.Outlook.Common.Utils;
 using PellaRel.Addin.Outlook.Storage.Cache.Abstract;
-using PellaRel.Addin.Outlook.Storage.Cache.Factories;
 using PellaRel.Addin.Outlook.Storage.Outlook.Abstract;
 using PellaRel.Addin.Outlook.Storage.Outlook.Exceptions;
 using PellaRel.Addin.Outlook.Storage.Outlook.ItemWrappers;
@@ -34,7 +33,7 @@ namespace PellaRel.Addin.Outlook.Storage.Outlook
         /// only in Dispose.
         /// </summary>
         private static dynamic wordApplicationInstance = null;
-        internal static object WinWordApplication
+        internal static dynamic WinWordApplication
         {
             get
             {
@@ -87,6 +86,23 @@ namespace PellaRel.Addin.Outlook.Storage.Outlook
                 }
             });
             return (Entity)entityTemp;
+        }
+
+        public T Ghost<T>(string databaseGuid, string entryId, string storeId, GhostingOptions ghostingOptions) where T : Entity
+        {
+            // The item is reopened by its ids through a key-only entity of the requested type, so
+            // a missing item or one of another type fails inside RunTask and gives null.
+            var key = Activator.CreateInstance<T>();
+            key.EntryId = entryId;
+            key.Store = new Store { EntryId = storeId };
+            object entityTemp = RunTask(() =>
+            {
+                using (OutlookItemWrapper outlookItemWrapper = ItemWrapperFactory.CreateWrapperByEntity(key))
+                {
+                    return (Entity)outlookItemWrapper.FillKeyDataInEntityFromCOMObject(databaseGuid, ghostingOptions);
+                }
+            });
+            return entityTemp as T;
         }
 
         public void GetEntityData(Entity entityGhost, bool loadDataToSync, GhostingOptions ghostingOptions)

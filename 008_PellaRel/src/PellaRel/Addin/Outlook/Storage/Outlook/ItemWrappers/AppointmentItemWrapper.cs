@@ -341,21 +341,21 @@ namespace PellaRel.Addin.Outlook.Storage.Outlook.ItemWrappers
 
 				if (recPattern.NoEndDate)
 				{
-					recurrence.RangeLimit = MetaCalendarEventRecurrenceRangeLimit.NoEndDate;
+					recurrence.RangeLimit = MetaCalendarEventRecurrenceRangeLimit.NoLimit;
 					// With no end date, the range end is set equal to the range start, so
 					// RangeEndDate always holds a value.
 					recurrence.RangeEndDate = recurrence.RangeStartDate;
 				}
 				else
 				{
-					recurrence.RangeLimit = MetaCalendarEventRecurrenceRangeLimit.EndDate;
+					recurrence.RangeLimit = MetaCalendarEventRecurrenceRangeLimit.LimitByDate;
 					recurrence.RangeMaxOccurrences = recPattern.Occurrences;
 					DateTime? patternEndDate = new DateTime(recPattern.PatternEndDate.Year, recPattern.PatternEndDate.Month, recPattern.PatternEndDate.Day); 
 					// The pattern end is clamped so that it never falls before the range start.
 					recurrence.RangeEndDate = patternEndDate < recurrence.RangeStartDate ? recurrence.RangeStartDate : patternEndDate.Value;
 				}
 
-				recurrence.PatternDaysOfWeek = recPattern.DayOfWeekMask;
+				recurrence.PatternDaysOfWeek = (MetaCalendarEventRecurrencePatternDaysOfWeek)recPattern.DayOfWeekMask;
 				recurrence.PatternDayOfMonth = recPattern.DayOfMonth;
 				recurrence.PatternMonthOfYear = recPattern.MonthOfYear;
 				recurrence.PatternOccurrenceOfDayInMonth = (MetaCalendarEventRecurrencePatternOccurrenceOfDayInMonth)recPattern.Instance;
@@ -369,28 +369,28 @@ namespace PellaRel.Addin.Outlook.Storage.Outlook.ItemWrappers
 				{
 					case Microsoft.Office.Interop.Outlook.OlRecurrenceType.olRecursDaily:
 						recurrence.PatternFrequency = MetaCalendarEventRecurrencePatternFrequency.Daily;
-						recurrence.PatternType = MetaCalendarEventRecurrencePatternType.Day;
+						recurrence.PatternType = MetaCalendarEventRecurrencePatternType.Explicit;
 						break;
 					case Microsoft.Office.Interop.Outlook.OlRecurrenceType.olRecursWeekly:
 						recurrence.PatternFrequency = MetaCalendarEventRecurrencePatternFrequency.Weekly;
-						recurrence.PatternType = MetaCalendarEventRecurrencePatternType.Day;
-						recurrence.PatternDaysOfWeek = pintervalIsEmpty ? MetaCalendarEventRecurrencePatternDaysOfWeek.WeekDay : recPattern.DayOfWeekMask;
+						recurrence.PatternType = MetaCalendarEventRecurrencePatternType.Explicit;
+						recurrence.PatternDaysOfWeek = pintervalIsEmpty ? MetaCalendarEventRecurrencePatternDaysOfWeek.AllWeekdays : (MetaCalendarEventRecurrencePatternDaysOfWeek)recPattern.DayOfWeekMask;
 						break;
 					case Microsoft.Office.Interop.Outlook.OlRecurrenceType.olRecursMonthly:
 						recurrence.PatternFrequency = MetaCalendarEventRecurrencePatternFrequency.Monthly;
-						recurrence.PatternType = MetaCalendarEventRecurrencePatternType.Day;
+						recurrence.PatternType = MetaCalendarEventRecurrencePatternType.Explicit;
 						break;
 					case Microsoft.Office.Interop.Outlook.OlRecurrenceType.olRecursMonthNth:
 						recurrence.PatternFrequency = MetaCalendarEventRecurrencePatternFrequency.Monthly;
-						recurrence.PatternType = MetaCalendarEventRecurrencePatternType.WeekDay;
+						recurrence.PatternType = MetaCalendarEventRecurrencePatternType.Calculated;
 						break;
 					case Microsoft.Office.Interop.Outlook.OlRecurrenceType.olRecursYearly:
 						recurrence.PatternFrequency = MetaCalendarEventRecurrencePatternFrequency.Yearly;
-						recurrence.PatternType = MetaCalendarEventRecurrencePatternType.Day;
+						recurrence.PatternType = MetaCalendarEventRecurrencePatternType.Explicit;
 						break;
 					case Microsoft.Office.Interop.Outlook.OlRecurrenceType.olRecursYearNth:
 						recurrence.PatternFrequency = MetaCalendarEventRecurrencePatternFrequency.Yearly;
-						recurrence.PatternType = MetaCalendarEventRecurrencePatternType.WeekDay;
+						recurrence.PatternType = MetaCalendarEventRecurrencePatternType.Calculated;
 						break;
 				}
 
@@ -511,7 +511,7 @@ namespace PellaRel.Addin.Outlook.Storage.Outlook.ItemWrappers
 							recPattern.RecurrenceType = Microsoft.Office.Interop.Outlook.OlRecurrenceType.olRecursWeekly;
 							break;
 						case MetaCalendarEventRecurrencePatternFrequency.Monthly:
-							if (recurrenceObj.PatternType == MetaCalendarEventRecurrencePatternType.WeekDay)
+							if (recurrenceObj.PatternType == MetaCalendarEventRecurrencePatternType.Calculated)
 							{
 								recPattern.RecurrenceType = Microsoft.Office.Interop.Outlook.OlRecurrenceType.olRecursMonthNth;
 							}
@@ -521,7 +521,7 @@ namespace PellaRel.Addin.Outlook.Storage.Outlook.ItemWrappers
 							}
 							break;
 						case MetaCalendarEventRecurrencePatternFrequency.Yearly:
-							if (recurrenceObj.PatternType == MetaCalendarEventRecurrencePatternType.WeekDay)
+							if (recurrenceObj.PatternType == MetaCalendarEventRecurrencePatternType.Calculated)
 							{
 								recPattern.RecurrenceType = Microsoft.Office.Interop.Outlook.OlRecurrenceType.olRecursYearNth;
 							}
@@ -541,7 +541,7 @@ namespace PellaRel.Addin.Outlook.Storage.Outlook.ItemWrappers
 							// leaves Outlook's current mask unchanged.
 							if (recurrenceObj.PatternDaysOfWeek != MetaCalendarEventRecurrencePatternDaysOfWeek.None)
 							{
-								recPattern.DayOfWeekMask = recurrenceObj.PatternDaysOfWeek;
+								recPattern.DayOfWeekMask = (Microsoft.Office.Interop.Outlook.OlDaysOfWeek)recurrenceObj.PatternDaysOfWeek;
 							}
 							break;
 					}
@@ -572,13 +572,13 @@ namespace PellaRel.Addin.Outlook.Storage.Outlook.ItemWrappers
 
 					switch (recurrenceObj.RangeLimit)
 					{
-						case MetaCalendarEventRecurrenceRangeLimit.NoEndDate:
+						case MetaCalendarEventRecurrenceRangeLimit.NoLimit:
 							recPattern.NoEndDate = true;
 							break;
-						case MetaCalendarEventRecurrenceRangeLimit.EndDate:
+						case MetaCalendarEventRecurrenceRangeLimit.LimitByDate:
 							recPattern.PatternEndDate = recurrenceObj.RangeEndDate;
 							break;
-						case MetaCalendarEventRecurrenceRangeLimit.MaxOccurences:
+						case MetaCalendarEventRecurrenceRangeLimit.LimitByNumberOfOccurrences:
 							recPattern.NoEndDate = false;
 							recPattern.Occurrences = recurrenceObj.RangeMaxOccurrences;
 							break;
@@ -703,8 +703,8 @@ namespace PellaRel.Addin.Outlook.Storage.Outlook.ItemWrappers
 					}
 				});
 
-				var meetingOwner = meeting.Get("Assigned");
-				var primaryContact = meeting.Get("Contact");
+				dynamic meetingOwner = meeting.Get("Assigned");
+				dynamic primaryContact = meeting.Get("Contact");
 
 				var crmAttendees = meeting.Get<IList<object>>("CrmAttendees");
 

@@ -191,11 +191,11 @@ namespace PellaRel.Addin.Outlook.Storage.Outlook.ItemWrappers
 
         protected override Dictionary<string, object> GetDataForSaveInOutlook(Common.Entities.Entity entity)
         {
-            // These are entity property names for the two addresses. Companies read Shipping and
-            // Billing instead, but the values still go into Outlook's Home and Mailing address
-            // fields.
-            var homePrefix = "Residential";
-            var mailingPrefix = "Mailing";
+            // These are entity property names for the two addresses, as the CRM query selects them.
+            // Companies read ShippingAddress and BillingAddress instead, but the values still go
+            // into Outlook's Home and Mailing address fields; a company's name comes as "Name".
+            var homePrefix = "ResidentialAddress";
+            var mailingPrefix = "MailingAddress";
             var data = new Dictionary<string, object>
             {
                 { "FirstName", entity.Get("FirstName") },
@@ -219,9 +219,9 @@ namespace PellaRel.Addin.Outlook.Storage.Outlook.ItemWrappers
 
             if ((entity as Contact).IsCompany)
             {
-                homePrefix = "Shipping";
-                mailingPrefix = "Billing";
-                data.Add("CompanyName", entity.Get("CompanyName"));
+                homePrefix = "ShippingAddress";
+                mailingPrefix = "BillingAddress";
+                data.Add("CompanyName", entity.Get("Name"));
             }
             else
             {
@@ -257,7 +257,7 @@ namespace PellaRel.Addin.Outlook.Storage.Outlook.ItemWrappers
 
         /// <summary>
         /// addressName is the entity property to read. addressPrefix is the Outlook field prefix,
-        /// e.g. "Residential" with "HomeAddress" fills HomeAddressStreet, HomeAddressCity and so
+        /// e.g. "ResidentialAddress" with "HomeAddress" fills HomeAddressStreet, HomeAddressCity and so
         /// on. If the address is null, nothing is added.
         /// </summary>
         private void GetAddressDataToSave(Common.Entities.Entity entity, Dictionary<string, object> data,

@@ -1,5 +1,4 @@
 using System;
-using PellaRel.Addin.Outlook.Storage.Cache.Emails;
 
 namespace PellaRel.Addin.Outlook.Storage.Outlook.ItemWrappers
 {

@@ -82,13 +82,13 @@ namespace PellaRel.Addin.Outlook.Storage.Outlook.ItemWrappers
                 // An email counts as outgoing only when the sender address is one of the account's
                 // own addresses. Everything else, including a null sender, stays at the default
                 // type.
-                email.Type = AddinContext.AccountEmails.Contains(email.Sender.EmailAddressEntry.Email) ? EmailType.Out : EmailType.In;
+                email.Type = AddinContext.AccountEmails.Contains(email.Sender.EmailAddressEntry.Email) ? EmailType.Outgoing : EmailType.Incoming;
             }
 
             // Recipients are read only for outgoing mail in this pass. Incoming mail gets them
             // later in FillDataForSaveToCrmWithOverrideFromCOMObject, which checks
             // AreRecipientsGrabbed.
-            if (email.Type == EmailType.Out)
+            if (email.Type == EmailType.Outgoing)
             {
                 GrabRecipients(email, ghostingOptions, bestContactDetailsResolver);
             }
@@ -135,9 +135,9 @@ namespace PellaRel.Addin.Outlook.Storage.Outlook.ItemWrappers
                 return;
             }
 
-            email.Type = AddinContext.AccountEmails.Contains(email.Sender.EmailAddressEntry.Email) ? EmailType.Out : EmailType.In;
+            email.Type = AddinContext.AccountEmails.Contains(email.Sender.EmailAddressEntry.Email) ? EmailType.Outgoing : EmailType.Incoming;
 
-            if (email.Type == EmailType.Out)
+            if (email.Type == EmailType.Outgoing)
             {
                 GrabRecipients(email, ghostingOptions, bestContactDetailsResolver);
             }
@@ -257,6 +257,14 @@ namespace PellaRel.Addin.Outlook.Storage.Outlook.ItemWrappers
             {
                 return mailItem;
             }
+        }
+
+        /// <summary>
+        /// A mail is only read for the CRM; nothing of it is written back into Outlook.
+        /// </summary>
+        protected override Dictionary<string, object> GetDataForSaveInOutlook(Entity entity)
+        {
+            throw new NotSupportedException();
         }
 
         #endregion OutlookItemWrapper implementation

@@ -14,7 +14,13 @@ namespace PellaRel.Addin.Outlook.Storage.Outlook.Utils
             return (String.IsNullOrEmpty(addressEntryType) ? false : addressEntryType.ToLower().Equals("ex"));
         }
 
-        public static bool IsValidSMTPAddress(string address)
+        public static bool IsSMTPAddressEntry(string addressEntryType)
+        {
+            // Matches the type "smtp" in any case; null or empty is false.
+            return (String.IsNullOrEmpty(addressEntryType) ? false : addressEntryType.ToLower().Equals("smtp"));
+        }
+
+        public static bool IsValidSMTPAddress(this string address)
         {
             bool result = !String.IsNullOrEmpty(address) && PellaRel.Common.Utils.IsValidEMail(address);
             // Only non-empty invalid addresses are logged, so empty input stays silent.

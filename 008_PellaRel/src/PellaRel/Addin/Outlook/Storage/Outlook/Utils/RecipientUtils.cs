@@ -323,7 +323,7 @@ namespace PellaRel.Addin.Outlook.Storage.Outlook.Utils
             if (emailAddress == null)
                 log.Debug("The email sender address is empty.");
 
-            return null;
+            return emailAddress;
         }
 
         /// <summary>

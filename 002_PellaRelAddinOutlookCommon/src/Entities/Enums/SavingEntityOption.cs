@@ -1,0 +1,8 @@
+namespace PellaRel.Addin.Outlook.Common.Entities.Enums
+{
+	public enum SavingEntityOption
+	{
+		Default,
+		WithoutAdditionalNotification
+	}
+}

@@ -1,0 +1,12 @@
+namespace PellaRel.Addin.Outlook.Common.Sync
+{
+    public enum SyncTaskStatus
+    {
+        Waiting,
+        Running,
+        Complited,
+        CompletedWithIssues,
+        Failed,
+        Cancelled
+    }
+}
