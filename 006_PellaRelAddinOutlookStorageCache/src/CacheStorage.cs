@@ -527,7 +527,7 @@ namespace PellaRel.Addin.Outlook.Storage.Cache
 					SQLiteConfiguration.Standard.UsingFile(dbFile).FormatSql().Driver<MonoSqliteDriver>()
 				)
 				.Mappings(m => m.FluentMappings
-					.AddFromAssemblyOf<ICacheStorage>()
+					.AddCacheMappings()
 					.Conventions.Add<IHibernateMappingConvention>(DefaultLazy.Never()))
 				.ExposeConfiguration(cfg => new SchemaUpdate(cfg).Execute(false, true))
 				.BuildSessionFactory();

@@ -34,7 +34,7 @@ namespace PellaRel.Addin.Outlook.Storage.Crm {
             GetName = null;
 
             // Encoded here so the key can go straight into a query string.
-            Key = HttpUtility.UrlEncode(key);
+            Key = System.Net.WebUtility.UrlEncode(key);
             Top = 10;
         }
     }

@@ -165,7 +165,9 @@ namespace Microsoft.Office.Interop.Outlook
         {
             Application = application;
             CurrentItem = item;
-            EditorType = item is ContactItem ? OlEditorType.olEditorRTF
+            // A contact's inspector edits its body with Word (stubs/Word).
+            if (item is ContactItem) WordEditor = new Microsoft.Office.Interop.Word.Document(((ContactItem)item).Body);
+            EditorType = item is ContactItem ? OlEditorType.olEditorWord
                 : item is MailItem && !string.IsNullOrEmpty(((MailItem)item).HTMLBody) ? OlEditorType.olEditorHTML : OlEditorType.olEditorText;
         }
 
@@ -175,7 +177,7 @@ namespace Microsoft.Office.Interop.Outlook
         public object CurrentItem { get; }
         public OlEditorType EditorType { get; set; }
 
-        /// <summary>The Word document of a Word editor; there is no Word here, so it is null unless the host sets one.</summary>
+        /// <summary>The Word document of a Word editor (a contact's); null for other items.</summary>
         public object WordEditor { get; set; }
 
         public void Display(object Modal = null) => Application.Inspectors.Open(this);

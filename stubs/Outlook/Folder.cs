@@ -82,6 +82,9 @@ namespace Microsoft.Office.Interop.Outlook
 
         object IPropertySource.GetSchemaProperty(string name)
         {
+            // A value set through the property accessor (e.g. PR_ACCESS 0 for a folder without access) wins.
+            if (extended.ContainsKey(name))
+                return extended[name];
             switch (Schema.Key(name))
             {
                 case Schema.EntryId: return Schema.HexToBytes(EntryID);

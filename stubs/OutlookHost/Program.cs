@@ -179,7 +179,7 @@ namespace PellaRel.OutlookHost
                 events.RaiseInspectorClose(inspector, folder);
                 forms.CloseForms(inspector);
             };
-            events.RaiseNewInspector(inspector, folder);
+            Step("NewInspector", () => events.RaiseNewInspector(inspector, folder));
             if (inspector.CurrentItem is Outlook.MailItem)
                 Step("inspector forms", () => forms.ShowInspectorForms(inspector, ADXOlInspectorItemTypes.olInspectorItemMail));
             inspector.Activate();
@@ -222,7 +222,7 @@ namespace PellaRel.OutlookHost
             var caption = control is ADXRibbonTab tab ? "Tab " + (string.IsNullOrEmpty(tab.IdMso) ? tab.Caption : tab.IdMso) + " (" + tab.Ribbons + ")"
                 : control is ADXRibbonContextMenu menu ? "Context menu " + string.Join(", ", menu.ContextMenuNames)
                 : control is ADXCommandBar bar ? "Command bar " + bar.CommandBarName + (bar.UseForRibbon ? "" : " (not on a ribbon host)")
-                : ((control as ADXRibbonControl)?.Caption ?? ((ADXCommandBarControl)control).Caption);
+                : control is ADXRibbonControl ribbonControl ? ribbonControl.Caption : ((ADXCommandBarControl)control).Caption;
             if ((control as ADXRibbonButton)?.Enabled == false)
                 caption += " (disabled)";
             var node = new TreeNode(caption + (name == "" ? "" : "  [" + name + "]")) { Name = name };

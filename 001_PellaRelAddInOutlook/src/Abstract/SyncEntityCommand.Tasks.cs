@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using PellaRel.Addin.Outlook.Common.Entities;
 using PellaRel.Addin.Outlook.Common.Entities.Enums;
 using PellaRel.Addin.Outlook.Common.Sync;
+using PellaRel.Addin.Outlook.Storage;
 using PellaRel.Addin.Outlook.Storage.Outlook.ItemWrappers;
 using PellaRel.AddIn.Outlook.Commands.Sync;
 using PellaRel.AddIn.Outlook.Sync;
@@ -24,6 +25,8 @@ namespace PellaRel.AddIn.Outlook.Abstract
                                                bool regardingIdAndTypeAreRequired)
         {
             entity.SavingOption = savingOption;
+            // Every caller sends a selected or new Outlook item to the CRM.
+            entity.SetSyncDirection(SyncDirection.ToCrm);
             command.EnqueueSyncEntity(entity, command.CreateGhostingOptions(), command.OnCompleted);
         }
 

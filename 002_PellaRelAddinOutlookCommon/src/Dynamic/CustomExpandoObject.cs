@@ -44,6 +44,10 @@ namespace PellaRel.Addin.Outlook.Common.Dynamic
 			{
 				return ((JToken)value).ToObject<T>();
 			}
+			if (value is CustomExpandoObject || value is List<object>)
+			{
+				return JToken.FromObject(value).ToObject<T>();
+			}
 			return (T)Convert.ChangeType(value, Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T));
 		}
 
@@ -77,19 +81,25 @@ namespace PellaRel.Addin.Outlook.Common.Dynamic
 				}
 				if (!string.IsNullOrEmpty(value))
 				{
-					UpdateRawData(value);
+					// Only the data fields: the typed properties keep their values.
+					foreach (var property in JObject.Parse(value).Properties())
+					{
+						Set(property.Name, ToValue(property.Value));
+					}
 				}
 			}
 		}
 
 		/// <summary>
-		/// Merges the fields of a JSON object into the data fields.
+		/// Merges the fields of a JSON object into the data fields and sets the typed properties
+		/// that they name, as reading the object from JSON does (a reload updates them).
 		/// </summary>
 		public void UpdateRawData(string json)
 		{
 			foreach (var property in JObject.Parse(json).Properties())
 			{
 				Set(property.Name, ToValue(property.Value));
+				CustomExpandoObjectConverter.SetTypedProperty(this, property, JsonSerializer.CreateDefault());
 			}
 		}
 
@@ -115,8 +125,25 @@ namespace PellaRel.Addin.Outlook.Common.Dynamic
 			return name.StartsWith("_");
 		}
 
+		/// <summary>
+		/// A JSON object becomes a CustomExpandoObject and an array a list, so that nested fields
+		/// read dynamically give plain values.
+		/// </summary>
 		private static object ToValue(JToken token)
 		{
+			if (token is JObject)
+			{
+				var value = new CustomExpandoObject();
+				foreach (var property in ((JObject)token).Properties())
+				{
+					value.Set(property.Name, ToValue(property.Value));
+				}
+				return value;
+			}
+			if (token is JArray)
+			{
+				return token.Select(ToValue).ToList();
+			}
 			return token is JValue ? ((JValue)token).Value : token;
 		}
 
@@ -139,22 +166,34 @@ namespace PellaRel.Addin.Outlook.Common.Dynamic
 				var target = (CustomExpandoObject)(existingValue ?? Activator.CreateInstance(objectType));
 				foreach (var property in JObject.Load(reader).Properties())
 				{
-					var info = GetTypedProperties(objectType).FirstOrDefault(p => string.Equals(p.Name, property.Name, StringComparison.OrdinalIgnoreCase));
-					try
+					if (!SetTypedProperty(target, property, serializer))
 					{
-						if (info != null)
-						{
-							info.SetValue(target, property.Value.ToObject(info.PropertyType, serializer), null);
-							continue;
-						}
+						target.Set(property.Name, ToValue(property.Value));
 					}
-					catch (Exception ex) when (ex is JsonException || ex is ArgumentException || ex is FormatException || ex is InvalidCastException)
-					{
-						// A value that does not fit the typed property is kept in the bag.
-					}
-					target.Set(property.Name, ToValue(property.Value));
 				}
 				return target;
+			}
+
+			/// <summary>
+			/// Sets the typed property that the field names (ignoring case); false when there is
+			/// none or the value does not fit it.
+			/// </summary>
+			internal static bool SetTypedProperty(CustomExpandoObject target, JProperty property, JsonSerializer serializer)
+			{
+				var info = GetTypedProperties(target.GetType()).FirstOrDefault(p => string.Equals(p.Name, property.Name, StringComparison.OrdinalIgnoreCase));
+				try
+				{
+					if (info != null)
+					{
+						info.SetValue(target, property.Value.ToObject(info.PropertyType, serializer), null);
+						return true;
+					}
+				}
+				catch (Exception ex) when (ex is JsonException || ex is ArgumentException || ex is FormatException || ex is InvalidCastException)
+				{
+					// A value that does not fit the typed property is kept in the bag.
+				}
+				return false;
 			}
 
 			public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)

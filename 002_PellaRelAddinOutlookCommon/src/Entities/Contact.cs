@@ -442,11 +442,11 @@ namespace PellaRel.Addin.Outlook.Common.Entities
 			{
 				if (IsCompany)
 				{
-					DataForSaveToCrm.Picture = Picture.Content;
+					DataForSaveToCrm.Logo = Picture.Content;
 				}
 				else
 				{
-					DataForSaveToCrm.Logo = Picture.Content;
+					DataForSaveToCrm.Picture = Picture.Content;
 				}
 			}
 

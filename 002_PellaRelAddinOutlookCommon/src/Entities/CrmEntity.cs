@@ -14,10 +14,15 @@ namespace PellaRel.Addin.Outlook.Common.Entities
 	{
 		private static readonly Regex crmIdRegex = new Regex(@"/(?<table>\w+)\((?<id>[^()/]*)\)/?$");
 
+		/// <summary>
+		/// The row's "$uri"; a record given as JSON with an "Id" and no "$uri" keeps that Id. A
+		/// row's own numeric "id" stays a data field.
+		/// </summary>
+		[JsonIgnore]
 		public string Id
 		{
-			get { return Get<string>("Id"); }
-			set { Set("Id", value); }
+			get { return Get<string>("$uri") ?? Get<string>("Id"); }
+			set { Set("$uri", value); }
 		}
 
 		public string Name
@@ -53,6 +58,17 @@ namespace PellaRel.Addin.Outlook.Common.Entities
 
 		[JsonIgnore]
 		public string Link { get { return GetLinkFromCrmId(Id); } }
+
+		/// <summary>
+		/// The kind of record (a source name, see Configuration.EntityType.Models): the source
+		/// the record is saved to when it has no Id yet.
+		/// </summary>
+		[JsonIgnore]
+		public string EntityType
+		{
+			get { return Get<string>("_sourceName"); }
+			set { SetPredefineSourceName(value); }
+		}
 
 		public void SetPredefineSourceName(string sourceName)
 		{

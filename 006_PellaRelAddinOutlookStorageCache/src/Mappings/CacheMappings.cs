@@ -1,12 +1,26 @@
+using FluentNHibernate.Cfg;
 using FluentNHibernate.Mapping;
 using PellaRel.Addin.Outlook.Common.Entities;
 
-namespace PellaRel.Addin.Outlook.Storage.Cache.Mappings
+namespace PellaRel.Addin.Outlook.Storage.Cache
 {
-	// The tables of the cache file. CacheStorage loads these maps from this assembly, and
-	// SchemaUpdate creates what its queries and SQL read: Entity with one joined table per
-	// subclass (key Entity_id), Store, EmailAddress, EmailAddressEntry with Domain,
-	// ContactEmailAddress and DatabaseInfo. Saving an entity saves the new objects it refers to.
+	// The tables of the cache file, from which SchemaUpdate creates what the cache's queries and
+	// SQL read: Entity with one joined table per subclass (key Entity_id), Store, EmailAddress,
+	// EmailAddressEntry with Domain, ContactEmailAddress and DatabaseInfo. Saving an entity saves
+	// the new objects it refers to.
+
+	public static class CacheMappings
+	{
+		/// <summary>
+		/// The maps are named here rather than searched for among the add-in assembly's types: under
+		/// Mono the assembly's WPF views cannot load, so its types cannot be listed.
+		/// </summary>
+		public static FluentMappingsContainer AddCacheMappings(this FluentMappingsContainer mappings)
+		{
+			return mappings.Add<EntityMap>().Add<ContactMap>().Add<EmailMap>().Add<MeetingMap>().Add<StoreMap>()
+				.Add<EmailAddressMap>().Add<EmailAddressEntryMap>().Add<ContactEmailAddressMap>().Add<DatabaseInfoMap>();
+		}
+	}
 
 	public class EntityMap : ClassMap<Entity>
 	{

@@ -701,11 +701,11 @@ namespace PellaRel.Addin.Outlook.Storage.Crm.EntityWrappers
                 ? contact.EmailAddressesEntries
                 .Where(a => a.Email.Contains('@')).Select(a => $"'{a.Email.Substring(a.Email.IndexOf('@') + 1).EscapeNotSupportedChars().Replace("'", "''")}'")
                     .Distinct().Aggregate((allDomains, newDomain) => allDomains + ", " + newDomain)
-                : $"'{HttpUtility.UrlEncode(company)}'";
+                : $"'{System.Net.WebUtility.UrlEncode(company)}'";
 
             // The list is URL-encoded as a whole, so the URL-encoded company name in the
             // no-address case ends up encoded twice.
-            domains = HttpUtility.UrlEncode(domains);
+            domains = System.Net.WebUtility.UrlEncode(domains);
 
             matchedContactsByEmail =
                 dataServiceClient.ExecuteActionForSource<dynamic>(Entity.DatabaseGuid, databasesGuids, "Person",

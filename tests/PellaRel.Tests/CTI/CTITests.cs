@@ -1,35 +1,103 @@
 using System;
-using PellaRel.CTI;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Net;
+using System.Net.Sockets;
+using Ninject;
+using PellaRel.AddIn.Outlook.CTI;
+using PellaRel.Addin.Outlook.Storage.Crm.Abstract;
+using PellaRel.Tests.Crm;
 using Telephony;
 using Xunit;
 
 namespace PellaRel.Tests.CTI
 {
-    public class CTITests
+    /// <summary>
+    /// The sidebar's call button: 001's CTI adapter reads the CTI options and the user's device from
+    /// the data service stand-in and has 009's client ask the telephony stand-in to dial.
+    /// </summary>
+    public class CTITests : IClassFixture<DataServiceFixture>
     {
+        private const string Database = DataServiceFixture.Database;
+        private const string Number = "+44 (20) 7946-0100";
+
         // 009's client keeps its first channel for the whole process, so one telephony stand-in serves
-        // every test, at the port that the data service's StudioOptionCTI names.
-        private const int Port = 5090;
+        // every test, on a free port that each test sets in the data service's StudioOptionCTI.
+        private static readonly int port = FreePort();
         private static readonly TelephonyServer telephony = OpenTelephony();
+
+        private readonly IDataServiceClient dataService;
+        private readonly CTIClient cti;
+
+        public CTITests(DataServiceFixture server)
+        {
+            dataService = server.CreateKernel().Get<IDataServiceClient>();
+            cti = new CTIClient { DataServiceClient = dataService };
+            dataService.PatchData(Database, dataService.ServerUrl + "StudioOptionCTI(1)", new Dictionary<string, object> { { "CtiServicePort", port } });
+        }
+
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var free = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return free;
+        }
 
         private static TelephonyServer OpenTelephony()
         {
             var server = new TelephonyServer();
-            server.Open(Port);
+            server.Open(port);
             return server;
         }
 
-        /// <summary>
-        /// 009's duplex client asks the telephony server to dial the extension and number.
-        /// </summary>
         [Fact]
-        public void MakeOutboundCall_ReachesTheTelephonyServer()
+        public void MakeCall_DialsFromTheUsersDeviceWithTheAccessCode()
         {
-            CTIContractClient.MakeOutboundCall("SIP-101", "00442079460100", "127.0.0.1", Port);
+            Assert.True(cti.CanMakeCall(Database));
+
+            cti.MakeCall(Database, Number);
 
             lock (telephony.Calls)
             {
                 Assert.Equal(Tuple.Create("SIP-101", "00442079460100"), telephony.Calls[telephony.Calls.Count - 1]);
+            }
+        }
+
+        [Fact]
+        public void MakeCall_SipOnly_OpensASipLinkInsteadOfTheServer()
+        {
+            var calls = telephony.Calls.Count;
+
+            // No explorer.exe here opens the sip: link, so starting it fails.
+            WithChanged("StudioOptionCTI(1)", "SimpleSipIntegrationOnly", 1, 0, () => Assert.Throws<Win32Exception>(() => cti.MakeCall(Database, Number)));
+
+            Assert.Equal(calls, telephony.Calls.Count);
+        }
+
+        [Fact]
+        public void MakeCall_WithoutDevice_AsksForTheExtension()
+        {
+            var error = WithChanged("Employee(1)", "CtiDevice", null, dataService.ServerUrl + "CtiDevice(1)", () => Assert.ThrowsAny<Exception>(() => cti.MakeCall(Database, Number)));
+
+            Assert.Equal("Please define correct SIP Extension for logged employee.", error.Message);
+        }
+
+        /// <summary>
+        /// Runs the test with one field of a record changed in the data service, then sets it back.
+        /// </summary>
+        private T WithChanged<T>(string record, string field, object value, object restore, Func<T> test)
+        {
+            var uri = dataService.ServerUrl + record;
+            dataService.PatchData(Database, uri, new Dictionary<string, object> { { field, value } });
+            try
+            {
+                return test();
+            }
+            finally
+            {
+                dataService.PatchData(Database, uri, new Dictionary<string, object> { { field, restore } });
             }
         }
     }

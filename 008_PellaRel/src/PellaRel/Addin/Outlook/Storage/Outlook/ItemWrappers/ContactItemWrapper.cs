@@ -209,7 +209,7 @@ namespace PellaRel.Addin.Outlook.Storage.Outlook.ItemWrappers
                 { "Email3Address", entity.Get("Email3") },
                 { "HomeTelephoneNumber", entity.Get("HomePhone") },
                 { "Home2TelephoneNumber", entity.Get("HomePhone2") },
-                { "HomeFaxNumber", entity.Get("НomeFax") },
+                { "HomeFaxNumber", entity.Get("HomeFax") },
                 { "MobileTelephoneNumber", entity.Get("Mobile") },
                 { "BusinessTelephoneNumber", entity.Get("WorkPhone") },
                 { "BusinessFaxNumber", entity.Get("WorkFax") },

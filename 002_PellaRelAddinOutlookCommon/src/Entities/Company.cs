@@ -1,0 +1,13 @@
+namespace PellaRel.Addin.Outlook.Common.Entities
+{
+	/// <summary>
+	/// A company record of the CRM.
+	/// </summary>
+	public class Company : CrmEntity
+	{
+		public Company(string databaseGuid)
+		{
+			DatabaseGuid = databaseGuid;
+		}
+	}
+}
