@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Net;
 using System.Net.Sockets;
+using System.Transactions;
 using Ninject;
 using PellaRel.AddIn.Outlook.CTI;
 using PellaRel.Addin.Outlook.Storage.Crm.Abstract;
@@ -16,7 +17,7 @@ namespace PellaRel.Tests.CTI
     /// The sidebar's call button: 001's CTI adapter reads the CTI options and the user's device from
     /// the data service stand-in and has 009's client ask the telephony stand-in to dial.
     /// </summary>
-    public class CTITests : IClassFixture<DataServiceFixture>
+    public class CTITests : IClassFixture<DataServiceFixture>, IDisposable
     {
         private const string Database = DataServiceFixture.Database;
         private const string Number = "+44 (20) 7946-0100";
@@ -34,6 +35,14 @@ namespace PellaRel.Tests.CTI
             dataService = server.CreateKernel().Get<IDataServiceClient>();
             cti = new CTIClient { DataServiceClient = dataService };
             dataService.PatchData(Database, dataService.ServerUrl + "StudioOptionCTI(1)", new Dictionary<string, object> { { "CtiServicePort", port } });
+        }
+
+        // Mono's WCF leaves an ambient transaction on the thread that opens a ServiceHost or calls
+        // through a client channel; the runner's thread would carry it into later tests, where every
+        // SQLite connection the cache opens enlists in it and locks out the next ("database is locked").
+        public void Dispose()
+        {
+            Transaction.Current = null;
         }
 
         private static int FreePort()

@@ -57,10 +57,11 @@ namespace PellaRel.Tests.Crm
 
         public IKernel CreateKernel(string password = "Spring-2026")
         {
-            // The metadata cache file goes beside the cache database (app.config), under %APPDATA%.
+            // The metadata cache file goes beside the cache database (app.config), under %APPDATA%: a
+            // folder of this test run's own, as other runs may use theirs at the same time.
             if (Environment.GetEnvironmentVariable("APPDATA") == null)
             {
-                Environment.SetEnvironmentVariable("APPDATA", Path.Combine(Path.GetTempPath(), "PellaRel.Tests.Crm"));
+                Environment.SetEnvironmentVariable("APPDATA", Path.Combine(Path.GetTempPath(), "PellaRel.Tests.Crm" + Process.GetCurrentProcess().Id));
             }
 
             var kernel = new StandardKernel(new CrmStorageModule(), new CacheStorageModule(), new SettingsModule());

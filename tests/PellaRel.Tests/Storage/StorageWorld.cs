@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Configuration;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using Microsoft.Office.Interop.Outlook;
 using Newtonsoft.Json.Linq;
 using Ninject;
@@ -35,13 +33,6 @@ namespace PellaRel.Tests.Storage
 
 		public StorageWorld()
 		{
-			// Mono in a test AppDomain: the first use of System.Web (HttpUtility, by the CRM storage)
-			// turns ConfigurationManager to the web configuration, which has none of the test's
-			// appSettings that the add-in's cache reads; each world starts from the process's own.
-			var configSystem = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static);
-			var clientConfigSystem = typeof(ConfigurationManager).Assembly.GetType("System.Configuration.ClientConfigurationSystem");
-			if (configSystem != null && clientConfigSystem != null)
-				configSystem.SetValue(null, Activator.CreateInstance(clientConfigSystem, true));
 			try
 			{
 				Kernel = crm.CreateKernel();
