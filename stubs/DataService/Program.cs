@@ -577,8 +577,8 @@ namespace DataService
                     return ToSync("Meeting", sysUser, r =>
                         (Same(r["Assigned"], sysUser) || attendees.Any(a => Same(a["Meeting"], UriOf(sources["Meeting"], r)) && Same(a["SysUser"], sysUser))) &&
                         (monthsBack <= 0 || CompareValues((string)r["DateStart"], DateTime.UtcNow.AddMonths(-monthsBack).ToString("s")) >= 0),
-                        "Assigned,Assigned/Employee,Contact,CrmAttendees,CrmAttendees/SysUser,CrmAttendees/SysUser/Employee,CrmAttendees/SysUser/Contact,CrmAttendees/Contact",
-                        "Contact/Email1>Email,CrmAttendees/Contact/Email1>Email,CrmAttendees/SysUser/Contact/Email1>Email");
+                        "Assigned,Assigned/Employee,Contact,CrmAttendees,CrmAttendees/SysUser,CrmAttendees/SysUser/Employee,CrmAttendees/SysUser/Contact,CrmAttendees/Contact,CrmContacts,CrmContacts/Contact",
+                        "Contact/Email1>Email,CrmAttendees/Contact/Email1>Email,CrmAttendees/SysUser/Contact/Email1>Email,CrmContacts/Contact/Email1>Email");
                 case "getmatchedcontactsbyemail":
                     var email = query.TryGetValue("email", out text) ? Uri.UnescapeDataString(text).Replace("''", "'") : "";
                     var companyName = query.TryGetValue("companyName", out text) ? Uri.UnescapeDataString(text).Replace("''", "'") : "";

@@ -131,6 +131,17 @@ namespace PellaRel.Tests.Storage
 		}
 
 		[Fact]
+		public void MeetingFromTheCrmIsSavedToOutlookWithItsAttendees()
+		{
+			Func<AppointmentItem> review = () => world.Items<AppointmentItem>(OlDefaultFolders.olFolderCalendar).SingleOrDefault(a => a.Subject == "Example Ltd contract review");
+			review().Delete();
+
+			Sync(ToSync<Meeting>().OfType<Meeting>().Single(m => m.Subject == "Example Ltd contract review"));
+
+			Assert.Contains(review().Recipients.Cast<Recipient>(), r => r.Address == "jane.doe@example.com");
+		}
+
+		[Fact]
 		public void EmailIsSavedToTheCrmWithSenderAndRecipientsMatchedToCrmContacts()
 		{
 			var email = (Email)world.Storage.CreateEntityFromOutlookItemAndCache(Db, null, Mail("Delivery schedule"), true, options).Result;
