@@ -27,7 +27,7 @@ namespace PellaRel.Addin.Outlook.Storage
 					{
 						EntryId = searchItem.EntryId,
 						Store = cachedLink != null ? cachedLink.Store : new Store { EntryId = searchItem.StoreId },
-						DatabaseGuid = cachedLink != null ? cachedLink.DatabaseGuid : databaseGuid,
+						DatabaseGuid = databaseGuid,
 						ModifiedDate = searchItem.ModifiedDate ?? (cachedLink != null ? cachedLink.ModifiedDate : null),
 						EntityResolver = this.EntityResolver<T>
 					};

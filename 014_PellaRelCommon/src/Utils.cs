@@ -384,7 +384,7 @@ namespace PellaRel.Common
 
         public static DateTime ToDate(string s, DateTime def)
         {
-            return (DateTime)ToDate((object)s, (object)def);
+            return StrToDate(s, def);
         }
 
         public static DateTime ToDate(string s)

@@ -1,6 +1,6 @@
 // Stand-in for the CRM's data service (stubs/DataService): the $filter expressions the add-in writes.
-// Field eq|ne|gt|ge|lt|le value, and, or, not, parentheses, substringof('k', Field), startswith(Field, 'k'),
-// endswith(Field, 'k'). Quoted literals ('' for a quote) are unescaped once more after the query string
+// Field eq|ne|gt|ge|lt|le value, and, or, parentheses, substringof('k', Field), startswith(Field, 'k').
+// Quoted literals ('' for a quote) are unescaped once more after the query string
 // was decoded, as the add-in escapes search keys twice; text and links compare ignoring case.
 using System;
 using System.Collections.Generic;
@@ -90,12 +90,6 @@ namespace DataService
 
         private Func<JObject, bool> Unary()
         {
-            if (Next("not"))
-            {
-                var operand = Unary();
-                return r => !operand(r);
-            }
-
             if (Next("("))
             {
                 var inner = Or();
@@ -118,7 +112,6 @@ namespace DataService
                 {
                     case "substringof": return r => text(1, r).IndexOf(text(0, r), StringComparison.OrdinalIgnoreCase) >= 0;
                     case "startswith": return r => text(0, r).StartsWith(text(1, r), StringComparison.OrdinalIgnoreCase);
-                    case "endswith": return r => text(0, r).EndsWith(text(1, r), StringComparison.OrdinalIgnoreCase);
                 }
 
                 throw new HttpError(400, "The filter function '" + name + "' is not supported.");

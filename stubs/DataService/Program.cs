@@ -124,7 +124,7 @@ namespace DataService
                 return Login(request, (JObject)ParseJson(Encoding.UTF8.GetString(body.ToArray())));
             }
 
-            var user = Authorize(request);
+            Authorize(request);
             if (path.Equals("$metadata", IgnoreCase))
             {
                 return new JObject { ["LastChangedOn"] = startedOn, ["Sources"] = new JArray(sources.Keys.Select(n => baseUrl + "api/$metadata/" + n)) };
@@ -150,7 +150,7 @@ namespace DataService
 
             if (match.Groups[3].Success)
             {
-                return Action(match.Groups[3].Value, query, request, user);
+                return Action(match.Groups[3].Value, query, request);
             }
 
             switch (request.HttpMethod)
@@ -215,7 +215,7 @@ namespace DataService
             };
         }
 
-        private static string Authorize(HttpListenerRequest request)
+        private static void Authorize(HttpListenerRequest request)
         {
             var header = request.Headers["Authorization"] ?? "";
             Tuple<JObject, string, DateTime> token;
@@ -229,8 +229,6 @@ namespace DataService
             {
                 throw new HttpError(401, "Authorization has been denied for this database.");
             }
-
-            return (string)token.Item1["SysUser"];
         }
 
         //--- Queries
@@ -562,7 +560,7 @@ namespace DataService
 
         //--- Actions
 
-        private static JToken Action(string name, Dictionary<string, string> query, HttpListenerRequest request, string user)
+        private static JToken Action(string name, Dictionary<string, string> query, HttpListenerRequest request)
         {
             string text;
             switch (name.ToLowerInvariant())

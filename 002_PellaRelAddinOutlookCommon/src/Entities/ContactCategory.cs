@@ -17,7 +17,7 @@ namespace PellaRel.Addin.Outlook.Common.Entities
 		}
 
 		/// <summary>
-		/// Null when there are no categories.
+		/// Null when categories is null; an empty array gives an empty string.
 		/// </summary>
 		public static string ConvertCategoriesToString(ContactCategory[] categories)
 		{
