@@ -7,34 +7,12 @@ namespace PellaRel.WPF.Common
     /// Command that hands Execute and CanExecute to the view model's delegates. Without a
     /// canExecute delegate the command is always enabled; WPF re-queries it on input.
     /// </summary>
-    public class RelayCommand : ICommand
+    public class RelayCommand : RelayCommand<object>
     {
-        private readonly Action execute;
-        private readonly Func<bool> canExecute;
-
         public RelayCommand(Action execute, Func<bool> canExecute = null)
+            : base(execute == null ? null : new Action<object>(_ => execute()),
+                   canExecute == null ? null : new Func<object, bool>(_ => canExecute()))
         {
-            if (execute == null)
-                throw new ArgumentNullException("execute");
-
-            this.execute = execute;
-            this.canExecute = canExecute;
-        }
-
-        public event EventHandler CanExecuteChanged
-        {
-            add { CommandManager.RequerySuggested += value; }
-            remove { CommandManager.RequerySuggested -= value; }
-        }
-
-        public bool CanExecute(object parameter)
-        {
-            return canExecute == null || canExecute();
-        }
-
-        public void Execute(object parameter)
-        {
-            execute();
         }
     }
 
