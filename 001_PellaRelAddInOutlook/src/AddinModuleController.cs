@@ -539,7 +539,7 @@ namespace PellaRel.AddIn.Outlook
 
         internal SyncToOutlookCommand SyncToOutlookCommandFactory(GhostingOptions ghostingOptions)
         {
-            return new SyncToOutlookCommand(this, ghostingOptions);
+            return new SyncToOutlookCommand(Storage, ghostingOptions);
         }
 
         private void CreateCommands()

@@ -48,10 +48,11 @@ namespace PellaRel.AddIn.Outlook.Abstract
             }
         }
 
-        protected void EnqueueSyncEntity(Entity entity, GhostingOptions ghostingOptions, Action<ISyncTask> onCompleted)
+        protected void EnqueueSyncEntity(Entity entity, GhostingOptions ghostingOptions, Action<ISyncTask> onCompleted, bool skipDataLoading = false)
         {
             var syncEntityTask = new SyncEntityTask(entity, ghostingOptions, Controller.Storage.SyncEntity);
             syncEntityTask.Completed = onCompleted;
+            syncEntityTask.SkipDataLoading = skipDataLoading;
             EnqueueSyncTask(syncEntityTask);
         }
 

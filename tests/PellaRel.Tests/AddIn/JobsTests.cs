@@ -19,6 +19,8 @@ using PellaRel.Addin.Outlook.Storage.Outlook;
 using PellaRel.Addin.Outlook.Storage.Outlook.Abstract;
 using PellaRel.Addin.Outlook.Storage.Outlook.ItemWrappers;
 using PellaRel.AddIn.Outlook;
+using PellaRel.AddIn.Outlook.Commands.Sync;
+using PellaRel.AddIn.Outlook.Commands.Sync.Parameters;
 using PellaRel.AddIn.Outlook.Helpers;
 using PellaRel.AddIn.Outlook.Sync;
 using PellaRel.Tests.Crm;
@@ -123,6 +125,58 @@ namespace PellaRel.Tests.AddIn
             Run(new SyncEntityTask(email, options, storage.SyncEntity));
 
             Assert.NotEmpty(client.GetData<CrmEntity>(Database, null, source, "$filter=" + filter));
+        }
+
+        /// <summary>
+        /// Sync e-mail with its dialog (SyncEmailCommand): the dialog's sender, related record and security level
+        /// are applied to the e-mail, which is queued as SyncEmail queues it, and reach the CRM.
+        /// </summary>
+        [Fact]
+        public void SyncEmailDialog_PutsTheChosenValuesInTheCrm()
+        {
+            var mail = fixture.App.Session.GetItemFromID(StoreId + "0000000A");
+            var email = (Email)storage.CreateEntityFromOutlookItemAndCache(Database, storage.CrmStorage.Authorize, mail, true, options).Result;
+            storage.CrmStorage.FindEntity(email).Wait();
+            var info = fixture.Kernel.Get<IModelFactory>().GetEmailInfoModel(email);
+            info.From.SelectCrmEntity(client.CreateObjectLink("Person", "3").AbsoluteUri);
+            info.Related.Add(new CrmEntity { Id = client.CreateObjectLink("Opportunity", "1").AbsoluteUri, DatabaseGuid = Database });
+            info.SecurityLevel = info.SecurityLevels.Single(l => l.Name == "Private");
+
+            info.ApplyChanges((database, domain, company) => CompanyDomainAssignOption.DontLink);
+            email.LetFullUpdate = true;
+            email.SavingOption = SavingOption.SaveEntityToCRM;
+            email.SetSyncDirection(SyncDirection.ToCrm);
+            Run(new SyncEntityTask(email, options, storage.SyncEntity) { SkipDataLoading = true });
+
+            var message = client.GetData<CrmEntity>(Database, null, "MessageEmail", "$filter=Subject eq 'Delivery schedule'").Single();
+            Assert.Equal(client.CreateObjectLink("Person", "3").AbsoluteUri, message.Get<string>("SenderObject"), ignoreCase: true);
+            Assert.Equal(info.SecurityLevel.ID, message.Get<string>("SecurityLevel"), ignoreCase: true);
+            Assert.NotEmpty(client.GetData<CrmEntity>(Database, null, "MessageRecipient", string.Format("$filter=Message eq '{0}' and RecipientObject eq '{1}'",
+                message.Id, client.CreateObjectLink("Opportunity", "1"))));
+        }
+
+        /// <summary>
+        /// Sync e-mail for several selected e-mails (SyncEmailCommand's batch mode): SyncToOutlookCommand saves the
+        /// quick-synced e-mail with the button's saving option in the database chosen for all, and the e-mail is found
+        /// again, by its entity, under the cache id that the command attaches to the Outlook item.
+        /// </summary>
+        [Fact]
+        public void SyncEmailBatch_SavesEachEmailWithTheButtonsOption()
+        {
+            var mail = fixture.App.Session.GetItemFromID(StoreId + "0000000C");
+            var email = (Email)storage.CreateEntityFromOutlookItemAndCache(Database, storage.CrmStorage.Authorize, mail, true, options).Result;
+            storage.CrmStorage.FindEntity(email).Wait();
+            var info = fixture.Kernel.Get<IModelFactory>().GetEmailInfoModel(email);
+            info.CurrentDatabase = fixture.Kernel.Get<ISettingsProvider>().GetSettings().MultiDbSelector.Databases.First();
+            info.ApplyChanges((database, domain, company) => CompanyDomainAssignOption.DontLink);
+            var parameter = SyncToOutlookCommandParameter.FromJson(new SyncEmailCommandParameter(mail, SavingOption.MarkSupportTicketToUpdate).ToJson());
+            parameter.EmailInfo = info;
+
+            var result = (SyncToOutlookCommand.SyncResult)new SyncToOutlookCommand(storage, options).Execute(parameter);
+
+            Assert.True(result.CurrentTask.TaskCompletionSource.Task.Wait(30000));
+            Assert.NotEmpty(client.GetData<CrmEntity>(Database, null, "SupportTicket", "$filter=SupportTicketName eq 'Example Ltd renewal 2027'"));
+            Assert.Equal(result.Email.Id, storage.CreateEntityFromOutlookItemAndCacheSync(Database, null, result.Email, true, options).Id);
         }
 
         /// <summary>

@@ -341,6 +341,7 @@ namespace PellaRel.AddIn.Outlook.Commands.Sync
 						{
 							emailInfo = openDialogTask.Result;
 							Email newEmail = emailInfo.Email;
+							emailInfo.ApplyChanges(ShowCompanyDomainDialog);
 
 							newEmail.SavingOption = commandParameter.SavingOption;
 							newEmail.SetSyncDirection(SyncDirection.ToCrm);
@@ -349,8 +350,8 @@ namespace PellaRel.AddIn.Outlook.Commands.Sync
 
 						// Batch mode saves via SyncToOutlookCommand with quick syncing. It then
 						// runs this command again on a copied parameter, instead of calling
-						// SyncEmail.
-						if (commandParameter.MultiEmailsSyncingData != null)
+						// SyncEmail. An e-mail that the dialog gave nothing for is not saved.
+						if (emailInfo != null && commandParameter.MultiEmailsSyncingData != null)
 						{
 							SyncToOutlookCommandParameter syncToOutlookCommandParameter;
 							SyncEmailCommandParameter syncEmailCommandParameter;
@@ -363,6 +364,7 @@ namespace PellaRel.AddIn.Outlook.Commands.Sync
 								syncEmailCommandParameter = syncToOutlookCommandParameter.SyncEmailCommandParameter;
 
 								syncEmailCommandParameter.UseQuickSyncing = true;
+								syncToOutlookCommandParameter.EmailInfo = emailInfo;
 								var syncResult = command.Execute(syncToOutlookCommandParameter) as SyncToOutlookCommand.SyncResult;
 
 								Task.Factory.StartNew(() =>
@@ -614,12 +616,13 @@ namespace PellaRel.AddIn.Outlook.Commands.Sync
 		}
 
 		/// <summary>
-		/// Queues the e-mail accepted in the dialog (or by quick syncing) for the sync to the CRM.
+		/// Queues the e-mail accepted in the dialog (or by quick syncing) for the sync to the CRM. It is
+		/// loaded already and holds the dialog's choices, so the task does not load it again.
 		/// </summary>
 		void SyncEmail(Email email, SyncEmailCommandParameter commandParameter, GhostingOptions ghostingOptions)
 		{
 			email.SavingOption = commandParameter.SavingOption;
-			EnqueueSyncEntity(email, ghostingOptions, OnCompleted);
+			EnqueueSyncEntity(email, ghostingOptions, OnCompleted, skipDataLoading: true);
 		}
 
 		/// <summary>

@@ -1,14 +1,17 @@
 using System;
 using System.Threading.Tasks;
 using PellaRel.Addin.Outlook.Common.Entities;
+using PellaRel.Addin.Outlook.Storage;
+using PellaRel.Addin.Outlook.Storage.Abstract;
 using PellaRel.Addin.Outlook.Storage.Outlook.ItemWrappers;
 using PellaRel.AddIn.Outlook.Commands.Sync.Parameters;
+using PellaRel.AddIn.Outlook.Sync;
 
 namespace PellaRel.AddIn.Outlook.Commands.Sync
 {
     /// <summary>
-    /// Batch step of the e-mail sync: creates and caches, in the current database, the e-mail
-    /// entity of the Outlook item that the parameter names by its ids, and hands it back through
+    /// Batch step of the e-mail sync: saves the e-mail that the dialog or the quick sync gave to the
+    /// CRM, in the database chosen for it, with the button's saving option, and hands it back through
     /// the result once its task is done. Made for one use by
     /// AddinModuleController.SyncToOutlookCommandFactory.
     /// </summary>
@@ -26,46 +29,52 @@ namespace PellaRel.AddIn.Outlook.Commands.Sync
             public readonly TaskCompletionSource<Email> TaskCompletionSource = new TaskCompletionSource<Email>();
         }
 
-        private readonly AddinModuleController controller;
+        private readonly IStorage storage;
         private readonly GhostingOptions ghostingOptions;
 
-        public SyncToOutlookCommand(AddinModuleController controller, GhostingOptions ghostingOptions)
+        public SyncToOutlookCommand(IStorage storage, GhostingOptions ghostingOptions)
         {
-            this.controller = controller;
+            this.storage = storage;
             this.ghostingOptions = ghostingOptions;
         }
 
         public object Execute(object parameter)
         {
-            var syncEmailCommandParameter = ((SyncToOutlookCommandParameter)parameter).SyncEmailCommandParameter;
-            var result = new SyncResult();
+            var syncToOutlookCommandParameter = (SyncToOutlookCommandParameter)parameter;
+            var emailInfo = syncToOutlookCommandParameter.EmailInfo;
+            var email = emailInfo.Email;
+            var result = new SyncResult { Email = email };
             var completionSource = result.CurrentTask.TaskCompletionSource;
 
-            if (string.IsNullOrEmpty(syncEmailCommandParameter.EntryId))
+            Task.Factory.StartNew(() =>
             {
-                completionSource.SetException(new InvalidOperationException("The parameter names no Outlook item."));
-                return result;
-            }
-
-            controller.Storage.CreateEntityFromOutlookItemAndCache<Email>(controller.SettingsProvider.GetSettings().CurrentDatabaseGuid,
-                syncEmailCommandParameter.EntryId, syncEmailCommandParameter.StoreId, true, ghostingOptions)
-                .ContinueWith(t =>
+                // With "apply to all" the e-mail stays as loaded, so the database chosen for the batch
+                // is applied here, as the command does for an earlier choice.
+                var databaseGuid = emailInfo.CurrentDatabase?.Key.ToString();
+                if (databaseGuid != null && email.DatabaseGuid != databaseGuid)
                 {
-                    if (t.Status != TaskStatus.RanToCompletion)
-                    {
-                        completionSource.SetException(t.Exception != null ? t.Exception.InnerExceptions[0] : new TaskCanceledException());
-                        return;
-                    }
+                    email.DatabaseGuid = databaseGuid;
+                    storage.CrmStorage.FindEntity(email).Wait();
+                }
 
-                    result.Email = t.Result;
-                    completionSource.SetResult(t.Result);
-                });
+                email.SavingOption = syncToOutlookCommandParameter.SyncEmailCommandParameter.SavingOption;
+                email.SetSyncDirection(SyncDirection.ToCrm);
+                // Quick syncing: the e-mail is saved as it is, without reloading it from Outlook.
+                storage.SyncEntity(email, new SyncEntityTask(email, ghostingOptions, storage.SyncEntity), false, ghostingOptions).Wait();
+            })
+            .ContinueWith(t =>
+            {
+                if (t.IsFaulted)
+                    completionSource.SetException(t.Exception.InnerExceptions);
+                else
+                    completionSource.SetResult(email);
+            });
 
             return result;
         }
 
         /// <summary>
-        /// The command holds no Outlook object; the storage releases the item it opens.
+        /// The command holds no Outlook object.
         /// </summary>
         public void Dispose()
         {

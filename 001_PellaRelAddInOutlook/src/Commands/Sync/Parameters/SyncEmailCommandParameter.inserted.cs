@@ -2,8 +2,6 @@ using PellaRel.Addin.Outlook.Common.Entities.Enums;
 using System;
 using PellaRel.AddIn.Outlook.Commands.Sync.Parameters.SyncEmailCommandParameterParts;
 using Newtonsoft.Json;
-using MAPIFolder = Microsoft.Office.Interop.Outlook.MAPIFolder;
-using OutlookMailItem = Microsoft.Office.Interop.Outlook.MailItem;
 
 namespace PellaRel.AddIn.Outlook.Commands.Sync.Parameters
 {
@@ -39,11 +37,6 @@ namespace PellaRel.AddIn.Outlook.Commands.Sync.Parameters
         [JsonIgnore]
         public SyncLoadingTaskCompleter SyncTaskCompleter { get; set; }
 
-        /// <summary>
-        /// Outlook ids of MailItem, written by ToJson, so that a JSON copy still names the item.
-        /// </summary>
-        public string EntryId, StoreId;
-
         public SyncEmailCommandParameter(object mailItem, SavingOption savingOption = SavingOption.Keep, DateTime? sentDate = null, bool isOnSendSyncing = false, bool crmSynchBeforeSend = false,
             bool useQuickSyncing = true, MultiEmailsSyncingData multiEmailsSyncingData = null)
         {
@@ -57,14 +50,10 @@ namespace PellaRel.AddIn.Outlook.Commands.Sync.Parameters
         }
 
         /// <summary>
-        /// A JSON copy of the plain values: the Outlook item travels as its ids (none when MailItem is
-        /// not set), the batch data and the completer not at all.
+        /// A JSON copy of the plain values: the Outlook item, the batch data and the completer stay out.
         /// </summary>
         public string ToJson()
         {
-            var mailItem = MailItem as OutlookMailItem;
-            EntryId = mailItem != null ? mailItem.EntryID : null;
-            StoreId = mailItem != null ? ((MAPIFolder)mailItem.Parent).StoreID : null;
             return JsonConvert.SerializeObject(this);
         }
     }

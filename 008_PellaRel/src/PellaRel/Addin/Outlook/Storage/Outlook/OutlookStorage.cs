@@ -77,10 +77,10 @@ namespace PellaRel.Addin.Outlook.Storage.Outlook
         public Entity Ghost(string databaseGuid, Object outlookItem, GhostingOptions ghostingOptions)
         {
             // RunTask swallows failures, so this returns null when the item cannot be wrapped or
-            // read.
+            // read. An entity stands for its Outlook item, which is reopened by its ids.
             object entityTemp = RunTask(() =>
             {
-                using (OutlookItemWrapper outlookItemWrapper = ItemWrapperFactory.CreateWrapper(outlookItem))
+                using (OutlookItemWrapper outlookItemWrapper = outlookItem is Entity entity ? ItemWrapperFactory.CreateWrapperByEntity(entity) : ItemWrapperFactory.CreateWrapper(outlookItem))
                 {
                     return (Entity)outlookItemWrapper.FillKeyDataInEntityFromCOMObject(databaseGuid, ghostingOptions);
                 }
@@ -91,18 +91,11 @@ namespace PellaRel.Addin.Outlook.Storage.Outlook
         public T Ghost<T>(string databaseGuid, string entryId, string storeId, GhostingOptions ghostingOptions) where T : Entity
         {
             // The item is reopened by its ids through a key-only entity of the requested type, so
-            // a missing item or one of another type fails inside RunTask and gives null.
+            // a missing item or one of another type gives null.
             var key = Activator.CreateInstance<T>();
             key.EntryId = entryId;
             key.Store = new Store { EntryId = storeId };
-            object entityTemp = RunTask(() =>
-            {
-                using (OutlookItemWrapper outlookItemWrapper = ItemWrapperFactory.CreateWrapperByEntity(key))
-                {
-                    return (Entity)outlookItemWrapper.FillKeyDataInEntityFromCOMObject(databaseGuid, ghostingOptions);
-                }
-            });
-            return entityTemp as T;
+            return Ghost(databaseGuid, key, ghostingOptions) as T;
         }
 
         public void GetEntityData(Entity entityGhost, bool loadDataToSync, GhostingOptions ghostingOptions)
