@@ -1,7 +1,7 @@
 // Stand-in for the CRM's data service (stubs/DataService), which cannot be had here. An HTTP server on
 // 127.0.0.1 that answers the add-in's DataServiceClient from the records of a data file, computing each
 // answer from the request: login and tokens per database, source queries ($filter, $select, $top,
-// $orderby, $expand, $map), record GET/POST/PATCH/DELETE, the actions the add-in calls, metadata of the
+// $orderby, $expand, $map, $describe), record GET/POST/PATCH/DELETE, the actions the add-in calls, metadata of the
 // sources and file upload. Changes are kept in memory, the data file is only read.
 // Start: mono DataService.exe [port, default 5080] [data file, default data.json beside it] [token lifetime in seconds]
 using System;
@@ -266,6 +266,17 @@ namespace DataService
             {
                 var parts = map.Split('>');
                 Rename(result, parts[0].Trim().Split('/'), parts[1].Trim());
+            }
+
+            // A described link is given with the descriptor of the record it names: {"$uri", "Name"}.
+            foreach (var name in List(query, "$describe") ?? new List<string>())
+            {
+                var property = result.Property(name, IgnoreCase);
+                var target = property != null && property.Value.Type == JTokenType.String ? Resolve((string)property.Value) : null;
+                if (target != null)
+                {
+                    property.Value = new JObject { ["$uri"] = property.Value, ["Name"] = string.Join(" ", target.Item1.Descriptor.Select(d => (string)target.Item2[d])) };
+                }
             }
 
             return result;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Reflection;
 using log4net;
+using PellaRel.Addin.Outlook.Common.Abstract;
 using PellaRel.Addin.Outlook.Common.Dynamic;
 using PellaRel.Addin.Outlook.Common.Entities;
 using PellaRel.Addin.Outlook.Common.Utils;
@@ -42,6 +43,9 @@ namespace PellaRel.AddIn.Outlook.Analystics
         
         [Inject]
         public ICrmStorage CrmStorage { get; set; }
+
+        [Inject]
+        public ISettingsProvider SettingsProvider { get; set; }
 
         #endregion
 
@@ -85,8 +89,33 @@ namespace PellaRel.AddIn.Outlook.Analystics
             uploadDownloadTimer = null;
         }
 
+        /// <summary>
+        /// One upload pass and one download pass for the current database. A pass that got a full
+        /// batch has restarted the timer at the short interval; otherwise it starts again at the
+        /// normal one, unless the work was cancelled.
+        /// </summary>
         private void uploadDownloadTimer_Elapsed(object sender, Timers.ElapsedEventArgs e)
         {
+            try
+            {
+                var databaseGuid = SettingsProvider.GetSettings().CurrentDatabaseGuid;
+
+                if (!isCancelled)
+                    UploadData(databaseGuid);
+
+                if (!isCancelled)
+                    DownloadData(databaseGuid);
+            }
+            catch (Exception ex)
+            {
+                ExceptionHelper.ProcessAggregationException(ex);
+            }
+
+            if (!isCancelled && !uploadDownloadTimer.Enabled)
+            {
+                uploadDownloadTimer.Interval = UPLOAD_DOWNLOAD_INTERVAL;
+                uploadDownloadTimer.Start();
+            }
         }
 
         private bool UploadData(string databaseGuid)
@@ -123,8 +152,42 @@ namespace PellaRel.AddIn.Outlook.Analystics
             return somethingFound;
         }
 
+        /// <summary>
+        /// Takes back the records changed in the CRM: what a record says (its status, the CRM
+        /// contact or employee and the company) goes to the cached contact with its e-mail
+        /// addresses, and the record is marked unchanged, so that it is not taken again.
+        /// </summary>
         private void DownloadData(string databaseGuid)
         {
+            var changes = CrmStorage.GetAnalysticsChanges(databaseGuid, CONTACT_COUNT_TO_DOWNLOAD).Result;
+
+            foreach (var entity in changes)
+            {
+                if (isCancelled)
+                    break;
+
+                entity.DatabaseGuid = databaseGuid;
+                var contact = CacheStorage.LoadCachedEntity(CreateContactGhostFromCrmEntity(entity), false) as Contact;
+
+                if (contact != null)
+                {
+                    contact.Status = entity.Get<CrmEntity>("Status")?.Name;
+                    contact.CrmId = (entity.Get<CrmEntity>("Contact") ?? entity.Get<CrmEntity>("Employee"))?.Id ?? contact.CrmId;
+                    contact.Company = entity.Get<CrmEntity>("Company") ?? contact.Company;
+                    CacheStorage.InsertOrUpdateEntity(contact, true);
+                }
+
+                var taken = new CrmEntity { Id = entity.Id, DatabaseGuid = databaseGuid };
+                taken.Set("IsChanged", 0);
+                CrmStorage.SaveCrmEntity(taken).Wait();
+            }
+
+            // A full batch means more changes may be waiting.
+            if (changes.Count == CONTACT_COUNT_TO_DOWNLOAD)
+            {
+                uploadDownloadTimer.Interval = UPLOAD_DOWNLOAD_SHORT_INTERVAL;
+                uploadDownloadTimer.Start();
+            }
         }
 
         private Contact CreateContactGhostFromCrmEntity(CrmEntity entity)

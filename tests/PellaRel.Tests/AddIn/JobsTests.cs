@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using Microsoft.Office.Interop.Outlook;
 using Ninject;
@@ -19,6 +20,7 @@ using PellaRel.Addin.Outlook.Storage.Outlook;
 using PellaRel.Addin.Outlook.Storage.Outlook.Abstract;
 using PellaRel.Addin.Outlook.Storage.Outlook.ItemWrappers;
 using PellaRel.AddIn.Outlook;
+using PellaRel.AddIn.Outlook.Analystics;
 using PellaRel.AddIn.Outlook.Commands.Sync;
 using PellaRel.AddIn.Outlook.Commands.Sync.Parameters;
 using PellaRel.AddIn.Outlook.Helpers;
@@ -218,6 +220,39 @@ namespace PellaRel.Tests.AddIn
             var jane = storage.GetContactStatistics().Result.Rows.Cast<System.Data.DataRow>().Single(r => (string)r["PrimaryEmail"] == "jane.doe@example.com");
             Assert.Equal(1, Convert.ToInt32(jane["ReceivedEmailCount"]));
             Assert.Equal(1, Convert.ToInt32(jane["SentEmailCount"]));
+        }
+
+        /// <summary>
+        /// Mailbox analytics (CrmAnalytics' timer, started after a scan): a pass uploads the scanned counts as the
+        /// user's OutlookContact records, a pass after the next scan updates them, and a record changed in the CRM
+        /// comes back to the cached contact once.
+        /// </summary>
+        [Fact]
+        public void MailboxAnalytics_UploadsTheScanAndTakesBackTheCrmsChanges()
+        {
+            var scanner = fixture.Kernel.Get<IMailBoxScanner>();
+            var finished = new AutoResetEvent(false);
+            scanner.ScanFinished += () => finished.Set();
+            var analytics = fixture.Kernel.Get<ICrmAnalytics>();
+            var pass = analytics.GetType().GetMethod("uploadDownloadTimer_Elapsed", BindingFlags.NonPublic | BindingFlags.Instance);
+            Func<CrmEntity> jane = () => client.GetData<CrmEntity>(Database, null, "OutlookContact", "$expand=EmailAddresses")
+                .Single(c => c.Get<List<object>>("EmailAddresses").Any(a => ((dynamic)a).Email == "jane.doe@example.com"));
+
+            for (var i = 0; i < 2; i++)
+            {
+                scanner.Scan(options);
+                Assert.True(finished.WaitOne(30000));
+                pass.Invoke(analytics, new object[] { null, null });
+            }
+            client.PatchData(Database, jane().Id, new Dictionary<string, object>
+                { { "Status", client.CreateObjectLink("OutlookContactStatus", "2").AbsoluteUri }, { "Contact", client.CreateObjectLink("Person", "3").AbsoluteUri }, { "IsChanged", 1 } });
+            pass.Invoke(analytics, new object[] { null, null });
+
+            Assert.Equal(1L, jane().Get<long>("SentEmailCount"));
+            Assert.Equal(1L, jane().Get<long>("ReceivedEmailCount"));
+            Assert.Equal(0L, jane().Get<long>("IsChanged"));
+            var row = storage.GetContactStatistics().Result.Rows.Cast<System.Data.DataRow>().Single(r => (string)r["PrimaryEmail"] == "jane.doe@example.com");
+            Assert.Equal("Customer", row["Status"]);
         }
 
         /// <summary>
