@@ -374,11 +374,16 @@ namespace PellaRel.AddIn.Outlook
 
         public void Scan()
         {
+            // Saved with the other settings when the add-in closes.
+            SettingsProvider.GetSettings().IsScanPerformed = true;
             MailBoxScanner.Scan(new GhostingOptions { GetDateTimeMode = () => Storage.CrmStorage.UseUTC ? DateTimeMode.UTC : DateTimeMode.Local });
         }
 
         public void ShowFirstRunView()
         {
+            if (SettingsProvider.GetSettings().IsScanPerformed)
+                return;
+
             var view = new FirstRunView();
             view.DataContext = new FirstRunViewModel(Scan);
             view.ShowDialog();

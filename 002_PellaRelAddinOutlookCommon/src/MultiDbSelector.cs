@@ -50,11 +50,11 @@ namespace PellaRel.Addin.Outlook.Common
         public Dictionary<Guid, string> Databases { get; private set; }
 
         /// <summary>
-        /// The data service offers the user databases to choose from.
+        /// A default database is chosen among those that the data service offers.
         /// </summary>
         public bool MultiDbMode
         {
-            get { return Databases.Count > 0; }
+            get { return defaultDatabaseGetter() != null; }
         }
 
 

@@ -28,6 +28,9 @@ namespace PellaRel.Examples.MetaFields
             foreach (string sourceName in provider.DataSourceNames)
             {
                 var source = provider.GetDataSource(sourceName);
+                // A source that failed to load (its error is printed above) has no table.
+                if (source.BaseTable == null)
+                    continue;
                 var mapped = MappedMetadataManager.Provider.GetByCrmName(sourceName);
                 Console.WriteLine("{0} ({1}) -> {2}, table {3}", source.OriginalName, source.Title, mapped.Name, mapped.Table);
                 foreach (var field in mapped.Fields.Values.Where(f => source.BaseTable.Fields.ContainsKey(f.Column)))

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Dynamic;
 using System.Linq;
 using System.Reflection;
@@ -13,11 +14,19 @@ namespace PellaRel.Addin.Outlook.Common.Dynamic
 	/// with '_' hold local state; the others are the record's data fields, which RawData reads and
 	/// writes as one JSON object. As JSON the object is its typed properties (those with a public
 	/// setter) and its data fields; a field that fits no typed property is read into the bag.
+	/// Setting a value tells a bound view that the value of that name changed.
 	/// </summary>
 	[JsonConverter(typeof(CustomExpandoObjectConverter))]
-	public class CustomExpandoObject : DynamicObject
+	public class CustomExpandoObject : DynamicObject, INotifyPropertyChanged
 	{
 		private readonly Dictionary<string, object> values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+
+		public event PropertyChangedEventHandler PropertyChanged;
+
+		protected void NotifyPropertyChanged(string propertyName)
+		{
+			PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+		}
 
 		public object Get(string name)
 		{
@@ -54,6 +63,7 @@ namespace PellaRel.Addin.Outlook.Common.Dynamic
 		public void Set(string name, object value)
 		{
 			values[name] = value;
+			NotifyPropertyChanged(name);
 		}
 
 		public void Delete(string name)

@@ -1,5 +1,4 @@
 using System;
-using System.ComponentModel;
 using Newtonsoft.Json;
 using PellaRel.Addin.Outlook.Common.Dynamic;
 
@@ -10,7 +9,7 @@ namespace PellaRel.Addin.Outlook.Common.Entities
 	/// was cached, and the cache session the object is attached to. The session is kept as an
 	/// object, so this assembly part needs no reference to the cache's ORM.
 	/// </summary>
-	public class CacheableObject : CustomExpandoObject, INotifyPropertyChanged
+	public class CacheableObject : CustomExpandoObject
 	{
 		private object attachedSession;
 
@@ -19,13 +18,6 @@ namespace PellaRel.Addin.Outlook.Common.Entities
 
 		[JsonIgnore]
 		public virtual DateTime CachedDate { get; set; }
-
-		public event PropertyChangedEventHandler PropertyChanged;
-
-		protected void NotifyPropertyChanged(string propertyName)
-		{
-			PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
-		}
 
 		public bool DoesItUseAttachedSession()
 		{

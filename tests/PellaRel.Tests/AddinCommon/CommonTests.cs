@@ -25,6 +25,7 @@ namespace PellaRel.Tests.AddinCommon
             var sales = new KeyValuePair<Guid, string>(Guid.NewGuid(), "Sales");
             Assert.False(settings.MultiDbSelector.MultiDbMode);
             settings.MultiDbSelector.Databases.Add(sales.Key, sales.Value);
+            Assert.False(settings.MultiDbSelector.MultiDbMode);
             Assert.Null(settings.CurrentDatabaseGuid);
             settings.MultiDbSelector.DefaultDatabase = sales;
             Assert.True(settings.MultiDbSelector.MultiDbMode);

@@ -22,8 +22,12 @@ namespace PellaRel.Tests.AddinCommon
             Assert.Equal(1L, person.Get<long>("IsDeleted"));
             Assert.Equal("ann@example.com", ((PellaRel.Addin.Outlook.Common.Dynamic.CustomExpandoObject)person.Get<IList<object>>("EmailAddresses")[0]).Get("Email"));
 
+            // A bound view hears of a set value (a scan progress row).
+            string changed = null;
+            person.PropertyChanged += (sender, e) => changed = e.PropertyName;
             person.SetPredefineSourceName("Contact");
             person.Set("Company", "http://crm/ds/Company(3)");
+            Assert.Equal("Company", changed);
             person.Delete("IsDeleted");
             var copy = person.Copy();
             Assert.Equal("Contact", copy.SourceName);
