@@ -136,10 +136,8 @@ namespace PellaRel.Tests.AddIn
         [Fact]
         public void SyncEmailDialog_PutsTheChosenValuesInTheCrm()
         {
-            var mail = fixture.App.Session.GetItemFromID(StoreId + "0000000A");
-            var email = (Email)storage.CreateEntityFromOutlookItemAndCache(Database, storage.CrmStorage.Authorize, mail, true, options).Result;
-            storage.CrmStorage.FindEntity(email).Wait();
-            var info = fixture.Kernel.Get<IModelFactory>().GetEmailInfoModel(email);
+            var info = EmailInfoOf(fixture.App.Session.GetItemFromID(StoreId + "0000000A"));
+            var email = info.Email;
             info.From.SelectCrmEntity(client.CreateObjectLink("Person", "3").AbsoluteUri);
             info.Related.Add(new CrmEntity { Id = client.CreateObjectLink("Opportunity", "1").AbsoluteUri, DatabaseGuid = Database });
             info.SecurityLevel = info.SecurityLevels.Single(l => l.Name == "Private");
@@ -166,9 +164,7 @@ namespace PellaRel.Tests.AddIn
         public void SyncEmailBatch_SavesEachEmailWithTheButtonsOption()
         {
             var mail = fixture.App.Session.GetItemFromID(StoreId + "0000000C");
-            var email = (Email)storage.CreateEntityFromOutlookItemAndCache(Database, storage.CrmStorage.Authorize, mail, true, options).Result;
-            storage.CrmStorage.FindEntity(email).Wait();
-            var info = fixture.Kernel.Get<IModelFactory>().GetEmailInfoModel(email);
+            var info = EmailInfoOf(mail);
             info.CurrentDatabase = fixture.Kernel.Get<ISettingsProvider>().GetSettings().MultiDbSelector.Databases.First();
             info.ApplyChanges((database, domain, company) => CompanyDomainAssignOption.DontLink);
             var parameter = SyncToOutlookCommandParameter.FromJson(new SyncEmailCommandParameter(mail, SavingOption.MarkSupportTicketToUpdate).ToJson());
@@ -275,6 +271,14 @@ namespace PellaRel.Tests.AddIn
             Assert.NotEqual(0, cached());
             new ServiceInstructionsExecutor(instructions).Execute(storage.CacheStorage);
             Assert.NotEqual(0, storage.GetContactStatistics().Result.Rows.Count);
+        }
+
+        /// <summary>The e-mail's model for the sync dialog, as SyncEmailCommand builds it before the dialog.</summary>
+        private IEmailInfo EmailInfoOf(object mail)
+        {
+            var email = (Email)storage.CreateEntityFromOutlookItemAndCache(Database, storage.CrmStorage.Authorize, mail, true, options).Result;
+            storage.CrmStorage.FindEntity(email).Wait();
+            return fixture.Kernel.Get<IModelFactory>().GetEmailInfoModel(email);
         }
 
         private void Run(SyncTask task)
