@@ -1519,7 +1519,21 @@ namespace PellaRel.AddIn.Outlook
         {
             try
             {
-                AddinContext.UnsubscriberFolders();
+                // The closing explorer is still counted while its Close event runs.
+                Outlook.Explorers explorers = AddinContext.App.Explorers;
+                int explorerCount;
+                try
+                {
+                    explorerCount = explorers.Count;
+                }
+                finally
+                {
+                    Marshalling.ReleaseOutlookObject(explorers, false);
+                }
+                if (explorerCount <= 1)
+                {
+                    AddinContext.UnsubscriberFolders();
+                }
             }
             catch (Exception ex)
             {
