@@ -114,7 +114,7 @@ namespace PellaRel.AddIn.Outlook.Analystics
         private void ProcessSearchResult(IList<SearchItem> searchItems, GhostingOptions ghostingOptions)
         {
             // If the search returns no items, processedEmailCount never equals this count after an
-            // increment, so the finish branch never runs.
+            // increment, so an empty result is finished after the item loop.
             allEmailCount = searchItems.Count;
 
             if (ProgressChanged != null)
@@ -193,6 +193,16 @@ namespace PellaRel.AddIn.Outlook.Analystics
                             exception.ProcessAggregationException();
                         }
                     }).Wait(); // делаем синхронно, т.к. изменения внутри метода ProcessEmail не потокобезопасны
+            }
+
+            if (searchItems.Count == 0)
+            {
+                isScanning = false;
+                updateProgressTimer.Stop();
+                UpdateScanProgress(100);
+
+                if (ScanFinished != null)
+                    ScanFinished();
             }
         }
 
