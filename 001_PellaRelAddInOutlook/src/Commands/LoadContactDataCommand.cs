@@ -196,9 +196,11 @@ namespace PellaRel.AddIn.Outlook.Commands
                                             CrmId = contact.NonDefaultDatabaseMatchedCrmId
                                         })
                                         {
-                                            // The cache result replaces contact even when it is
-                                            // null or not a Contact.
-                                            contact = Controller.Storage.CacheStorage.LoadCachedEntity(nonDefaultContact, false) as Contact;
+                                            // The cache result replaces contact only when it is
+                                            // a Contact; otherwise the original contact stays.
+                                            var matchedContact = Controller.Storage.CacheStorage.LoadCachedEntity(nonDefaultContact, false) as Contact;
+                                            if (matchedContact != null)
+                                                contact = matchedContact;
                                         }
                                     }
                                     else //load contact in default database and copy data into current contact
