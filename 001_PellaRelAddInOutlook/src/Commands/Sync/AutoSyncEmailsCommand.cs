@@ -260,7 +260,7 @@ namespace PellaRel.AddIn.Outlook.Commands.Sync
 
             if (email.Type == EmailType.Incoming)
             {
-                if (string.IsNullOrEmpty(email.Sender.Contact.CrmId))
+                if (email.Sender.Contact == null || string.IsNullOrEmpty(email.Sender.Contact.CrmId))
                     return isAutoSyncStarted;
             }
             else
