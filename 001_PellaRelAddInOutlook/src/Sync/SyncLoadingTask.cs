@@ -80,14 +80,16 @@ namespace PellaRel.AddIn.Outlook.Sync
 
             var t = new Task(() =>
             {
-                runningThreads.Add(Thread.CurrentThread.ManagedThreadId, null);
+                lock (runningThreads)
+                    runningThreads.Add(Thread.CurrentThread.ManagedThreadId, null);
                 try
                 {
                     syncAction(this);
                 }
                 finally
                 {
-                    runningThreads.Remove(Thread.CurrentThread.ManagedThreadId);
+                    lock (runningThreads)
+                        runningThreads.Remove(Thread.CurrentThread.ManagedThreadId);
                 }
             }, cts.Token, TaskCreationOptions.LongRunning);
 
@@ -95,7 +97,10 @@ namespace PellaRel.AddIn.Outlook.Sync
 
             // A nested call must not wait for the semaphore held by its own outer task, or both
             // would block; it starts directly instead.
-            if (!runningThreads.ContainsKey(Thread.CurrentThread.ManagedThreadId))
+            bool nested;
+            lock (runningThreads)
+                nested = runningThreads.ContainsKey(Thread.CurrentThread.ManagedThreadId);
+            if (!nested)
             {
                 tc = t.ContinueWith(task =>
                 {
@@ -146,21 +151,31 @@ namespace PellaRel.AddIn.Outlook.Sync
                     if (pendingTasksCollection.IsCompleted)
                         break;
 
-                    try
+                    var started = false;
+                    while (!started)
                     {
-                        t.Start(taskScheduler);
-                    }
-                    catch (OutOfMemoryException e)
-                    {
-                        log.Error(e);
+                        try
+                        {
+                            t.Start(taskScheduler);
+                            started = true;
+                        }
+                        catch (InvalidOperationException e)
+                        {
+                            // Already canceled or scheduled; its continuation releases the semaphore.
+                            log.Error(e);
+                            started = true;
+                        }
+                        catch (OutOfMemoryException e)
+                        {
+                            log.Error(e);
 
-                        // Предполагаем, что сборщик мусора справит нужду и освободит память
-                        var tm = GC.GetTotalMemory(true);
-                        log.DebugFormat("taskDispatcherLoop. TOTAL MEMORY: {0} Bytes", tm);
+                            // Предполагаем, что сборщик мусора справит нужду и освободит память
+                            var tm = GC.GetTotalMemory(true);
+                            log.DebugFormat("taskDispatcherLoop. TOTAL MEMORY: {0} Bytes", tm);
 
-                        // The task that failed to start is dropped, and the semaphore is not
-                        // released for it.
-                        Thread.Sleep(1000);
+                            // The task that failed to start is started again after a pause.
+                            Thread.Sleep(1000);
+                        }
                     }
                 }
             }
