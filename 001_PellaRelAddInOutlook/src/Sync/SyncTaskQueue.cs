@@ -35,6 +35,7 @@ namespace PellaRel.AddIn.Outlook.Sync
         protected static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
         private Task syncTaskExecutor;
+        private CancellationToken executorToken;
 
         private Queue<ISyncTask> syncTaskQueue = new Queue<ISyncTask>();
         private readonly object syncTaskQueueLocker = new object();
@@ -75,6 +76,8 @@ namespace PellaRel.AddIn.Outlook.Sync
             {
                 // Only creates an executor when the field is null.
                 CreateSyncTaskExecutor();
+                // Wakes an idle executor so it sees the cancellation.
+                Monitor.PulseAll(syncTaskQueueLocker);
 
                 while (syncTaskQueue.Count > 0)
                 {
@@ -91,8 +94,15 @@ namespace PellaRel.AddIn.Outlook.Sync
 
             if (restart)
             {
-                syncTaskExecutor.Wait();
-                syncTaskExecutor.Start();
+                try
+                {
+                    syncTaskExecutor.Wait();
+                }
+                catch (AggregateException)
+                {
+                }
+                syncTaskExecutor = null;
+                CreateSyncTaskExecutor();
             }
         }
 
@@ -108,7 +118,8 @@ namespace PellaRel.AddIn.Outlook.Sync
         {
             if (syncTaskExecutor == null)
             {
-                syncTaskExecutor = new Task(ExecuteTask, cts.Token, TaskCreationOptions.None);
+                executorToken = cts.Token;
+                syncTaskExecutor = new Task(ExecuteTask, executorToken, TaskCreationOptions.None);
                 syncTaskExecutor.Start(TaskScheduler.Default);
             }
         }
@@ -118,13 +129,17 @@ namespace PellaRel.AddIn.Outlook.Sync
             try
             {
                 ISyncTask syncTask;
+                var token = executorToken;
 
                 while (true)
                 {
                     lock (syncTaskQueueLocker)
                     {
-                        if (syncTaskQueue.Count == 0)
+                        while (syncTaskQueue.Count == 0 && !token.IsCancellationRequested)
                             Monitor.Wait(syncTaskQueueLocker); // ожидаем поступления новых задач в очередь syncTaskQueue
+
+                        if (token.IsCancellationRequested)
+                            break;
 
                         syncTask = syncTaskQueue.Dequeue(); // получаем задачу из очереди
                     }
@@ -135,11 +150,18 @@ namespace PellaRel.AddIn.Outlook.Sync
                         if (TaskRun != null)
                             TaskRun(syncTask);
 
-                        syncTask.Run();
+                        try
+                        {
+                            syncTask.Run();
+                        }
+                        catch (Exception e)
+                        {
+                            log.Error(e);
+                        }
 
-                        // The loop checks for cancellation only after a task has finished running,
+                        // While a task runs, cancellation is checked only after it has finished,
                         // so a running task always completes first.
-                        if (cts.Token.IsCancellationRequested || AddinContext.IsThisPizdetz) // синхронизация завершена, т.к. закрывают AddIn
+                        if (token.IsCancellationRequested || AddinContext.IsThisPizdetz) // синхронизация завершена, т.к. закрывают AddIn
                             break; // выход из потока
                     }
                 }
