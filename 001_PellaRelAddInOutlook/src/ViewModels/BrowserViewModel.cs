@@ -43,9 +43,15 @@ namespace PellaRel.AddIn.Outlook.ViewModels
             {
                 sourceName = value;
                 // Restarting the timer debounces changes: the search fires 300 ms after the last
-                // change.
+                // change, or once the running search finishes.
                 timer.Stop();
-                timer.Start();
+                if (!isSearching)
+                {
+                    timer.Start();
+                } else
+                {
+                    isTimerScheduled = true;
+                }
             }
         }
 
