@@ -284,11 +284,13 @@ namespace PellaRel.AddIn.Outlook.ViewModels {
     }
 
     private void AddToRelated() {
+      bool isLoadingRelatedToData = false;
       try {
         var view = new SelectRecordWindow();
 
         // Begin and End are raised around building the search model only, not around the dialog,
         // so any busy indicator is gone before the window opens.
+        isLoadingRelatedToData = true;
         if (OnLoadingRelatedToDataBegin != null) {
           OnLoadingRelatedToDataBegin();
         }
@@ -298,6 +300,7 @@ namespace PellaRel.AddIn.Outlook.ViewModels {
         var browserViewModel = new BrowserViewModel(searchModel);
         view.DataContext = browserViewModel;
 
+        isLoadingRelatedToData = false;
         if (OnLoadingRelatedToDataEnd != null) {
           OnLoadingRelatedToDataEnd();
         }
@@ -318,6 +321,9 @@ namespace PellaRel.AddIn.Outlook.ViewModels {
           }
         }
       } catch (Exception exception) {
+        if (isLoadingRelatedToData && OnLoadingRelatedToDataEnd != null) {
+          OnLoadingRelatedToDataEnd();
+        }
         System.Windows.Forms.MessageBox.Show(
           (exception is AggregateException ? ExceptionHelper.ProcessAggregationException(exception as AggregateException) : exception.Message).
           ToString(), "Error", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
