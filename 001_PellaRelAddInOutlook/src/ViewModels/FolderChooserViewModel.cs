@@ -42,6 +42,8 @@ namespace PellaRel.AddIn.Outlook.ViewModels {
         this.hasEmailFolders = true;
         folders.Add(LoadFolders(selectedFolders, emailFolders, FolderChooserItemType.Email));
       }
+
+      folders.RemoveAll(f => f == null);
     }
 
     protected override bool Ok(Window window) {
