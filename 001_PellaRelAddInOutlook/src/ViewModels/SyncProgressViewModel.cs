@@ -157,6 +157,12 @@ namespace PellaRel.AddIn.Outlook.ViewModels
                 // Cancels before removing, so a dismissed task does not keep running unseen.
                 taskViewModel.SyncTask.Cancel();
                 this.Tasks.Remove(taskViewModel);
+                if (!this.HasIssues && !(this.CurrentTask is ISyncTask))
+                {
+                    this.CurrentTask = null;
+                }
+
+                NotifyPropertyChanged("HasIssues");
             });
         }
 
@@ -195,6 +201,11 @@ namespace PellaRel.AddIn.Outlook.ViewModels
                 }
 
                 this.Tasks.Clear();
+                if (!(this.CurrentTask is ISyncTask))
+                {
+                    this.CurrentTask = null;
+                }
+
                 NotifyPropertyChanged("HasIssues");
             }
             finally
