@@ -197,12 +197,12 @@ namespace PellaRel.Addin.Outlook.Common.Entities
 		}
 
 		/// <summary>
-		/// Equal items with Id 0 that matched on EntryId or CrmId share hash 0, so hashed lookups
+		/// Equal items may match on Id, EntryId or CrmId, so all share hash 0 and hashed lookups
 		/// still find them, just in one bucket.
 		/// </summary>
 		public override int GetHashCode()
 		{
-			return Id;
+			return 0;
 		}
 
 		public override string ToString()
