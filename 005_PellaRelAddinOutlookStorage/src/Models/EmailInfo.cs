@@ -249,7 +249,7 @@ namespace PellaRel.Addin.Outlook.Storage.Models
         private void AssignCompany(Func<string, string, string, CompanyDomainAssignOption> getCompanyAssignOption)
         {
             // Check Company
-            if (Company.SelectedCrmEntity != null)
+            if (Company.SelectedCrmEntity != null && companyContactEmailAddress != null)
             {
                 Company.SelectedCrmEntity.IsSelected = true; 
                 companyContactEmailAddress.Contact.Company = Company.SelectedCrmEntity;
