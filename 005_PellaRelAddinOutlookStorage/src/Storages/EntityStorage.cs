@@ -227,9 +227,10 @@ namespace PellaRel.Addin.Outlook.Storage.Storages
                             }
                             finally
                             {
-                                // The incoming entity is disposed even if the update throws; from
-                                // here on only the updated instance is used.
-                                entity.Dispose();
+                                // The incoming entity is disposed even if the update throws, unless
+                                // it is itself the updated instance; from here on only that is used.
+                                if (!ReferenceEquals(updatedEntity, entity))
+                                    entity.Dispose();
                             }
                             entity = updatedEntity;
                             if (entity == null)
@@ -295,7 +296,7 @@ namespace PellaRel.Addin.Outlook.Storage.Storages
                 {
                     if (isDeleted)   // Sending updates to the CRM and deleting entity to cache
                     {
-                        CrmStorage.SaveEntity(entity, CacheStorage);
+                        CrmStorage.SaveEntity(entity, CacheStorage).Wait();
                         // Entities never stored in the cache have Id 0 and are skipped for
                         // deletion, falling through without a cache write.
                         if (entity.Id != 0)
