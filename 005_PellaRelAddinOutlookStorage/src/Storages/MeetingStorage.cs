@@ -75,6 +75,9 @@ namespace PellaRel.Addin.Outlook.Storage.Storages
 
                 log.DebugFormat("Email address is '{0}'.", ghost.EmailAddressEntry.Email);
 
+                if (ghost.Contact == null)
+                    ghost.Contact = new Contact(ghost.EmailAddressEntry) { DatabaseGuid = meeting.DatabaseGuid };
+
                 // Attach before refreshing so the contact is loaded in the meeting's session.
                 ghost.Contact.AttachToSessionFromCacheableObject(meeting);
 
