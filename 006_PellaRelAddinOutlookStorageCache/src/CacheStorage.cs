@@ -63,10 +63,13 @@ namespace PellaRel.Addin.Outlook.Storage.Cache
                  , c.SentEmailCount
                  , c.ReceivedEmailCount
               FROM Contact AS c
+              JOIN Entity AS ce
+                ON (ce.Id = c.Entity_Id)
               JOIN EmailAddress e
                 ON (e.Contact_Id = c.Entity_Id)
               JOIN EmailAddressEntry eae
                 ON (eae.Id = e.EmailAddressEntry_Id)
+             WHERE {0}
              GROUP BY c.Entity_Id
         ";
 
@@ -303,11 +306,14 @@ namespace PellaRel.Addin.Outlook.Storage.Cache
 		public EntityLinkCache CreateEntityLinkCache<T>(string databaseGuid, string[] entryIds, CrmKey[] crmKeys)
 			where T : Entity
 		{
-			// The monitor on entityLinkCachesLocker is entered here and only released in
+			// The monitor on entityLinkCachesLocker is entered here and, unless building the cache
+			// throws, only released in
 			// DestroyEntityLinkCache, so every cache created must be destroyed, by the same
 			// thread, before another thread can create one; Monitor is re-entrant, so the owning
 			// thread may nest creations but must destroy each of them.
 			Monitor.Enter(entityLinkCachesLocker);
+			try
+			{
 			log.Debug(string.Format("Preparing entity link cache for type '{0}'...", typeof(T)));
 			var entityLinkCache = new Dictionary<string, EntityLink>();
 			foreach (var entityLink in this.GetEntityLinksForEntryIdsOrCrmIds<T>(databaseGuid, entryIds, crmKeys))
@@ -334,6 +340,12 @@ namespace PellaRel.Addin.Outlook.Storage.Cache
 			entityLinkCaches.Add(result);
 			log.Debug(string.Format("Prepared entity link cache for type '{0}'.", typeof(T).ToString()));
 			return result;
+			}
+			catch
+			{
+				Monitor.Exit(entityLinkCachesLocker);
+				throw;
+			}
 		}
 
 		/// <summary>
@@ -403,7 +415,7 @@ namespace PellaRel.Addin.Outlook.Storage.Cache
 				using (var command  = session.Connection.CreateCommand())
 				{
 					command.CommandText = string.Format(CONTACT_STATISTICS_QUERY,
-						string.IsNullOrEmpty(databaseGuid) ? "(c.DatabaseGuid IS NULL)" : string.Format("(c.DatabaseGuid = '{0}')", databaseGuid));
+						string.IsNullOrEmpty(databaseGuid) ? "(ce.DatabaseGuid IS NULL)" : string.Format("(ce.DatabaseGuid = '{0}')", databaseGuid));
 
 					using (var reader = command.ExecuteReader())
 					{
