@@ -91,10 +91,9 @@ namespace PellaRel.Addin.Outlook.Storage.Crm.Cache
         /// </summary>
         public string GetUri(string databaseGuid, string sourceName, string keyFieldName, string keyFieldValue)
         {
-            // The key does not include keyFieldName. After the first call, asking the same source
-            // by a different field reads rows that lack that field, and the lookup throws
-            // KeyNotFoundException, which the catch does not turn into the friendly message.
-            var cacheKey = GetCacheKey(databaseGuid, sourceName);
+            // The key includes keyFieldName, so each key field of the same source is loaded and
+            // cached separately.
+            var cacheKey = GetCacheKey(databaseGuid, $"{sourceName}|{keyFieldName}");
             if (!cache.TryGetValue(cacheKey, out var source))
             {
                 var queryCondition = $"$select=id,{keyFieldName}";
