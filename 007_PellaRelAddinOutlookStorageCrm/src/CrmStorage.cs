@@ -493,19 +493,21 @@ namespace PellaRel.Addin.Outlook.Storage.Crm {
         /// </summary>
         private static Task<T> RunTask<T>(Func<T> func) {
             var task = new Task<T>( () => {
-                runningThreads.Add(Thread.CurrentThread.ManagedThreadId, null);
+                lock (runningThreads) { runningThreads.Add(Thread.CurrentThread.ManagedThreadId, null); }
                 try {
                     // Also serializes this body against nested calls that bypass the queue.
                     lock (tasksLocker) {
                         return func();
                     }
                 } finally {
-                    runningThreads.Remove(Thread.CurrentThread.ManagedThreadId);
+                    lock (runningThreads) { runningThreads.Remove(Thread.CurrentThread.ManagedThreadId); }
                 }
             }, CancellationToken.None, TaskCreationOptions.LongRunning);
 
             Task<T> task2 = null;
-            if (!runningThreads.ContainsKey(Thread.CurrentThread.ManagedThreadId)) {
+            bool isNested;
+            lock (runningThreads) { isNested = runningThreads.ContainsKey(Thread.CurrentThread.ManagedThreadId); }
+            if (!isNested) {
                 task2 = task.ContinueWith(t => {
                     pendingTasksSemaphore.Release();
                     if (t.Status != TaskStatus.RanToCompletion) {
@@ -528,16 +530,18 @@ namespace PellaRel.Addin.Outlook.Storage.Crm {
         /// </summary>
         private static Task RunTask(Action action) {
             var task = new Task(() => {
-                runningThreads.Add(Thread.CurrentThread.ManagedThreadId, null);
+                lock (runningThreads) { runningThreads.Add(Thread.CurrentThread.ManagedThreadId, null); }
                 try {
                     action();
                 } finally {
-                    runningThreads.Remove(Thread.CurrentThread.ManagedThreadId);
+                    lock (runningThreads) { runningThreads.Remove(Thread.CurrentThread.ManagedThreadId); }
                 }
             }, CancellationToken.None, TaskCreationOptions.LongRunning);
 
             Task task2 = null;
-            if (!runningThreads.ContainsKey(Thread.CurrentThread.ManagedThreadId)) {
+            bool isNested;
+            lock (runningThreads) { isNested = runningThreads.ContainsKey(Thread.CurrentThread.ManagedThreadId); }
+            if (!isNested) {
                 task2 = task.ContinueWith(t => {
                     pendingTasksSemaphore.Release();
                     if (t.Status != TaskStatus.RanToCompletion) {
