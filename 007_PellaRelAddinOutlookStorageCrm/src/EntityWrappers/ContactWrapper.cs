@@ -698,9 +698,9 @@ namespace PellaRel.Addin.Outlook.Storage.Crm.EntityWrappers
             var company = contact.CompanyName;
 
             var domains = contact.EmailAddressesEntries.Count > 0
-                ? contact.EmailAddressesEntries
-                .Where(a => a.Email.Contains('@')).Select(a => $"'{a.Email.Substring(a.Email.IndexOf('@') + 1).EscapeNotSupportedChars().Replace("'", "''")}'")
-                    .Distinct().Aggregate((allDomains, newDomain) => allDomains + ", " + newDomain)
+                ? string.Join(", ", contact.EmailAddressesEntries
+                .Where(a => a.Email != null && a.Email.Contains('@')).Select(a => $"'{a.Email.Substring(a.Email.IndexOf('@') + 1).EscapeNotSupportedChars().Replace("'", "''")}'")
+                    .Distinct())
                 : $"'{System.Net.WebUtility.UrlEncode(company)}'";
 
             // The list is URL-encoded as a whole, so the URL-encoded company name in the
