@@ -309,12 +309,12 @@ namespace PellaRel.Addin.Outlook.Storage.Crm.EntityWrappers
 					try
 					{
 						var timeZoneInfo = TimeZoneInfo.FindSystemTimeZoneById(timeZone);
-						// Takes the adjustment rule whose range contains the date. First throws
-						// when none matches, and the catch then leaves the value unconverted.
+						// Takes the adjustment rule whose range contains the date; when none
+						// matches, no daylight delta is applied.
 						var timeZoneInfoAdjustmentRule = timeZoneInfo.GetAdjustmentRules()
-							.Where(ar => dateTime.Value >= ar.DateStart && dateTime.Value <= ar.DateEnd).First();
+							.Where(ar => dateTime.Value >= ar.DateStart && dateTime.Value <= ar.DateEnd).FirstOrDefault();
 
-						var daylightSavingDelta = dateTime.Value.IsDaylightSavingTime()
+						var daylightSavingDelta = timeZoneInfoAdjustmentRule != null && timeZoneInfo.IsDaylightSavingTime(DateTime.SpecifyKind(dateTime.Value, DateTimeKind.Unspecified))
 							? timeZoneInfoAdjustmentRule.DaylightDelta
 							: new TimeSpan(0);
 						
