@@ -526,6 +526,9 @@ namespace PellaRel.Addin.Outlook.Storage.Crm.EntityWrappers
 
         private void SaveAttachmentsOnly()
         {
+            if (email.Attachments == null)
+                return;
+
             foreach (dynamic attach in email.Attachments)
             {
                  dataServiceClient.PostFile(email.DatabaseGuid, attach.Name, attach.FileName, isAttachment: true);
