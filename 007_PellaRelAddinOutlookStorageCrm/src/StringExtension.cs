@@ -16,11 +16,11 @@ namespace PellaRel.Addin.Outlook.Storage.Crm
         /// </summary>
         private static string[] unascapedCharsAndSafeValues = new[]
             {
+                "%", "%25",
                 " ", "%20",
                 "<", "%3C",
                 ">", "%3E",
                 "#", "%23",
-                "%", "%25",
                 "{", "%7B",
                 "}", "%7D",
                 "|", "%7C",
@@ -43,10 +43,9 @@ namespace PellaRel.Addin.Outlook.Storage.Crm
 
 
         /// <summary>
-        /// Quick pre-check; it omits "+", so a value whose only special character is "+" is
-        /// returned unchanged.
+        /// Quick pre-check for any character listed above.
         /// </summary>
-        private static Regex unascapedCharsDetector = new Regex(@"[ <>#%{}|\^~\[\]`;/?:@=&$]");
+        private static Regex unascapedCharsDetector = new Regex(@"[ <>#%{}|\^~\[\]`;/?:@=&$+]");
 
         public static string EscapeNotSupportedChars(this string value)
         {
