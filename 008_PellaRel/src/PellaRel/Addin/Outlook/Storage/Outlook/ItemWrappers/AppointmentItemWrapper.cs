@@ -714,7 +714,7 @@ namespace PellaRel.Addin.Outlook.Storage.Outlook.ItemWrappers
 				// CrmAttendees list exists.
 				if(crmAttendees != null)
 				{
-					foreach (var crmAttendee in Enumerable.Cast<object>(crmAttendees).Union(Enumerable.Cast<object>(crmContacts)))
+					foreach (var crmAttendee in Enumerable.Cast<object>(crmAttendees).Union(Enumerable.Cast<object>(crmContacts ?? new List<object>())))
 					{
 						var emailFirstLastName = GetCrmAttendeeData(crmAttendee);
 						string email = emailFirstLastName.Item1;
