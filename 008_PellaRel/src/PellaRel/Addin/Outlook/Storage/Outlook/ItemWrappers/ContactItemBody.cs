@@ -80,7 +80,11 @@ namespace PellaRel.Addin.Outlook.Storage.Outlook.ItemWrappers
             try
             {
                 
+                Inspectors inspectors = contactItem.Application.Inspectors;
+                int inspectorsCount = inspectors.Count;
                 Inspector inspector = contactItem.GetInspector;
+                bool ownInspector = inspectors.Count > inspectorsCount;
+                Marshalling.ReleaseOutlookObject(inspectors);
                 
                 OlEditorType editorType =  inspector.EditorType;
                 try
@@ -239,10 +243,9 @@ namespace PellaRel.Addin.Outlook.Storage.Outlook.ItemWrappers
                                     // thumbnails, keys 4 and 5 are added.
                                     while (thumbnailFiles.Count > positionsAndAttachmentFiles.Count)
                                     {
-                                        // Last() follows dictionary enumeration order, which here
-                                        // is insertion order because nothing is removed; with no
+                                        // The new key is one past the largest key; with no
                                         // entries the first key is 0.
-                                        int newOlePosition = positionsAndAttachmentFiles.Count > 0 ? positionsAndAttachmentFiles.Last().Key + 1 : 0;
+                                        int newOlePosition = positionsAndAttachmentFiles.Count > 0 ? positionsAndAttachmentFiles.Keys.Max() + 1 : 0;
                                         string newOlePath = Path.Combine(thumbnailFilesDirectory, "OLE_missed_" + Guid.NewGuid().ToString() + ".png");
                                         File.WriteAllText(newOlePath, string.Empty);
                                         positionsAndAttachmentFiles.Add(newOlePosition, newOlePath);
@@ -267,9 +270,13 @@ namespace PellaRel.Addin.Outlook.Storage.Outlook.ItemWrappers
                 }
                 finally
                 {
-                    // The inspector is closed with discard so the export never saves changes back
-                    // to the contact; this runs even when the save failed.
-                    inspector.Close(OlInspectorClose.olDiscard);
+                    // An inspector opened by the export is closed with discard so the export never
+                    // saves changes back to the contact; this runs even when the save failed. An
+                    // inspector the user already had open is left open.
+                    if (ownInspector)
+                    {
+                        inspector.Close(OlInspectorClose.olDiscard);
+                    }
                     Marshalling.ReleaseOutlookObject(inspector);
                 }
             }
