@@ -295,10 +295,11 @@ namespace PellaRel.Addin.Outlook.Storage.Outlook.ItemWrappers
                 }
             }
 
-            // The reflection path always reads this wrapper's own item and ignores the outlookItem
-            // argument.
-            return this.outlookItem.GetType().InvokeMember(propertyName, BindingFlags.GetProperty, null,
-                this.outlookItem, null);
+            // The reflection path reads the given item, or this wrapper's own item when none is
+            // given.
+            var targetItem = outlookItem ?? this.outlookItem;
+            return targetItem.GetType().InvokeMember(propertyName, BindingFlags.GetProperty, null,
+                targetItem, null);
         }
 
         protected virtual void SetRelatedEntities(Entity entity)
