@@ -39,7 +39,7 @@ namespace PellaRel.Addin.Outlook.Storage.Outlook
     public const string PR_SENT_REPRESENTING_ENTRYID = "http://schemas.microsoft.com/mapi/proptag/0x00410102";
     public const string PR_ACCESS = "http://schemas.microsoft.com/mapi/proptag/0x0FF40003";
     public const string PR_ATTACH_CONTENT_ID = "http://schemas.microsoft.com/mapi/proptag/0x3712001E";
-    public const string PR_ATTACH_DISPOSITION = "http://schemas.microsoft.com/mapi/proptag/0x3716001";
+    public const string PR_ATTACH_DISPOSITION = "http://schemas.microsoft.com/mapi/proptag/0x3716001E";
     public const string PR_INTERNET_MESSAGE_ID = "http://schemas.microsoft.com/mapi/proptag/0x1035001E";
     public const string PR_CONVERSATION_INDEX = "http://schemas.microsoft.com/mapi/proptag/0x00710102";
     public const string PR_USE_TNEF = "http://schemas.microsoft.com/mapi/id/{00062008-0000-0000-C000-000000000046}/0x8582000B";
