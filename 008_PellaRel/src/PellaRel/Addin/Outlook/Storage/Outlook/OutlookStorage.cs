@@ -238,8 +238,10 @@ namespace PellaRel.Addin.Outlook.Storage.Outlook
             {
                 if (wordApplicationInstance != null)
                 {
-                    wordApplicationInstance.Quit();
-                    Marshalling.ReleaseOutlookObject(wordApplicationInstance);
+                    var word = wordApplicationInstance;
+                    wordApplicationInstance = null;
+                    word.Quit();
+                    Marshalling.ReleaseOutlookObject(word);
                 }
             }
             catch { }
