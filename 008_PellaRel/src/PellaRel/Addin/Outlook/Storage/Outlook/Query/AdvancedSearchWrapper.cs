@@ -143,9 +143,12 @@ namespace PellaRel.Addin.Outlook.Storage.Outlook.Query
         // folders: could be null
         public void Search<T>(IList<string> folders, bool searchFoldersOneByOne, string filter, Action<IList<SearchItem>, GhostingOptions> searchCallback, GhostingOptions ghostingOptions) where T : Entity
         {
-            // Only one ghosting-options value is stored per wrapper. Callbacks receive whatever
-            // value the most recent Search call stored.
+            // Only one ghosting-options value is stored per wrapper. Each callback is wrapped so
+            // that it receives the value passed to its own Search call.
             this.ghostingOptions = ghostingOptions;
+            var options = ghostingOptions;
+            var callback = searchCallback;
+            searchCallback = (items, go) => callback(items, options);
 
             if ((folders == null) || (folders.Count == 0))
             {
@@ -339,7 +342,16 @@ namespace PellaRel.Addin.Outlook.Storage.Outlook.Query
         private void App_AdvancedSearchComplete(Outlook.Search searchObject)
         {
             log.DebugFormat("Processing search result for the Tag = {0}.", searchObject.Tag);
-            var list = GetSearchItems(searchObject);
+            List<SearchItem> list;
+            try
+            {
+                list = GetSearchItems(searchObject);
+            }
+            catch (Exception exp)
+            {
+                log.Error(string.Format("Processing search result for the Tag = {0} failed. Error: '{1}'", searchObject.Tag, exp.Message));
+                list = new List<SearchItem>();
+            }
             CallSearchCallback(searchObject.Tag, list);
         }
 
@@ -365,7 +377,7 @@ namespace PellaRel.Addin.Outlook.Storage.Outlook.Query
             }
             finally
             {
-                log.Debug(string.Format("App_AdvancedSearchComplete. searchTag = '{0}'{1}. List.Count = {2}. FINISHED", searchObject.Tag, Environment.NewLine, list.Count));
+                log.Debug(string.Format("App_AdvancedSearchComplete. searchTag = '{0}'{1}. List.Count = {2}. FINISHED", searchObject.Tag, Environment.NewLine, list != null ? list.Count : 0));
             }
 
             return list;
