@@ -103,8 +103,9 @@ namespace PellaRel.CTI
 
         public static void MakeOutboundCall(string extension, string number, string ctiHost, int ctiPort)
         {
-            if (CallInstance == null)
+            if (CallInstance == null || ((ICommunicationObject)CallInstance).State == CommunicationState.Faulted || ((ICommunicationObject)CallInstance).State == CommunicationState.Closed)
             {
+                if (CallInstance != null) ((ICommunicationObject)CallInstance).Abort();
                 CallInstance = GetInstance(false, ctiHost, ctiPort, 0, new CTIClient());
             }
 
