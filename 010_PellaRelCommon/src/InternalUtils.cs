@@ -67,12 +67,12 @@ namespace PellaRel.Common
                         }
                     }
                     // Lines no longer than the indent stay as they are; a line whose first indent
-                    // characters hold text is blanked.
+                    // characters hold text loses only its leading whitespace.
                     if (indent > 0 && indent < ar[i].Length) {
                         if (ar[i].Substring(0, indent).TrimStart().Length == 0) {
                             ar[i] = ar[i].Substring(indent);
                         } else {
-                            ar[i] = "";
+                            ar[i] = ar[i].TrimStart();
                         }
                     }
                 }
