@@ -23,12 +23,13 @@ namespace PellaRel.Studio.Meta.ExceptionAdjuster
               + @"  SET body.modify('delete (//Source/Editor//Control[@Name=""{0}""])[1]') "
               + @"  , changed_by = {3} "
               + @"  WHERE source_id = {1} AND body.exist('//Source/Editor//Control[@Name=""{2}""]') = 1 "
-              + (Utils.IsEmpty(LoadSourceExceptionMessage.SourcePath) ? "AND path = ''" : "AND path != ''") + 
+              + (Utils.IsEmpty(LoadSourceExceptionMessage.SourcePath) ? "AND path = ''" : "AND path = '{4}'") + 
             		"\nGO\n",
               Utils.ToString(xmlItem.GetAttribute("Name")).Replace("'", "''")
             , LoadSourceExceptionMessage.SourceID
             , Utils.ToString(xmlItem.GetAttribute("Name")).Replace("'", "''")
             , sysUserID
+            , Utils.ToString(LoadSourceExceptionMessage.SourcePath).Replace("'", "''")
             );
             return res;
         }
