@@ -396,7 +396,7 @@ namespace PellaRel.Studio.Meta
             {
                 // Group 1 is the key, which stops at a space, "^", CR or LF. Group 2 is the rest
                 // of the line. ToDictionary throws if the same key appears twice.
-                Regex v_regex = new Regex(@"([^ ^\r^\n]+)[ ]*=[ ]*([^\r^\n]+)");
+                Regex v_regex = new Regex(@"([^ ^\r^\n]+)[ ]*=[ ]*([^\r\n]+)");
                 Properties =
                     v_regex.Matches(v_properties.Value).Cast<Match>().
                         ToDictionary(m => m.Groups[1].Value, m => m.Groups[2].Value);
@@ -617,6 +617,17 @@ namespace PellaRel.Studio.Meta
             // other attributes here.
             v_result.SetAttribute(MetaPopupMenuCommand.CWarningText, WarningText, String.Empty);
             v_result.SetAttribute(MetaPopupMenuCommand.CShowWarning, ShowWarning, String.Empty);
+            v_result.SetAttribute(MetaPopupMenuCommand.CDestination, Destination);
+
+            if(!Utils.IsNull(SubCommands) && SubCommands.Count > 0)
+            {
+                XmlItem v_subCommands = new XmlItem(MetaPopupMenuCommand.CSubCommands);
+                foreach(MetaPopupMenuCommand v_command in SubCommands)
+                {
+                    v_subCommands.Add(v_command.GetXml());
+                }
+                v_result.Add(v_subCommands);
+            }
 
             return v_result;
         }
@@ -636,12 +647,11 @@ namespace PellaRel.Studio.Meta
             WarningText = ARoot.GetAttribute(MetaPopupMenuCommand.CWarningText);
             ShowWarning = ARoot.GetAttribute(MetaPopupMenuCommand.CShowWarning);
 
-            // Destination is read here but is not written by GetXml, so after a save and reload it
-            // returns to Default. An unknown name throws.
+            // A missing Destination means Default. An unknown name throws.
             Destination = (PopupMenuCommandDestination)Enum.Parse(typeof(PopupMenuCommandDestination), ARoot.GetAttribute(MetaPopupMenuCommand.CDestination, PopupMenuCommandDestination.Default.ToString()));
 
-            // Sub-commands are loaded recursively from the "SubCommands" child. GetXml does not
-            // write them back.
+            // Sub-commands are loaded recursively from the "SubCommands" child. GetXml writes
+            // them back the same way.
             SubCommands = new List<MetaPopupMenuCommand>();
             XmlItem v_subCommands = ARoot.GetChild(MetaPopupMenuCommand.CSubCommands);
             if(!Utils.IsNull(v_subCommands))
