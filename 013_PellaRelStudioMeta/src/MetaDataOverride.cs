@@ -213,6 +213,8 @@ namespace PellaRel.Studio.Meta
     {
       configFile = null;
       configSection = null;
+      GeneralConfigSection = null;
+      Cache = null;
     }
 
     #region AppSettings
