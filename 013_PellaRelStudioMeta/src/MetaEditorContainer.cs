@@ -466,8 +466,7 @@ namespace PellaRel.Studio.Meta
 
       String s = "";
       // Keys already written as attributes or child elements are skipped so they are not stored
-      // twice; the prefix tests ignore case. In the Ribbon section, BrowserLayout.ServerFilter is
-      // not skipped, so it also appears here.
+      // twice; the prefix tests ignore case.
       foreach (KeyValuePair<string, string> p in Properties) {
 
         if (p.Key == "Title") continue;
@@ -503,7 +502,8 @@ namespace PellaRel.Studio.Meta
             p.Key.StartsWith(ContainerSizeWidth, StringComparison.OrdinalIgnoreCase) ||
             p.Key.StartsWith(ContainerAnchor, StringComparison.OrdinalIgnoreCase) ||
             p.Key.StartsWith(ContainerDock, StringComparison.OrdinalIgnoreCase) ||
-            p.Key.StartsWith(ContainerAutoScroll, StringComparison.OrdinalIgnoreCase)
+            p.Key.StartsWith(ContainerAutoScroll, StringComparison.OrdinalIgnoreCase) ||
+            p.Key.StartsWith("BrowserLayout.ServerFilter", StringComparison.OrdinalIgnoreCase)
             )
             continue;
         string v = p.Value;
