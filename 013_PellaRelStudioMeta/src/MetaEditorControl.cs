@@ -153,7 +153,7 @@ namespace PellaRel.Studio.Meta
             lEditorControl.SetAttribute("Title", Title);
             lEditorControl.SetAttribute("IsRequired", IsRequired, lDetailed ? null : (object)false);
             lEditorControl.SetAttribute("IsReadOnly", IsReadOnly, lDetailed ? null : (object)false);
-            int titleWidth = Utils.ToInt(this.GetProperty("TitleWidth"), 0);
+            int titleWidth = Utils.ToInt(this.GetProperty("TitleWidth"), -1);
             if (titleWidth >= 0)
             {
                 lEditorControl.SetAttribute("Title.Width", titleWidth);
