@@ -290,6 +290,7 @@ namespace PellaRel.Studio.Meta
 				res.SetAttribute("IsDefaultSearchField", IsDefaultSearchField, overrideDisabled ? null : (object)false);
 				res.SetAttribute("IsEncrypted", IsEncrypted, overrideDisabled ? null : (object)false);
 				res.SetAttribute("IsNotStoredInAudit", IsNotStoredInAudit, overrideDisabled ? null : (object)false);
+				res.SetAttribute("IsSkipCopy", IsSkipCopy, overrideDisabled ? null : (object)false);
 				if (!Utils.IsEmpty(DefaultValue))
 				{
 					// A default starting with "select", ignoring case and leading whitespace, is
