@@ -32,9 +32,10 @@ namespace PellaRel.Studio.Meta
             ret.SetAttribute("DecimalFraction", DecimalFraction);
             ret.SetAttribute("Format", Format);
             ret.SetAttribute("Default", Default);
-            // HideFromEditor is never written here, so after a save and load it always comes back
+            // Both flags are written with false as the default; SetXml reads a missing flag as
             // false.
             ret.SetAttribute("HideFromBrowser", HideFromBrowser, false);
+            ret.SetAttribute("HideFromEditor", HideFromEditor, false);
             return ret;
         }
 
