@@ -184,6 +184,10 @@ namespace PellaRel.Studio.Meta
                 {
                     ret.Add(cond.LeftOperand);
                 }
+                if (!Utils.IsNull(cond.RightOperand) && cond.RightOperand.Type == MetaFilterConditionOperandType.Field)
+                {
+                    ret.Add(cond.RightOperand);
+                }
             }
             return ret;
         }
