@@ -32,13 +32,14 @@ namespace PellaRel.Studio.Meta
             {
                 return parentFilter;
             }
-            // Setting the filter is pushed down to direct conditions only. Nested groups are not
-            // updated here.
+            // Setting the filter is pushed down to direct conditions and nested groups.
             set
             {
                 parentFilter = value;
                 foreach (MetaFilterCondition c in Conditions)
                     c.ParentFilter = parentFilter;
+                foreach (MetaFilterGroup g in InnerGroups)
+                    g.ParentFilter = parentFilter;
             }
         }
 
@@ -131,8 +132,7 @@ namespace PellaRel.Studio.Meta
         {
 
             MetaFilterGroup group = new MetaFilterGroup();
-            // This works only if ParentFilter was assigned before SetXml of the outer group.
-            // Otherwise nested groups get null.
+            // If ParentFilter is assigned later, the setter passes it down to nested groups.
             group.ParentFilter = parentFilter;
             group.SetXml(AGroup);
             InnerGroups.Add(group);
