@@ -176,7 +176,7 @@ namespace PellaRel.Studio.Meta
 
         public static MetaProvider RegisterDefault(string settings)
         {
-            return RegisterDefault(DefaultProviderName, settings);
+            return RegisterDefault(string.Empty, settings);
         }
 
         public static MetaProvider RegisterDefault(string preferredPath, string settings)
