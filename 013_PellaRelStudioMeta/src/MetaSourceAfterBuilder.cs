@@ -11,6 +11,7 @@ namespace PellaRel.Studio.Meta
   {
     public static void Build(MetaProvider metaProvider)
     {
+      object containersLock = new object();
       Parallel.ForEach(metaProvider.DataSources, (exportedSource) =>
       {
         try
@@ -26,7 +27,7 @@ namespace PellaRel.Studio.Meta
               if (Utils.IsNull(targetSource))
                   targetSource = metaProvider.GetDataSource(be.TargetSource);
 
-              if (!Utils.IsNull(targetSource))
+              if (!Utils.IsNull(targetSource)) lock (containersLock)
               {
                 MetaEditorContainer container = new MetaEditorContainer(exportedSource);
                 XmlItem ecXml = new XmlItem("Control");
