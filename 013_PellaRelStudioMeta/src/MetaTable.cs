@@ -113,16 +113,22 @@ namespace PellaRel.Studio.Meta
 
         
         /// <summary>
-        /// Follows foreign key tables recursively. A cycle of foreign keys back to this table would
-        /// recurse without end.
+        /// Follows foreign key tables recursively. Each table is searched at most once, so a cycle
+        /// of foreign keys ends the search.
         /// </summary>
         public bool IsFieldReached(MetaField fieldToSearch)
         {
+            return IsFieldReached(fieldToSearch, new HashSet<MetaTable>());
+        }
+        private bool IsFieldReached(MetaField fieldToSearch, HashSet<MetaTable> visited)
+        {
+            if (!visited.Add(this))
+                return false;
             foreach (MetaField field in Fields.Values)
             {
                 if (field == fieldToSearch)
                     return true;
-                else if (!Utils.IsEmpty(field.ForeignKeyTable) && field.ForeignKeyTable.IsFieldReached(fieldToSearch))
+                else if (!Utils.IsEmpty(field.ForeignKeyTable) && field.ForeignKeyTable.IsFieldReached(fieldToSearch, visited))
                     return true;
             }
             return false;
