@@ -114,7 +114,7 @@ namespace PellaRel.Studio.Meta
 
       if (!Utils.IsEmpty(objectId))
       {
-        foreach (MetaEditorControl c in editor.Controls.Where(c => (!Utils.IsEmpty(addressControlMultipleSQLTemplate) || (!Utils.IsEmpty(addressControlSingleSQLTemplate) && c.TypeName == "AddressControl") || (!Utils.IsEmpty(mapAddressControlSQLTemplate) && c.TypeName == "GoogleMapAddressControl"))))
+        foreach (MetaEditorControl c in editor.Controls.Where(c => (((!Utils.IsEmpty(addressControlMultipleSQLTemplate) || !Utils.IsEmpty(addressControlSingleSQLTemplate)) && c.TypeName == "AddressControl") || (!Utils.IsEmpty(mapAddressControlSQLTemplate) && c.TypeName == "GoogleMapAddressControl"))))
         {
           if (c.TypeName == "AddressControl")
           {
