@@ -356,7 +356,7 @@ namespace PellaRel.Studio.Meta
       {
         XmlItem lCommands = new XmlItem("Commands");
         foreach (MetaCommand lCommand in AContainer.Commands)
-          lResult.Add(lCommand.GetXml());
+          lCommands.Add(lCommand.GetXml());
         lResult.Add(lCommands);
       }
 
