@@ -63,7 +63,7 @@ namespace PellaRel.Common
             {
                isStarted = false;
                isDone = true;
-               IsAborted.Reset();
+               try { IsAborted.Reset(); } catch { }
             }
          }, IsAborted);
       }
@@ -89,7 +89,7 @@ namespace PellaRel.Common
             if (isStarted && !isDone)
             {
                IsAborted.Set();
-               while (IsAborted.WaitOne(200, false)) ;
+               while (!isDone && IsAborted.WaitOne(200, false)) ;
             }
 
             IsAborted.Close();
