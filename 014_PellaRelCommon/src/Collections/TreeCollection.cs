@@ -58,8 +58,8 @@ namespace PellaRel.Common.Collections
 		}
 
 		/// <summary>
-		/// Detaches the item and clears Parent throughout its subtree. Only removing the root
-		/// clears the lookup index.
+		/// Detaches the item and clears Parent throughout its subtree, dropping the subtree from
+		/// the lookup index. Removing the root clears the lookup index.
 		/// </summary>
 		public void Remove(ITreeItem<T> item)
 		{
@@ -70,6 +70,7 @@ namespace PellaRel.Common.Collections
 				(item.Parent as ITreeItem<T>).Children.Remove((T)(object)item);
 				item.Parent = default(T);
 				RemoveParentChilds(item);
+				RemoveFromLinearTreePresentation(item);
 			}
 			if (item == root)
 			{
@@ -187,6 +188,7 @@ namespace PellaRel.Common.Collections
 
 				childItem.Parent = default(T);
 				this.RemoveParentChilds(childItem);
+				this.RemoveFromLinearTreePresentation(childItem);
 			}
 		}
 
@@ -203,7 +205,9 @@ namespace PellaRel.Common.Collections
 		{
 			try
 			{
-				this.linearTreePresentation.Remove(item.ToString());
+				WeakReference entry;
+				if (this.linearTreePresentation.TryGetValue(item.ToString(), out entry) && entry.Target == (object)item)
+					this.linearTreePresentation.Remove(item.ToString());
 			}
 			catch (Exception e)
 			{
