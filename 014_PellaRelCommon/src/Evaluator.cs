@@ -218,6 +218,8 @@ namespace PellaRel.CSharp
 
          // Invoke compilation
          CompilerResults cr = provider.CompileAssemblyFromSource(options, source);
+         provider.Dispose();
+         File.Delete(options.OutputAssembly);
 
          if (cr.Errors.Count > 0)
          {
