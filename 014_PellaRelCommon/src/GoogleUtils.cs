@@ -78,8 +78,8 @@ namespace PellaRel.Common
          {
             WC.DownloadFile(
                String.Format("http://maps.googleapis.com/maps/api/directions/xml?origin={0}&destination={1}&sensor=false",
-                             origin,
-                             destination),
+                             WebUtility.UrlEncode(origin),
+                             WebUtility.UrlEncode(destination)),
                savedXmlLocation);
          }
       }
