@@ -25,11 +25,8 @@ namespace PellaRel.Common
             // Scales an image down to fit within maxWidth by maxHeight, keeping its aspect ratio.
             // Images already inside those bounds come back unchanged as the input bytes.
             Image image;
-            using (MemoryStream memStream = new MemoryStream(imageBytes))
-            {
-                image = Image.FromStream(memStream);
-                memStream.Close();
-            }
+            MemoryStream sourceStream = new MemoryStream(imageBytes);
+            image = Image.FromStream(sourceStream);
             try
             {
                 if (image.Width > maxWidth || image.Height > maxHeight)
@@ -90,6 +87,7 @@ namespace PellaRel.Common
             finally
             {
                 image.Dispose();
+                sourceStream.Dispose();
             }
             return imageBytes;
         }
