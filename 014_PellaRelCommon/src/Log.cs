@@ -254,6 +254,12 @@ namespace PellaRel.Common
                             }
                         });
                     }
+                    else
+                    {
+                        // Files that could not be zipped are remembered so the loop does not
+                        // pick them up again forever.
+                        skippedFiles.AddRange(fileList);
+                    }
                     fileList.Clear();
                 }
                 zipLocked[_logFilePrefix] = false;
@@ -309,10 +315,10 @@ namespace PellaRel.Common
                 Utils.ToString(Level.GetHashCode()),
                 DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss.fff"),
                 message);
-            if (autoCreateLogDirectory && !Directory.Exists(logDirectory))
-                Directory.CreateDirectory(logDirectory);
             try
             {
+                if (autoCreateLogDirectory && !Directory.Exists(logDirectory))
+                    Directory.CreateDirectory(logDirectory);
                 lock (logLocker)
                 {
                     // A message is appended to every level file from its own level up to the
