@@ -9,11 +9,10 @@ namespace PellaRel.Common
 		private static ManagementObjectCollection GetPrinter(string printerName)
 		{
 			// Backslashes are doubled before quotes are escaped, so the backslash added for a
-			// quote is not doubled again; null becomes empty, which matches every printer.
+			// quote is not doubled again; null becomes empty, which matches no printer.
 			string safeName = (printerName ?? string.Empty).Replace("\\", "\\\\").Replace("'", "\\'");
-			// LIKE with % on both sides matches any printer whose name contains the given text, so
-			// only the first match returned is checked.
-			string query = string.Format("SELECT * from Win32_Printer WHERE Name LIKE '%{0}%'", safeName);
+			// Only a printer whose name equals the given text is matched.
+			string query = string.Format("SELECT * from Win32_Printer WHERE Name = '{0}'", safeName);
 			var searcher = new ManagementObjectSearcher(query);
 			return searcher.Get();
 		}
