@@ -38,7 +38,7 @@ namespace PellaRel.Common
 
             XElement root = XDocument.Parse(xml).Root;
             // The root holds a single result, so the first parsed element is returned.
-            return ParseElement(root)[0];
+            return ParseElement(root).FirstOrDefault();
         }
 
         private string SetLocalSqlTypesSchema(string xml)
