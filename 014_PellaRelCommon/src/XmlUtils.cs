@@ -31,10 +31,10 @@ namespace PellaRel.Common
 		{
 			// The ampersand is restored last, so "&amp;lt;" becomes "&lt;" and not "<".
 			var result = new StringBuilder(value)
-				.Replace("&amp;", "&")
 				.Replace("&quot;", "\"")
 				.Replace("&lt;", "<")
-				.Replace("&gt;", ">");
+				.Replace("&gt;", ">")
+				.Replace("&amp;", "&");
 			return result.ToString();
 		}
 
