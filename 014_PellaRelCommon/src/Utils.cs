@@ -2361,9 +2361,9 @@ namespace PellaRel.Common
             result = result.Replace(@"&nbsp;", " ");
             result = result.Replace(@"&lt;", "<");
             result = result.Replace(@"&gt;", ">");
-            result = result.Replace(@"&amp;", "&");
             result = result.Replace(@"&copy;", "©");
             result = result.Replace(@"&reg;", "®");
+            result = result.Replace(@"&amp;", "&");
             while (result.Contains("  "))
                 result = result.Replace("  ", " ");
 
