@@ -273,6 +273,15 @@ namespace PellaRel.Tests.AddIn
             Assert.NotEqual(0, storage.GetContactStatistics().Result.Rows.Count);
         }
 
+        /// <summary>A sync whose action fails as it starts does not stop the queue: the next task still runs.</summary>
+        [Fact]
+        public void SyncQueue_RunsOnAfterATaskThrows()
+        {
+            queue.Enqueue(new SyncEntityTask(null, options, (entity, task, loadData, ghosting) => { throw new InvalidOperationException("broken"); }));
+
+            Run(new SyncLoadingTask(Database, "after", task => { }));
+        }
+
         /// <summary>The e-mail's model for the sync dialog, as SyncEmailCommand builds it before the dialog.</summary>
         private IEmailInfo EmailInfoOf(object mail)
         {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Net;
 using System.Net.Sockets;
+using System.ServiceModel;
 using System.Transactions;
 using Ninject;
 using PellaRel.AddIn.Outlook.CTI;
@@ -72,6 +73,19 @@ namespace PellaRel.Tests.CTI
             {
                 Assert.Equal(Tuple.Create("SIP-101", "00442079460100"), telephony.Calls[telephony.Calls.Count - 1]);
             }
+        }
+
+        /// <summary>A channel that was dropped, as by a network failure, is replaced on the next call.</summary>
+        [Fact]
+        public void MakeCall_AfterTheChannelDropped_Reconnects()
+        {
+            cti.MakeCall(Database, Number);
+            var calls = telephony.Calls.Count;
+            ((ICommunicationObject)PellaRel.CTI.CTIContractClient.CallInstance).Abort();
+
+            cti.MakeCall(Database, Number);
+
+            Assert.Equal(calls + 1, telephony.Calls.Count);
         }
 
         [Fact]

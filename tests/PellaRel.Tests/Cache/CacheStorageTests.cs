@@ -190,6 +190,10 @@ namespace PellaRel.Tests.Cache
             var email = NewEmail("ann");
             email.Sender.Contact.SentEmailCount = 3;
             cache.InsertOrUpdateEntity(email);
+            // A contact of another database is not counted.
+            var other = NewEmail("bob");
+            other.Sender.Contact.DatabaseGuid = "db2";
+            cache.InsertOrUpdateEntity(other);
 
             var row = cache.GetContactStatistics(Db).Rows.Cast<System.Data.DataRow>().Single();
             Assert.Equal("Ann Lee", row["FullName"]);

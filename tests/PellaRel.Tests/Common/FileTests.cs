@@ -77,6 +77,9 @@ namespace PellaRel.Tests.Common
                 // A file of an earlier day is zipped into that day's archive and removed.
                 string oldFile = Path.Combine(logDir, "Unit_20200105_llDebug.log");
                 File.WriteAllText(oldFile, "old day");
+                // A day before it whose archive cannot be written is passed over.
+                File.WriteAllText(Path.Combine(logDir, "Unit_20200104_llDebug.log"), "blocked day");
+                Directory.CreateDirectory(Path.Combine(logDir, "2020-01-04-Unit-Log.zip"));
                 Log.CheckAndZip(true, "Unit");
                 for (int i = 0; i < 100 && File.Exists(oldFile); i++)
                     Thread.Sleep(50);

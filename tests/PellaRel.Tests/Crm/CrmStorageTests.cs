@@ -8,6 +8,7 @@ using Ninject;
 using PellaRel.Addin.Outlook.Common.Entities;
 using PellaRel.Addin.Outlook.Common.Entities.Enums;
 using PellaRel.Addin.Outlook.Storage.Cache.Abstract;
+using PellaRel.Addin.Outlook.Storage.Crm;
 using PellaRel.Addin.Outlook.Storage.Crm.Abstract;
 using PellaRel.Addin.Outlook.Storage.Crm.Cache;
 using Xunit;
@@ -57,6 +58,8 @@ namespace PellaRel.Tests.Crm
 
             Assert.Equal(Link("Person", 3), contact.CrmId, ignoreCase: true);
             Assert.Equal("Example Ltd", contact.Company.Name);
+            // An address with no domain, as Exchange gives, is searched without domains.
+            Assert.False(storage.FindEntity(NewContact("Pat", "Lee", "/O=EXCHANGE/CN=PAT")).Result.IsFound);
         }
 
         [Fact]
@@ -177,6 +180,13 @@ namespace PellaRel.Tests.Crm
             var table = search.GetGridData("jane.doe@example.com", "Person").Result;
 
             Assert.Equal("Jane", table.Rows.Cast<System.Data.DataRow>().Single()["First Name"]);
+        }
+
+        [Fact]
+        public void QueryValuesAreEscapedOnce()
+        {
+            Assert.Equal("a%2Bb", "a+b".EscapeNotSupportedChars());
+            Assert.Equal("100%25%20Pure", "100% Pure".EscapeNotSupportedChars());
         }
 
         [Fact]

@@ -157,6 +157,19 @@ namespace PellaRel.Tests.Storage
 			Assert.NotEmpty(world.Crm("MessageRecipient", string.Format("$filter=Message eq '{0}'", message.Value<string>("$uri"))));
 		}
 
+		/// <summary>An e-mail that is not cached yet, as the queue gets it from a quick sync, reaches the CRM.</summary>
+		[Fact]
+		public void UncachedEmailIsSavedToTheCrm()
+		{
+			var email = world.Storage.CreateEntityFromOutlookItemAndCache(Db, null, Mail("Delivery schedule"), null, options).Result;
+			email.SavingOption = SavingOption.SaveEntityToCRM;
+			email.SetSyncDirection(SyncDirection.ToCrm);
+
+			Sync(email);
+
+			Assert.Single(world.Crm("MessageEmail", "$filter=Subject eq 'Delivery schedule'"));
+		}
+
 		[Fact]
 		public void EmailInfoOffersTheDatabaseSecurityLevelsAndSuggestions()
 		{
