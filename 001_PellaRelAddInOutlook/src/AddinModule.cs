@@ -1457,7 +1457,7 @@ namespace PellaRel.AddIn.Outlook
                 // skip the check.
                 if (!fatalErrorWasShown)
                 {
-                    AddinContext.ThrowExceptionIfPizdetz();
+                    AddinContext.ThrowExceptionIfFatalError();
                 }
             }
             catch

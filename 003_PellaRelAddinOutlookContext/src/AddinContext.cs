@@ -204,10 +204,10 @@ namespace PellaRel.Addin.Outlook.Context
         }
 
         /// <summary>
-        /// Checked by ThrowExceptionIfPizdetz. Once set, every guarded call fails until the flag is
+        /// Checked by ThrowExceptionIfFatalError. Once set, every guarded call fails until the flag is
         /// cleared.
         /// </summary>
-        public static bool IsThisPizdetz { get; set; }
+        public static bool IsFatalError { get; set; }
 
         public static event Action OnDoEvents;
 
@@ -362,9 +362,9 @@ namespace PellaRel.Addin.Outlook.Context
             foldersSubscriber.Unsubscribe();
         }
 
-        public static void ThrowExceptionIfPizdetz()
+        public static void ThrowExceptionIfFatalError()
         {
-            if(IsThisPizdetz)
+            if(IsFatalError)
             {
                 throw new Exception("Fatal Error. Restart Outlook.");
             }

@@ -156,7 +156,7 @@ namespace PellaRel.Addin.Outlook.Storage
 		{
 			return this.RunTask(() =>
 			{
-				AddinContext.ThrowExceptionIfPizdetz();
+				AddinContext.ThrowExceptionIfFatalError();
 
 				var storage = this.SelectStorage(ghost);
 

@@ -43,7 +43,7 @@ namespace PellaRel.AddIn.Outlook.Abstract
 
             // Checked before base logs the start, so a throw here leaves no start entry in the
             // log.
-            AddinContext.ThrowExceptionIfPizdetz();
+            AddinContext.ThrowExceptionIfFatalError();
             base.Execute(parameter);
         }
 
@@ -65,7 +65,7 @@ namespace PellaRel.AddIn.Outlook.Abstract
                                                  Action<ISyncTask> onCompleted) where T : Entity
         {
             // Checked before anything is built, so a throw leaves the queue untouched.
-            AddinContext.ThrowExceptionIfPizdetz();
+            AddinContext.ThrowExceptionIfFatalError();
 
             // Runs SyncEntitiesAction<T> for the given entity type; Completed is set before
             // enqueueing, so it is already in place whenever the queue runs the task.

@@ -161,7 +161,7 @@ namespace PellaRel.AddIn.Outlook.Sync
 
                         // While a task runs, cancellation is checked only after it has finished,
                         // so a running task always completes first.
-                        if (token.IsCancellationRequested || AddinContext.IsThisPizdetz) // синхронизация завершена, т.к. закрывают AddIn
+                        if (token.IsCancellationRequested || AddinContext.IsFatalError) // синхронизация завершена, т.к. закрывают AddIn
                             break; // выход из потока
                     }
                 }
@@ -177,7 +177,7 @@ namespace PellaRel.AddIn.Outlook.Sync
                     }
                 }
 
-                AddinContext.ThrowExceptionIfPizdetz();
+                AddinContext.ThrowExceptionIfFatalError();
             }
             catch (Exception e)
             {

@@ -65,14 +65,14 @@ namespace PellaRel.Tests.AddinCommon
 
             Assert.Throws<ArgumentOutOfRangeException>(() => AddinContext.Register(new Application { Version = "16" }));
             AddinContext.Unregistry();
-            AddinContext.IsThisPizdetz = true;
+            AddinContext.IsFatalError = true;
             try
             {
-                Assert.Throws<Exception>(() => AddinContext.ThrowExceptionIfPizdetz());
+                Assert.Throws<Exception>(() => AddinContext.ThrowExceptionIfFatalError());
             }
             finally
             {
-                AddinContext.IsThisPizdetz = false;
+                AddinContext.IsFatalError = false;
             }
         }
     }

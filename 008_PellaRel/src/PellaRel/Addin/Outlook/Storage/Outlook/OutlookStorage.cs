@@ -104,7 +104,7 @@ namespace PellaRel.Addin.Outlook.Storage.Outlook
             {
                 // Checked inside the scheduled work so an aborted add-in stops before touching the
                 // item.
-                AddinContext.ThrowExceptionIfPizdetz();
+                AddinContext.ThrowExceptionIfFatalError();
                 if (entityGhost.CanBeLoadedFromOutlook)
                 {
                     using (OutlookItemWrapper outlookItemWrapper = ItemWrapperFactory.CreateWrapperByEntity(entityGhost))
