@@ -13,7 +13,7 @@ using System.Windows;
 using System.Windows.Forms;
 using System.Windows.Markup;
 using PellaRel.AddIn.Outlook.Abstract;
-using PellaRel.AddIn.Outlook.Analystics;
+using PellaRel.AddIn.Outlook.Analytics;
 using PellaRel.AddIn.Outlook.Cache;
 using PellaRel.AddIn.Outlook.Commands;
 using PellaRel.AddIn.Outlook.Commands.Parameters;
@@ -68,7 +68,7 @@ namespace PellaRel.AddIn.Outlook
 
         private readonly ScanProgressViewModel scanProgress;
         public ISettingsProvider SettingsProvider { get; private set; }
-        public ICrmAnalytics CrmAnalystics { get; private set; }
+        public ICrmAnalytics CrmAnalytics { get; private set; }
 
         /// <summary>
         /// Индикатор синхронизации событий календаря.
@@ -134,7 +134,7 @@ namespace PellaRel.AddIn.Outlook
             ICTIClient ctiClient,
             IViewModelCache viewModelCache,
             ISettingsProvider settingsProvider,
-            ICrmAnalytics crmAnalystics)
+            ICrmAnalytics crmAnalytics)
         {
             // The lambda reads Storage lazily, so the grid sees the current storage even though it
             // is built before Storage is assigned, and after Dispose sets it to null.
@@ -157,7 +157,7 @@ namespace PellaRel.AddIn.Outlook
 
             SettingsProvider = settingsProvider;
 
-            CrmAnalystics = crmAnalystics;
+            CrmAnalytics = crmAnalytics;
 
             syncProgress = new SyncProgressViewModel(syncTaskQueue, modelFactory);
 
@@ -202,7 +202,7 @@ namespace PellaRel.AddIn.Outlook
             SettingsProvider.SettingsChanged += SettingsProvider_SettingsChanged;
 
 
-            CrmAnalystics.StartUploadDownload();
+            CrmAnalytics.StartUploadDownload();
             SetupCalendarAutoSyncTimer();
 
             // Увязываем основную форму с настройкой первоначальной видимости
@@ -486,7 +486,7 @@ namespace PellaRel.AddIn.Outlook
         /// </summary>
         private void mailBoxScanner_ScanFinished()
         {
-            CrmAnalystics.StartUploadDownload();
+            CrmAnalytics.StartUploadDownload();
         }
 
         /// <summary>

@@ -1,6 +1,6 @@
 using Ninject.Modules;
 using PellaRel.AddIn.Outlook.Abstract;
-using PellaRel.AddIn.Outlook.Analystics;
+using PellaRel.AddIn.Outlook.Analytics;
 using PellaRel.AddIn.Outlook.Cache;
 using PellaRel.AddIn.Outlook.Compatibility;
 using PellaRel.AddIn.Outlook.CTI;

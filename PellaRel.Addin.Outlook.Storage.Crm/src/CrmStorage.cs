@@ -317,7 +317,7 @@ namespace PellaRel.Addin.Outlook.Storage.Crm {
             });
         }
 
-        public Task<IList<CrmEntity>> GetAnalysticsChanges(string databaseGuid, int count) {
+        public Task<IList<CrmEntity>> GetAnalyticsChanges(string databaseGuid, int count) {
             return RunTask( () => {
                 databaseGuid = Authorize(databaseGuid);
 

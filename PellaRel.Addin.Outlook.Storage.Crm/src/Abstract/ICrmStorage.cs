@@ -38,7 +38,7 @@ namespace PellaRel.Addin.Outlook.Storage.Crm.Abstract
 		Task SaveCrmEntity(CrmEntity entity);
 		Task<bool> UploadContact(Contact contact);
 
-		Task<IList<CrmEntity>> GetAnalysticsChanges(string databaseGuid, int count);
+		Task<IList<CrmEntity>> GetAnalyticsChanges(string databaseGuid, int count);
 		Task UpdateScanProgress(string databaseGuid, int progress);
 		Task<IList<CrmEntity>> GetScanProgress(string databaseGuid);
 	}

@@ -20,7 +20,7 @@ using PellaRel.Addin.Outlook.Storage.Outlook;
 using PellaRel.Addin.Outlook.Storage.Outlook.Abstract;
 using PellaRel.Addin.Outlook.Storage.Outlook.ItemWrappers;
 using PellaRel.AddIn.Outlook;
-using PellaRel.AddIn.Outlook.Analystics;
+using PellaRel.AddIn.Outlook.Analytics;
 using PellaRel.AddIn.Outlook.Commands.Sync;
 using PellaRel.AddIn.Outlook.Commands.Sync.Parameters;
 using PellaRel.AddIn.Outlook.Helpers;

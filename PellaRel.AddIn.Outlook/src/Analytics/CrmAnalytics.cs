@@ -13,7 +13,7 @@ using Ninject;
 using Timers = System.Timers;
 using System.Threading.Tasks;
 
-namespace PellaRel.AddIn.Outlook.Analystics
+namespace PellaRel.AddIn.Outlook.Analytics
 {
     class CrmAnalytics : ICrmAnalytics, IDisposable
     {
@@ -159,7 +159,7 @@ namespace PellaRel.AddIn.Outlook.Analystics
         /// </summary>
         private void DownloadData(string databaseGuid)
         {
-            var changes = CrmStorage.GetAnalysticsChanges(databaseGuid, CONTACT_COUNT_TO_DOWNLOAD).Result;
+            var changes = CrmStorage.GetAnalyticsChanges(databaseGuid, CONTACT_COUNT_TO_DOWNLOAD).Result;
 
             foreach (var entity in changes)
             {

@@ -1,6 +1,6 @@
 using PellaRel.Addin.Outlook.Common.Entities;
 
-namespace PellaRel.AddIn.Outlook.Analystics
+namespace PellaRel.AddIn.Outlook.Analytics
 {
     /// <summary>
     /// Start and cancel for upload/download work; neither takes arguments nor returns results.

@@ -20,7 +20,7 @@ using Timer = System.Timers.Timer;
 using PellaRel.Addin.Outlook.Storage.Outlook;
 using System.Threading;
 
-namespace PellaRel.AddIn.Outlook.Analystics
+namespace PellaRel.AddIn.Outlook.Analytics
 {
     /// <summary>
     /// Builds per-contact counts and first/last contact dates from every email the search returns,
