@@ -35,7 +35,6 @@ namespace PellaRel.AddIn.Outlook.Sync
         protected static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
         private Task syncTaskExecutor;
-        private CancellationToken executorToken;
 
         private Queue<ISyncTask> syncTaskQueue = new Queue<ISyncTask>();
         private readonly object syncTaskQueueLocker = new object();
@@ -118,18 +117,17 @@ namespace PellaRel.AddIn.Outlook.Sync
         {
             if (syncTaskExecutor == null)
             {
-                executorToken = cts.Token;
-                syncTaskExecutor = new Task(ExecuteTask, executorToken, TaskCreationOptions.None);
+                var token = cts.Token;
+                syncTaskExecutor = new Task(() => ExecuteTask(token), token, TaskCreationOptions.None);
                 syncTaskExecutor.Start(TaskScheduler.Default);
             }
         }
 
-        private void ExecuteTask()
+        private void ExecuteTask(CancellationToken token)
         {
             try
             {
                 ISyncTask syncTask;
-                var token = executorToken;
 
                 while (true)
                 {

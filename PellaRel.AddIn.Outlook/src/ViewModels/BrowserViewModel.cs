@@ -42,16 +42,7 @@ namespace PellaRel.AddIn.Outlook.ViewModels
             set
             {
                 sourceName = value;
-                // Restarting the timer debounces changes: the search fires 300 ms after the last
-                // change, or once the running search finishes.
-                timer.Stop();
-                if (!isSearching)
-                {
-                    timer.Start();
-                } else
-                {
-                    isTimerScheduled = true;
-                }
+                RestartSearchTimer();
             }
         }
 
@@ -65,16 +56,24 @@ namespace PellaRel.AddIn.Outlook.ViewModels
             set
             {
                 key = value;
-                timer.Stop();
-                // While a search is running, a new key only sets a flag, and the finishing search
-                // starts the next one, so at most one search is in flight.
-                if (!isSearching)
-                {
-                    timer.Start();
-                } else
-                {
-                    isTimerScheduled = true;
-                }
+                RestartSearchTimer();
+            }
+        }
+
+        /// <summary>
+        /// Restarting the timer debounces changes: the search fires 300 ms after the last change.
+        /// While a search is running, a change only sets a flag, and the finishing search starts
+        /// the next one, so at most one search is in flight.
+        /// </summary>
+        private void RestartSearchTimer()
+        {
+            timer.Stop();
+            if (!isSearching)
+            {
+                timer.Start();
+            } else
+            {
+                isTimerScheduled = true;
             }
         }
 

@@ -146,9 +146,8 @@ namespace PellaRel.Addin.Outlook.Storage.Outlook.Query
             // Only one ghosting-options value is stored per wrapper. Each callback is wrapped so
             // that it receives the value passed to its own Search call.
             this.ghostingOptions = ghostingOptions;
-            var options = ghostingOptions;
             var callback = searchCallback;
-            searchCallback = (items, go) => callback(items, options);
+            searchCallback = (items, go) => callback(items, ghostingOptions);
 
             if ((folders == null) || (folders.Count == 0))
             {
