@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Net;
 using System.Net.Sockets;
 using System.ServiceModel;
+using System.Threading;
 using System.Transactions;
 using Ninject;
 using PellaRel.AddIn.Outlook.CTI;
@@ -82,6 +83,9 @@ namespace PellaRel.Tests.CTI
             cti.MakeCall(Database, Number);
             var calls = telephony.Calls.Count;
             ((ICommunicationObject)PellaRel.CTI.CTIContractClient.CallInstance).Abort();
+            // Mono's net.tcp listener can miss a connection that arrives as it re-arms its accept,
+            // about 100 ms after the last one; the reconnect waits past that.
+            Thread.Sleep(1000);
 
             cti.MakeCall(Database, Number);
 
