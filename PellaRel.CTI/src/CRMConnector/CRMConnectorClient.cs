@@ -128,7 +128,9 @@ namespace PellaRel.CTI.CRMConnector
             System.ServiceModel.Description.ServiceEndpoint endpoint = new System.ServiceModel.Description.ServiceEndpoint(new System.ServiceModel.Description.ContractDescription("Service"));
 
             NetTcpBinding tcpbinding = new NetTcpBinding();
-            tcpbinding.SendTimeout = System.TimeSpan.MaxValue;
+            // The longest send timeout that a socket takes in milliseconds: Mono's net.tcp channel turns
+            // TimeSpan.MaxValue into a negative one on x86, and the send then fails.
+            tcpbinding.SendTimeout = System.TimeSpan.FromMilliseconds(int.MaxValue);
             tcpbinding.ReceiveTimeout = System.TimeSpan.MaxValue;
 
             //** Prevent security requirement
