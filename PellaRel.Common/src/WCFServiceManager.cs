@@ -64,13 +64,13 @@ namespace PellaRel.Common
             {
                 Log.LogMessage(string.Format("WCFServiceManager '{0} starting...'", wcfServiceName), Log.LogLevel.llDebug, "");
                 serviceHost = new ServiceHost(typeof(ClassType));
-                // Exception detail is always included in faults, so clients see the server's error
-                // text.
+                // Exception detail is never included in faults, so clients do not see the server's
+                // error text.
                 var debugBehavior = serviceHost.Description.Behaviors.Find<ServiceDebugBehavior>();
                 if (debugBehavior == null)
-                    serviceHost.Description.Behaviors.Add(new ServiceDebugBehavior { IncludeExceptionDetailInFaults = true });
-                else if (!debugBehavior.IncludeExceptionDetailInFaults)
-                    debugBehavior.IncludeExceptionDetailInFaults = true;
+                    serviceHost.Description.Behaviors.Add(new ServiceDebugBehavior { IncludeExceptionDetailInFaults = false });
+                else if (debugBehavior.IncludeExceptionDetailInFaults)
+                    debugBehavior.IncludeExceptionDetailInFaults = false;
                 NetTcpBinding serviceBinding = new NetTcpBinding(SecurityMode.None);
                 serviceBinding.MaxReceivedMessageSize = Int32.MaxValue;
                 serviceBinding.ReaderQuotas.MaxStringContentLength = Int32.MaxValue;

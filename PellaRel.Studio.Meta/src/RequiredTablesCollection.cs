@@ -166,7 +166,7 @@ namespace PellaRel.Studio.Meta
               newAliases.Aliases.Add(a.masterTableAlias, null);
             }
 
-            if (!result.Aliases.ContainsKey(a.detailTableAlias) && !newAliases.Aliases.ContainsKey(a.detailTableAlias) && !Utils.SameText(a.masterTableAlias, dataSource.BaseTable.Alias))
+            if (!result.Aliases.ContainsKey(a.detailTableAlias) && !newAliases.Aliases.ContainsKey(a.detailTableAlias) && !Utils.SameText(a.detailTableAlias, dataSource.BaseTable.Alias))
             {
               newAliases.Aliases.Add(a.detailTableAlias, null);
             }
@@ -178,7 +178,7 @@ namespace PellaRel.Studio.Meta
                                                       .Select(m => m.Value.ToUpper());
               foreach (var relAlias in relationAliases)
               {
-                if (!result.Aliases.ContainsKey(relAlias) && !newAliases.Aliases.ContainsKey(relAlias) && !Utils.SameText(relAlias, dataSource.BaseTable.Name))
+                if (!result.Aliases.ContainsKey(relAlias) && !newAliases.Aliases.ContainsKey(relAlias) && !Utils.SameText(relAlias, dataSource.BaseTable.Alias))
                 {
                   newAliases.Aliases.Add(relAlias, null);
                 }

@@ -202,8 +202,8 @@ namespace PellaRel.Addin.Outlook.Common.Entities
 				fullName = fullName.Trim('\'');
 			}
 
-			// The first word becomes FirstName and the remaining words are joined by commas, so
-			// "Ann Marie Lee" gives "Ann" and "Marie,Lee".
+			// The first word becomes FirstName and the remaining words are joined by spaces, so
+			// "Ann Marie Lee" gives "Ann" and "Marie Lee".
 			var names =
 				fullName.Split(new[] {" "}, StringSplitOptions.RemoveEmptyEntries).Select(p => p.Trim()).Where(
 					p => !string.IsNullOrEmpty(p)).ToArray();
@@ -215,7 +215,7 @@ namespace PellaRel.Addin.Outlook.Common.Entities
 
 			if (names.Length > 1)
 			{
-				LastName = string.Join(",", names.Skip(1).Select(p => string.Join(" ", p).Trim()));
+				LastName = string.Join(" ", names.Skip(1).Select(p => string.Join(" ", p).Trim()));
 			}
 		}
 

@@ -47,15 +47,14 @@ namespace PellaRel.Addin.Outlook.Storage.Storages
 
             var email = entity as Email;
 
-            // Recipients are loaded only when a sender exists; an e-mail without a sender gets no
-            // contact sync data for To or CC.
+            // The sender's contact is loaded when there is a sender; To and CC contacts always are.
             if (email.Sender != null)
             {
                 OutlookStorage.GetEntityDataToSync(email.Sender.Contact, ghostingOptions, cacheStorage);
-
-                foreach (var emailAddress in email.To.Union(email.CC))
-                    OutlookStorage.GetEntityDataToSync(emailAddress.Contact, ghostingOptions, cacheStorage);
             }
+
+            foreach (var emailAddress in email.To.Union(email.CC))
+                OutlookStorage.GetEntityDataToSync(emailAddress.Contact, ghostingOptions, cacheStorage);
         }
 
         protected override void GetChildEntities(Entity entity, bool loadDataToSync, GhostingOptions ghostingOptions)

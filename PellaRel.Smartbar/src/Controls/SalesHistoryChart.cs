@@ -19,10 +19,11 @@ namespace PellaRel.Smartbar.Controls {
 		private double _monthAxeIndent = 10;
 		/// <summary>
 		/// These are fractions of the plot height (ActualHeight minus _bottomIndent), measured up
-		/// from its bottom. Value 0 sits on the lower line and a full interval on the upper line.
+		/// from its bottom. The minimum value sits on the lower line and the maximum on the upper line.
 		/// </summary>
 		private double _valueMinLinePosition = 0.1;
 		private double _valueMaxLinePosition = 0.9;
+		private double _valueMin;
 
 		private Color _gridColor = Colors.LightGray;
 		private Color _gridBorderColor = Colors.Gray;
@@ -97,6 +98,7 @@ namespace PellaRel.Smartbar.Controls {
 			// Equal values would give a zero interval. Doubling puts them on the middle line, so
 			// all 500 gives lines at 0, 500 and 1000.
 			if(min == max) { max *= 2; min = 0; }
+			_valueMin = min;
 			var interval = max - min;
 			var gridPen = new Pen() { Brush = new SolidColorBrush(_gridColor) };
 			DrawHorizontalGridLine(dc, gridPen, min, interval);
@@ -145,9 +147,9 @@ namespace PellaRel.Smartbar.Controls {
 			return GetY(value, interval);
 		}
 		private double GetY(double value, double interval) {
-			// Value 0 maps to Y0 and a value equal to interval maps ChartHeight above it. With a
-			// plot height of 200, Y0 is 180 and ChartHeight is 160, so 500 of 1000 lands at 100.
-			return Y0 - value * ChartHeight / interval;
+			// The minimum maps to Y0 and the minimum plus interval maps ChartHeight above it. With a
+			// plot height of 200, Y0 is 180 and ChartHeight is 160, so 500 of 0 to 1000 lands at 100.
+			return Y0 - (value - _valueMin) * ChartHeight / interval;
 		}
 		private Point GetValuePoint(int index, double interval) {
 			var x = GetX(index);

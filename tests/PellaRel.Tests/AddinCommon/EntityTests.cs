@@ -87,6 +87,9 @@ namespace PellaRel.Tests.AddinCommon
             Assert.Equal(new byte[] { 1 }, ((IDictionary<string, object>)data)["Picture"]);
             Assert.Equal("Ann", ((IDictionary<string, object>)data)["FirstName"]);
             Assert.Equal("ANN@example.com", ((IDictionary<string, object>)data)["Email1"]);
+
+            byName.ParseFullName("Ann Marie Lee");
+            Assert.Equal("Marie Lee", byName.LastName);
         }
 
         [Fact]

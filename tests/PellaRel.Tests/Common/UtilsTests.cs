@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.ServiceModel;
 using System.Text;
 using PellaRel.Common;
 using Xunit;
@@ -73,6 +74,31 @@ namespace PellaRel.Tests.Common
             Assert.Equal(DbType.Currency, DataTypeUtils.ToDbType(SqlDbType.Money));
             Assert.Throws<ApplicationException>(() => DataTypeUtils.ToDbType(typeof(char)));
             Assert.Throws<ApplicationException>(() => DataTypeUtils.ToSqlDbType(DbType.UInt32));
+        }
+
+        [ServiceContract(SessionMode = SessionMode.Required, CallbackContract = typeof(IWCFServiceClientCallback))]
+        public interface IFailingService
+        {
+            [OperationContract]
+            void Fail();
+        }
+
+        public class FailingService : IFailingService
+        {
+            public void Fail() { throw new InvalidOperationException("Connection string: Server=crm"); }
+        }
+
+        [Fact]
+        public void WCFService_AnswersAServerErrorWithoutItsText()
+        {
+            using (var manager = new WCFServiceManager<FailingService, IFailingService>("Failing"))
+            {
+                manager.Start();
+                Assert.True(manager.IsStarted);
+
+                var fault = Assert.ThrowsAny<FaultException>(() => WCFServiceClient<IFailingService>.CreateClient("Failing").Fail());
+                Assert.DoesNotContain("Server=crm", fault.Message);
+            }
         }
     }
 }

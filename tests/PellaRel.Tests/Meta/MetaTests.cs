@@ -83,6 +83,25 @@ namespace PellaRel.Tests.Meta
             }
         }
 
+        /// <summary>
+        /// The tables that SQL on a source needs beyond its joins: the relations' other ends and the tables their
+        /// filters name, but never the base table, here DEAL under the alias D1.
+        /// </summary>
+        [Fact]
+        public void AdditionalRequiredTables_FollowRelationsButLeaveOutTheBaseTable()
+        {
+            var deal = new InMemoryMetaProvider().Load("", "Deal", @"<Source Name=""Deal""><Query><Tables>
+  <Table Name=""DEAL"" Alias=""D1""><Fields><Field Name=""ID"" Type=""Key"" /><Field Name=""COMPANY_ID"" /></Fields>
+    <JoinConditions><JoinCondition IsOuterJoin=""true"" MasterTableAlias=""C1"" MasterFieldName=""ID"" DetailFieldName=""COMPANY_ID"" /></JoinConditions></Table>
+  <Table Name=""COMPANY"" Alias=""C1""><Fields><Field Name=""ID"" Type=""Key"" /><Field Name=""OWNER_ID"" /></Fields></Table>
+  <Table Name=""USERS"" Alias=""U1""><Fields><Field Name=""ID"" Type=""Key"" /><Field Name=""NAME"" /></Fields>
+    <JoinConditions><JoinCondition IsOuterJoin=""true"" MasterTableAlias=""C1"" MasterFieldName=""OWNER_ID"" DetailFieldName=""ID"">
+      <ServerFilter>D1.ID &gt; 0</ServerFilter></JoinCondition></JoinConditions></Table>
+</Tables></Query></Source>");
+
+            Assert.Equal(new[] { "C1", "U1" }, RequiredTablesCollection.GetAdditionalRequiredTablesFromSQL(deal, "U1.NAME = 'Ann'").Aliases.Keys.OrderBy(k => k));
+        }
+
         [Fact]
         public void InheritingSource_IsMergedOntoItsParent()
         {

@@ -217,6 +217,24 @@ namespace PellaRel.AddIn.Outlook.Commands.Sync
 							{
 								isException = true;
 								log.Error(exc);
+
+								// The email took the waiter but opens no dialog, so it counts as
+								// processed here and hands the waiter on to the next email.
+								lock (commandParameter.MultiEmailsSyncingData.ProcessedEmailsCountLocker)
+								{
+									commandParameter.MultiEmailsSyncingData.ProcessedEmailsCount++;
+
+									if (commandParameter.MultiEmailsSyncingData.ProcessedEmailsCount
+										< commandParameter.MultiEmailsSyncingData.TotalEmailsCount)
+									{
+										commandParameter.MultiEmailsSyncingData.QueueWaiter.Set();
+									}
+									else
+									{
+										commandParameter.MultiEmailsSyncingData.QueueWaiter.Dispose();
+										commandParameter.MultiEmailsSyncingData.QueueWaiter = null;
+									}
+								}
 							}
 						}
 
