@@ -220,21 +220,7 @@ namespace PellaRel.AddIn.Outlook.Commands.Sync
 
 								// The email took the waiter but opens no dialog, so it counts as
 								// processed here and hands the waiter on to the next email.
-								lock (commandParameter.MultiEmailsSyncingData.ProcessedEmailsCountLocker)
-								{
-									commandParameter.MultiEmailsSyncingData.ProcessedEmailsCount++;
-
-									if (commandParameter.MultiEmailsSyncingData.ProcessedEmailsCount
-										< commandParameter.MultiEmailsSyncingData.TotalEmailsCount)
-									{
-										commandParameter.MultiEmailsSyncingData.QueueWaiter.Set();
-									}
-									else
-									{
-										commandParameter.MultiEmailsSyncingData.QueueWaiter.Dispose();
-										commandParameter.MultiEmailsSyncingData.QueueWaiter = null;
-									}
-								}
+								commandParameter.MultiEmailsSyncingData.MarkEmailProcessed();
 							}
 						}
 
@@ -288,21 +274,7 @@ namespace PellaRel.AddIn.Outlook.Commands.Sync
 								{
 									if (commandParameter.MultiEmailsSyncingData != null)
 									{
-										lock (commandParameter.MultiEmailsSyncingData.ProcessedEmailsCountLocker)
-										{
-											commandParameter.MultiEmailsSyncingData.ProcessedEmailsCount++;
-
-											if (commandParameter.MultiEmailsSyncingData.ProcessedEmailsCount
-												< commandParameter.MultiEmailsSyncingData.TotalEmailsCount)
-											{
-												commandParameter.MultiEmailsSyncingData.QueueWaiter.Set();
-											}
-											else
-											{
-												commandParameter.MultiEmailsSyncingData.QueueWaiter.Dispose();
-												commandParameter.MultiEmailsSyncingData.QueueWaiter = null;
-											}
-										}
+										commandParameter.MultiEmailsSyncingData.MarkEmailProcessed();
 									}
 								}
 								catch (Exception exc)

@@ -48,5 +48,27 @@ namespace PellaRel.AddIn.Outlook.Commands.Sync.Parameters.SyncEmailCommandParame
 
             return multiEmailsSyncingDataSelectedDatabase;
         }
+
+        /// <summary>
+        /// Counts one more email as processed and sets the waiter for the next one. At the last
+        /// email the waiter is disposed instead of set.
+        /// </summary>
+        public void MarkEmailProcessed()
+        {
+            lock (ProcessedEmailsCountLocker)
+            {
+                ProcessedEmailsCount++;
+
+                if (ProcessedEmailsCount < TotalEmailsCount)
+                {
+                    QueueWaiter.Set();
+                }
+                else
+                {
+                    QueueWaiter.Dispose();
+                    QueueWaiter = null;
+                }
+            }
+        }
     }
 }
